@@ -12,6 +12,7 @@ namespace MiteVia
     public static class BitmapPool {
         private static ColorKeyBitmap mapRolled;
         private static ColorKeyBitmap marker_red;
+        private static ColorKeyBitmap marker_green;
         private static ColorKeyBitmap pin_up;
         private static ColorKeyBitmap pin_down;
 
@@ -30,6 +31,15 @@ namespace MiteVia
                     marker_red = new ColorKeyBitmap(Map.Resources.marker, DeviceProperties.ScaleFactor);
                 }
                 return marker_red;
+            }
+        }
+
+        public static ColorKeyBitmap Marker_green {
+            get {
+                if (marker_green == null) {
+                    marker_green = new ColorKeyBitmap(Map.Resources.marker_green, DeviceProperties.ScaleFactor);
+                }
+                return marker_green;
             }
         }
 

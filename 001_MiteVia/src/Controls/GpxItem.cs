@@ -1,5 +1,5 @@
 using System;
-using UILibrary.KTouchList;
+using static UILibrary.KTouchList;
 using System.IO;
 using System.Xml;
 using System.Drawing;
@@ -168,7 +168,7 @@ namespace MiteVia.Controls
         {
             if (this.Selected)
             {
-                UILibrary.GradientFill.Fill(g, bounds, Color.White, Color.Silver, UILibrary.GradientFill.FillDirection.LeftRight);
+                UILibrary.GradientFill.Fill(g, bounds, Color.White, Color.Silver, UILibrary.GradientFill.FillDirection.LeftToRight);
             }
 
             using (SolidBrush brush = new SolidBrush(Color.Black))

@@ -49,7 +49,7 @@ namespace MiteVia.Controls
 
             if (Selected)
             {
-                GradientFill.Fill(g, bounds, Color.White, Color.Silver, GradientFill.FillDirection.Vertical);
+                GradientFill.Fill(g, bounds, Color.White, Color.Silver, GradientFill.FillDirection.TopToBottom);
             }
 
             using (SolidBrush br = new SolidBrush(Color.Black))

@@ -32,7 +32,7 @@ namespace MiteVia.Controls
         {
             if (Selected)
             {
-                UILibrary.GradientFill.Fill(g, bounds, Color.White, Color.Silver, UILibrary.GradientFill.FillDirection.Horizontal);
+                UILibrary.GradientFill.Fill(g, bounds, Color.White, Color.Silver, UILibrary.GradientFill.FillDirection.LeftToRight);
             }
 
             using (SolidBrush textBrush = new SolidBrush(Color.Black))

@@ -78,7 +78,7 @@ namespace MiteVia.Map
 
             // Converts the location to map pixels at the map's current zoom, then to control
             // coordinates.
-            Pixel posPixel = Singleton<MapCore>.Instance.FromLatLngToPixel(location, ParentMap.ZoomLevel);
+            Point posPixel = Singleton<MapCore>.Instance.FromLatLngToPixel(location, ParentMap.ZoomLevel);
 
             Point centerRelative = parentMap.PositionPixelToScreenPixel(posPixel);
 

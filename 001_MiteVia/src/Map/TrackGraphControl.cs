@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using UILibrary;
+using MiteVia.Properties;
 
 namespace MiteVia.Map
 {
@@ -14,7 +15,7 @@ namespace MiteVia.Map
         /// set.
         /// </summary>
         private Color endColorValue = Color.Blue;
-        private GradientFill.FillDirection fillDirectionValue = GradientFill.FillDirection.BackwardDiagonal;
+        private GradientFill.FillDirection fillDirectionValue = GradientFill.FillDirection.TopToBottom;
         private Color startColorValue = Color.Red;
         private Color boarderColor = Color.Black;
 
@@ -174,14 +175,14 @@ namespace MiteVia.Map
 
         /// <summary>
         /// Paints the solid start band, the gradient, the solid end band and then the border.
-        /// Offsets are fractions of the width or height. ForwardDiagonal lays them out
-        /// horizontally; every other direction lays them out vertically.
+        /// Offsets are fractions of the width or height. LeftToRight lays them out
+        /// horizontally; TopToBottom lays them out vertically.
         /// </summary>
         private void DrawBackground(Graphics gr)
         {
             if (startOffsetValue > 0)
             {
-                if (fillDirectionValue == GradientFill.FillDirection.ForwardDiagonal)
+                if (fillDirectionValue == GradientFill.FillDirection.LeftToRight)
                 {
 
                     if (roundCorners)
@@ -200,7 +201,7 @@ namespace MiteVia.Map
 
             Rectangle brushRect = ClientRectangle;
 
-            if (fillDirectionValue == GradientFill.FillDirection.ForwardDiagonal)
+            if (fillDirectionValue == GradientFill.FillDirection.LeftToRight)
             {
                 brushRect.X = (int)(startOffsetValue * (float)Width);
                 brushRect.Width = brushRect.Width - (int)(startOffsetValue * (float)Width) -
@@ -239,7 +240,7 @@ namespace MiteVia.Map
 
             if (endOffsetValue > 0)
             {
-                if (fillDirectionValue == GradientFill.FillDirection.ForwardDiagonal)
+                if (fillDirectionValue == GradientFill.FillDirection.LeftToRight)
                 {
                     if (roundCorners)
                         gr.FillRectangle(new SolidBrush(EndColor), brushRect.X + brushRect.Width, 1, (int)(endOffsetValue * (float)Width), Height - 2);
