@@ -247,8 +247,8 @@ namespace MiteVia
             if (pos != null)
             {
                 // A position is shown only when both coordinates are valid and the fix quality is
-                // better than Invalid. Otherwise the marker is cleared.
-                if (pos.LatitudeValid && pos.LongitudeValid && pos.fixQuality > GpsPosition.FixQuality.Invalid)
+                // better than Unknown. Otherwise the marker is cleared.
+                if (pos.LatitudeValid && pos.LongitudeValid && pos.fixQuality > FixQuality.Unknown)
                 {
                     mapControl.ActualGpsPosition = new PointLatLng(pos.Latitude, pos.Longitude);
                 }

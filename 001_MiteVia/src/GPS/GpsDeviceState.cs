@@ -1,0 +1,9 @@
+namespace MiteVia.GPS
+{
+    /// <summary>
+    /// State of the GPS device, carried by DeviceStateChangedEventArgs.
+    /// </summary>
+    public class GpsDeviceState
+    {
+    }
+}
