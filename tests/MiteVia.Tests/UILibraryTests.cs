@@ -191,8 +191,6 @@ namespace MiteVia.Tests
             list.Bounds = new Rectangle(0, 0, 200, 200);
             var clicked = new List<object>();
             list.ItemClick += (s, e) => clicked.Add(s);
-            int ups = 0;
-            list.MouseUp += (s, e) => ups++;
             Show(list);
 
             for (int taps = 1; taps <= 2; taps++)
@@ -200,7 +198,7 @@ namespace MiteVia.Tests
                 XInput.Move(list, 100, 60);
                 XInput.Button(1, true);
                 XInput.Button(1, false);
-                Pump(() => ups == taps);
+                Pump(() => clicked.Count == taps);
                 Assert.Equal(taps == 1, items[1].CheckState);
             }
             Assert.False(items[0].CheckState);
