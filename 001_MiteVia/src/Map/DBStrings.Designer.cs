@@ -48,14 +48,13 @@ namespace MiteVia.Map {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to CREATE TABLE bookmarks(
-        ///                             id         INTEGER  PRIMARY KEY   AUTOINCREMENT,         
-        ///                             name       TEXT     NOT NULL,            
-        ///                             comment    TEXT, 
-        ///                             lat        REAL     NOT NULL,     
-        ///                             lng        REAL     NOT NULL);
-        ///CREATE INDEX iName on bookmarks( name COLLATE NOCASE ASC);
-        ///				.
+        ///   Looks up a localized string similar to CREATE TABLE Bookmarks(
+        ///    id      INTEGER  PRIMARY KEY  AUTOINCREMENT,
+        ///    Name    TEXT     NOT NULL,
+        ///    Comment TEXT,
+        ///    Lat     REAL     NOT NULL,
+        ///    Lng     REAL     NOT NULL,
+        ///    Alt     REAL     NOT NULL);.
         /// </summary>
         internal static string CreateBookmarksDB {
             get {
@@ -64,15 +63,17 @@ namespace MiteVia.Map {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to CREATE TABLE mapInfo(
-        ///                             id     INTEGER      PRIMARY KEY   AUTOINCREMENT,         
-        ///                             name   TEXT         NOT NULL,            
-        ///                             path   TEXT,    
-        ///                             type   TEXT,       
-        ///                             minlat REAL         NOT NULL,      
-        ///                             maxlat REAL         NOT NULL,      
-        ///                             minlng REAL         NOT NULL,      
-        ///           [rest of string was truncated]&quot;;.
+        ///   Looks up a localized string similar to CREATE TABLE Tiles(
+        ///    id      INTEGER  PRIMARY KEY  AUTOINCREMENT,
+        ///    X       INTEGER  NOT NULL,
+        ///    Y       INTEGER  NOT NULL,
+        ///    Zoom    INTEGER  NOT NULL);
+        ///CREATE INDEX iTiles ON Tiles(X, Y, Zoom);
+        ///CREATE TABLE TilesData(
+        ///    id      INTEGER  PRIMARY KEY,
+        ///    Tile    BLOB     NOT NULL);
+        ///CREATE TABLE MapInfo(
+        ///    [rest of string was truncated]&quot;;.
         /// </summary>
         internal static string CreateMapDB {
             get {

@@ -249,7 +249,7 @@ namespace MiteVia.Map
             }
             else
             {
-                if (selectionMode == MapSelectionMode.Exact)
+                if (selectionMode == MapSelectionMode.EqualZoom)
                 {
                     return -1;
                 }

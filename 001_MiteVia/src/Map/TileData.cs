@@ -1,3 +1,5 @@
+using System.Drawing;
+
 namespace MiteVia.Map
 {
     /// <summary>
