@@ -86,10 +86,14 @@ namespace TileServer
             }
         }
 
+        // libgdiplus draws text from one thread at a time only.
+        private static readonly object drawLock = new object();
+
         public static byte[] DrawTile(string source, int z, int x, int y)
         {
             int hash = (source + "/" + z + "/" + x + "/" + y).GetHashCode();
             Color colour = Color.FromArgb(96 + (hash & 0x7F), 96 + ((hash >> 8) & 0x7F), 96 + ((hash >> 16) & 0x7F));
+            lock (drawLock)
             using (Bitmap bmp = new Bitmap(256, 256))
             using (Graphics g = Graphics.FromImage(bmp))
             using (Font font = new Font(FontFamily.GenericSansSerif, 14))

@@ -134,6 +134,15 @@ namespace MiteVia.Tests
         }
     }
 
+    /// <summary>
+    /// libgdiplus draws text from one thread at a time only: the tests that draw tiles run alone.
+    /// </summary>
+    [CollectionDefinition("TileServer", DisableParallelization = true)]
+    public class TileServerCollection
+    {
+    }
+
+    [Collection("TileServer")]
     public class MapLayerTests : IClassFixture<MapLayerFixture>
     {
         private readonly MapLayerFixture f;
