@@ -21,17 +21,17 @@ namespace NaviMapper.Map
         private Graphics backBufferGfx;
         private Brush backColorBrush;
         private PointLatLng centerPosition;
-        private MiteVia.Map.Point centerPositionPixel;
+        private Point centerPositionPixel;
         private Brush foreColorBrush;
-        private MiteVia.Map.Rectangle viewAreaPixel = MiteVia.Map.Rectangle.Empty;
-        private MiteVia.Map.Point mouseDragOffset;
-        private MiteVia.Map.Point mouseDragStartPos;
+        private Rectangle viewAreaPixel = Rectangle.Empty;
+        private Point mouseDragOffset;
+        private Point mouseDragStartPos;
         private bool mouseIsDragging;
         private bool mouseIsSelecting;
         private Pen positionPen;
-        private MiteVia.Map.Point selectionEndScreen;
-        private MiteVia.Map.Rectangle selectionRectanglePixel;
-        private MiteVia.Map.Point selectionStartScreen;
+        private Point selectionEndScreen;
+        private Rectangle selectionRectanglePixel;
+        private Point selectionStartScreen;
         private OsmTileFetcher tileFetcher;
         private int zoomLevel;
 
@@ -104,7 +104,7 @@ namespace NaviMapper.Map
         }
 
         // accessor for the centerpositionpixel
-        private MiteVia.Map.Point CenterPositionPixel
+        private Point CenterPositionPixel
         {
             get
             {
@@ -130,7 +130,7 @@ namespace NaviMapper.Map
             }
         }
 
-        public MiteVia.Map.Rectangle SelectionRectanglePixel
+        public Rectangle SelectionRectanglePixel
         {
             get
             {
@@ -155,7 +155,7 @@ namespace NaviMapper.Map
             }
         }
 
-        public MiteVia.Map.Rectangle ViewAreaPixel
+        public Rectangle ViewAreaPixel
         {
             get
             {
@@ -179,7 +179,7 @@ namespace NaviMapper.Map
                     CenterPositionPixel = MapCore.Instance.FromLatLngToPixel(centerPosition, zoomLevel);
                     // Selection pixels belong to the old zoom level. This writes the field
                     // directly, so SelectionChanged is not raised here.
-                    selectionRectanglePixel = MiteVia.Map.Rectangle.Empty;
+                    selectionRectanglePixel = Rectangle.Empty;
                     Invalidate();
                 }
             }
@@ -215,7 +215,7 @@ namespace NaviMapper.Map
             if (e.Button == MouseButtons.Right)
             {
                 this.mouseIsDragging = true;
-                this.mouseDragStartPos = new MiteVia.Map.Point(e.X, e.Y);
+                this.mouseDragStartPos = new Point(e.X, e.Y);
                 this.mouseDragOffset.X = 0;
                 this.mouseDragOffset.Y = 0;
                 this.Cursor = Cursors.Hand;
@@ -223,7 +223,7 @@ namespace NaviMapper.Map
             else if (e.Button == MouseButtons.Left)
             {
                 this.mouseIsSelecting = true;
-                this.selectionStartScreen = new MiteVia.Map.Point(e.X, e.Y);
+                this.selectionStartScreen = new Point(e.X, e.Y);
                 this.Cursor = Cursors.SizeAll;
             }
         }
@@ -240,17 +240,17 @@ namespace NaviMapper.Map
             }
             else if (this.mouseIsSelecting)
             {
-                this.selectionEndScreen = new MiteVia.Map.Point(e.X, e.Y);
+                this.selectionEndScreen = new Point(e.X, e.Y);
                 // Normalize so any drag direction gives positive size. Example: start (50,40) and
                 // end (20,70) give origin (20,40) and size 30x30.
-                MiteVia.Map.Point location = new MiteVia.Map.Point(Math.Min(selectionStartScreen.X, selectionEndScreen.X),
+                Point location = new Point(Math.Min(selectionStartScreen.X, selectionEndScreen.X),
                                     Math.Min(selectionStartScreen.Y, selectionEndScreen.Y));
                 int width = Math.Abs(selectionStartScreen.X - selectionEndScreen.X);
                 int height = Math.Abs(selectionStartScreen.Y - selectionEndScreen.Y);
 
                 // Stored in map pixels, not screen pixels, so the rectangle stays on the same map
                 // area after panning. Listeners are notified only on mouse up.
-                this.selectionRectanglePixel = new MiteVia.Map.Rectangle(ScreenPixelToPositionPixel(location), new MiteVia.Map.Size(width, height));
+                this.selectionRectanglePixel = new Rectangle(ScreenPixelToPositionPixel(location), new Size(width, height));
                 Invalidate();
             }
         }
@@ -260,17 +260,17 @@ namespace NaviMapper.Map
             if (this.mouseIsDragging)
             {
                 this.mouseIsDragging = false;
-                MiteVia.Map.Point newPixel = new MiteVia.Map.Point(centerPositionPixel.X + this.mouseDragOffset.X, centerPositionPixel.Y + this.mouseDragOffset.Y);
+                Point newPixel = new Point(centerPositionPixel.X + this.mouseDragOffset.X, centerPositionPixel.Y + this.mouseDragOffset.Y);
                 this.CenterPosition = MapCore.Instance.FromPixelToLatLng(newPixel, this.zoomLevel);
             }
             else if (this.mouseIsSelecting)
             {
-                this.selectionEndScreen = new MiteVia.Map.Point(e.X, e.Y);
+                this.selectionEndScreen = new Point(e.X, e.Y);
 
                 // A click without movement clears the selection.
                 if (this.selectionStartScreen == this.selectionEndScreen)
                 {
-                    this.selectionRectanglePixel = MiteVia.Map.Rectangle.Empty;
+                    this.selectionRectanglePixel = Rectangle.Empty;
                 }
 
                 this.mouseIsSelecting = false;
@@ -289,7 +289,7 @@ namespace NaviMapper.Map
                 // clear the background
                 backBufferGfx.Clear(BackColor);
                 DrawMap(backBufferGfx);
-                if (this.selectionRectanglePixel != MiteVia.Map.Rectangle.Empty)
+                if (this.selectionRectanglePixel != Rectangle.Empty)
                 {
                     DrawSelectionRectangle(this.backBufferGfx);
                 }
@@ -334,7 +334,7 @@ namespace NaviMapper.Map
 
         private void DrawMap(Graphics g)
         {
-            List<MiteVia.Map.Point> areaTileList = MapCore.Instance.GetAreaTileList(viewAreaPixel, zoomLevel);
+            List<Point> areaTileList = MapCore.Instance.GetAreaTileList(viewAreaPixel, zoomLevel);
             if (areaTileList.Count > 0)
             {
              
@@ -347,7 +347,7 @@ namespace NaviMapper.Map
                 mapOffset.Y =  MapCore.Instance.FromTileXYToPixel(areaTileList[0]).Y - viewAreaPixel.Y;
                 for (int i = 0; i < areaTileList.Count; i++)
                 {
-                    MiteVia.Map.Point thisPoint = new MiteVia.Map.Point();
+                    Point thisPoint = new Point();
 
                  thisPoint.X = mapOffset.X + ((areaTileList[i].X - areaTileList[0].X) * MapCore.Instance.TileSize.Width);
                  thisPoint.Y = mapOffset.Y + ((areaTileList[i].Y - areaTileList[0].Y) * MapCore.Instance.TileSize.Height);
@@ -413,7 +413,7 @@ namespace NaviMapper.Map
             g.DrawRectangle(this.positionPen, rectSel);
         }
 
-        public System.Drawing.Point PositionPixelToScreenPixel(MiteVia.Map.Point p)
+        public System.Drawing.Point PositionPixelToScreenPixel(Point p)
         {
             // Points outside the view area map to (0,0).
             if (this.viewAreaPixel.Contains(p))
@@ -431,11 +431,11 @@ namespace NaviMapper.Map
             }
         }
 
-        private MiteVia.Map.Point ScreenPixelToPositionPixel(MiteVia.Map.Point p)
+        private Point ScreenPixelToPositionPixel(Point p)
         {
             // Inverse of PositionPixelToScreenPixel for points inside the view: adds the view area
             // origin.
-            return new MiteVia.Map.Point(this.viewAreaPixel.X + p.X, this.viewAreaPixel.Y + p.Y);
+            return new Point(this.viewAreaPixel.X + p.X, this.viewAreaPixel.Y + p.Y);
         }
 
         protected override void Dispose(bool disposing)
