@@ -95,7 +95,7 @@ namespace MiteVia.Tests
         }
 
         /// <summary>The writer thread stores the last tiles after the finish is reported.</summary>
-        static void WaitForTiles(string file, int count)
+        public static void WaitForTiles(string file, int count)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (watch.ElapsedMilliseconds < 10000)
