@@ -68,10 +68,10 @@ namespace MiteVia
 				Point area1 = Singleton<MapCore>.Instance.FromTileXYToPixel(tileArea.Location);
 				int left = area1.X;
 				int top = Singleton<MapCore>.Instance.FromTileXYToPixel(tileArea.Location).Y;
-				// FromTileXYToPixel gives a tile's top-left corner, so one tile size is added to
-				// reach the far edge.
-				int right = Singleton<MapCore>.Instance.FromTileXYToPixel(new Point(tileArea.Right, tileArea.Top)).X + (int)Singleton<MapCore>.Instance.TileSize.Width;
-				int bottom = Singleton<MapCore>.Instance.FromTileXYToPixel(new Point(tileArea.Right, tileArea.Bottom)).Y + (int)Singleton<MapCore>.Instance.TileSize.Height;
+				// Right and Bottom are the first tiles past the map, so their top-left corners are
+				// the far edge.
+				int right = Singleton<MapCore>.Instance.FromTileXYToPixel(new Point(tileArea.Right, tileArea.Top)).X;
+				int bottom = Singleton<MapCore>.Instance.FromTileXYToPixel(new Point(tileArea.Right, tileArea.Bottom)).Y;
 
                 var rect = Rectangle.FromLTRB(left, top, right, bottom);
 			    var mapCenter = new Point(rect.Width/2 + rect.Left, rect.Height/2 + rect.Top);

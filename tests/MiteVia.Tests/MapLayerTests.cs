@@ -174,7 +174,7 @@ namespace MiteVia.Tests
                 Assert.Equal(2, fetcher.Maps.Count);
                 NmapInfo streets = fetcher.Maps.Find(m => m.Path.EndsWith("streets.nmap"));
                 List<Point> z10 = MapLayerFixture.Tiles(10);
-                Assert.Equal(Rectangle.FromLTRB(z10[0].X, z10[0].Y, z10[z10.Count - 1].X, z10[z10.Count - 1].Y), streets.TileArea[10]);
+                Assert.Equal(Rectangle.FromLTRB(z10[0].X, z10[0].Y, z10[z10.Count - 1].X + 1, z10[z10.Count - 1].Y + 1), streets.TileArea[10]);
                 Assert.Equal(new[] { 10, 11 }, new List<int>(streets.TileArea.Keys).ToArray());
                 Assert.Equal("Stand-in Streets", streets.Type[10]);
                 Assert.Equal("Stand-in Streets", streets.Type[11]);
@@ -200,6 +200,8 @@ namespace MiteVia.Tests
 
                 Point tile = MapLayerFixture.InsideTile(10);
                 AssertIsTile("streets", 10, tile, fetcher.GetTile(tile, 10));
+                // The lower right tile is part of the map too.
+                AssertIsTile("streets", 10, z10[z10.Count - 1], fetcher.GetTile(z10[z10.Count - 1], 10));
                 Assert.Null(fetcher.GetTile(new Point(0, 0), 10));
             }
         }

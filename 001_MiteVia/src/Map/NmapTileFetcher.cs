@@ -129,7 +129,7 @@ namespace MiteVia.Map
                                     mapInfo.Type.Add((int)reader.GetInt32(1), ((MapType)reader.GetInt32(0)).ToString());
                                 }
                                 mapInfo.TileArea.Add((int)reader.GetInt32(1),
-                                    Rectangle.FromLTRB(reader.GetInt32(2), reader.GetInt32(4), reader.GetInt32(3), reader.GetInt32(5)));
+                                    Rectangle.FromLTRB(reader.GetInt32(2), reader.GetInt32(4), reader.GetInt32(3) + 1, reader.GetInt32(5) + 1));
                             }
                         }
                         nmapFile.Close();
