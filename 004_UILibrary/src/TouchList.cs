@@ -14,7 +14,7 @@ namespace UILibrary
 		private Point fingerScrollStart=Point.Empty;
 		private bool scrolled=false;
 		private bool toggleSelection=false;
-		int itemHeight=-1;
+		int itemHeight=1;
 		int selectedIndex=-1;
 		string noItemText=string.Empty;
 		protected SolidBrush textBrush;
@@ -158,8 +158,7 @@ namespace UILibrary
 						// Stores the scaled value: 40 at ScaleFactor 2.0 stores 80, and the getter
 						// returns 80.
 						this.itemHeight=(int)(value*DeviceProperties.ScaleFactor);
-						// Whole rows only: height 200 with item height 45 gives 4. ItemHeight must
-						// be positive before any resize, since OnResize divides by it too.
+						// Whole rows only: height 200 with item height 45 gives 4.
 						this.viewableItemCount=this.ClientSize.Height/this.ItemHeight;
 					}
 					
@@ -255,8 +254,9 @@ namespace UILibrary
 			}
 			
 			this.backBufferGfx=Graphics.FromImage(this.backBuffer);
-			// Top-row indexes range over 0..Count-1; an empty list gives -1.
-			this.vs.Maximum=items.Count-1;
+			// Top-row indexes range over 0..Count-1; an empty list keeps 0, since a Maximum of -1
+			// would pull Minimum and Value to -1 too.
+			this.vs.Maximum=Math.Max(items.Count-1,0);
 
 			this.Invalidate();
 		}

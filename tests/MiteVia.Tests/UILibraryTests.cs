@@ -206,6 +206,24 @@ namespace MiteVia.Tests
             Assert.Equal(new object[] { items[1], items[1] }, clicked);
         }
 
+        [Fact]
+        public void CheckListSizedBeforeItsItemHeightPaintsEmptyAndThenFilled()
+        {
+            // DownloadForm's designer code sets the size first; the list is shown empty.
+            var list = new CheckList { Bounds = new Rectangle(0, 0, 200, 200) };
+            list.ItemHeight = 80;
+            Show(list);
+            var bitmap = new Bitmap(200, 200);
+            list.DrawToBitmap(bitmap, list.ClientRectangle);
+
+            // Filled later, its one row is drawn at the top: the row's bottom line at y 39 only.
+            list.Items.Add(new CheckItem("a", ""));
+            list.RefreshLayout();
+            list.DrawToBitmap(bitmap, list.ClientRectangle);
+            AssertColor(Color.DimGray, bitmap.GetPixel(100, 39));
+            AssertColor(Color.Black, bitmap.GetPixel(100, 79));
+        }
+
         private class Page : IMultiViewPage
         {
             public Rectangle Bounds;
