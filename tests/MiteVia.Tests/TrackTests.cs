@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Windows.Forms;
 using MiteVia.Controls;
 using MiteVia.Map;
 using Xunit;
@@ -206,6 +207,39 @@ namespace MiteVia.Tests
                 }
                 Assert.NotEqual(Color.White.ToArgb(), bmp.GetPixel(40, 100).ToArgb());
                 Assert.Equal(Color.White.ToArgb(), bmp.GetPixel(40, 110).ToArgb());
+            }
+        }
+    }
+    // Needs the stand-ins for the phone's libraries (GetDeviceCaps, GradientFill) and a display.
+    [Collection("X input")]
+    public class TrackGraphTests
+    {
+        [Fact]
+        public void AltitudeProfileFollowsTheTrack()
+        {
+            Track track = new Track();
+            using (Form form = new Form())
+            {
+                TrackGraphControl graph = new TrackGraphControl();
+                graph.Bounds = new Rectangle(0, 0, 208, 108);
+                graph.StartColor = graph.EndColor = Color.White;
+                graph.Track = track;
+                form.ClientSize = new Size(220, 120);
+                form.Controls.Add(graph);
+                form.Show();
+                Application.DoEvents();
+
+                // Up 100 m and down again over two equal legs: the peak is drawn at the top centre.
+                track.AddTrackPoint(new Trackpoint(48.0, 11.0, TimeSpan.Zero, 0f), 0f);
+                track.AddTrackPoint(new Trackpoint(48.0, 11.01, TimeSpan.Zero, 100f), 0f);
+                track.AddTrackPoint(new Trackpoint(48.0, 11.02, TimeSpan.Zero, 0f), 0f);
+                graph.Refresh();
+                Bitmap back = (Bitmap)graph.BackImage;
+                Color peak = back.GetPixel(104, 5);
+                Assert.True(peak.B > 200 && peak.R < 80, peak.ToString());
+                Assert.Equal(Color.White.ToArgb(), back.GetPixel(104, 100).ToArgb());
+                Color flank = back.GetPixel(54, 54);
+                Assert.True(flank.B > 200 && flank.R < 80, flank.ToString());
             }
         }
     }
