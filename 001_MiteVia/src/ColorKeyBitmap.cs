@@ -83,12 +83,12 @@ namespace MiteVia
                                 float scaleFactor
                             )
         {
-            // Scales once into RGB565, and the cast truncates the size. Example: a 24 x 32 source
-            // at scale 1.5 becomes 36 x 48.
+            // Scales once into 32-bit RGB (Mono's libgdiplus cannot draw into RGB565), and the cast
+            // truncates the size. Example: a 24 x 32 source at scale 1.5 becomes 36 x 48.
             this.bmp = new Bitmap(
                 (int)(bmp.Width * scaleFactor),
                 (int)(bmp.Height * scaleFactor),
-                PixelFormat.Format16bppRgb565);
+                PixelFormat.Format32bppRgb);
             
             Graphics g = Graphics.FromImage(this.bmp);
 
@@ -131,7 +131,7 @@ namespace MiteVia
 
         private void BackGroundImageColor(ImageAttributes attr)
         {
-            // The key is read from the converted bitmap, so it matches the RGB565 pixels exactly.
+            // The key is read from the converted bitmap, so it matches the converted pixels exactly.
             // Every pixel of this colour is drawn transparent.
             System.Drawing.Color backGroundColor = bmp.GetPixel(0, 0);
             attr.SetColorKey(backGroundColor, backGroundColor);

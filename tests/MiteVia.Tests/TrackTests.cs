@@ -176,14 +176,6 @@ namespace MiteVia.Tests
             Assert.Equal(290f, track.MinAltitude);
         }
 
-        private class FakeMap : IMapControl
-        {
-            public Point Origin;
-            public int ZoomLevel { get { return 16; } }
-            public Rectangle ClientRectangle { get { return new Rectangle(0, 0, 200, 200); } }
-            public Point PositionPixelToScreenPixel(Point p) { return new Point(p.X - Origin.X, p.Y - Origin.Y); }
-        }
-
         [Fact]
         public void TrackIsDrawnAsALineOnTheMap()
         {
@@ -210,6 +202,14 @@ namespace MiteVia.Tests
             }
         }
     }
+    internal class FakeMap : IMapControl
+    {
+        public Point Origin;
+        public int ZoomLevel { get { return 16; } }
+        public Rectangle ClientRectangle { get { return new Rectangle(0, 0, 200, 200); } }
+        public Point PositionPixelToScreenPixel(Point p) { return new Point(p.X - Origin.X, p.Y - Origin.Y); }
+    }
+
     // Needs the stand-ins for the phone's libraries (GetDeviceCaps, GradientFill) and a display.
     [Collection("X input")]
     public class TrackGraphTests
@@ -240,6 +240,40 @@ namespace MiteVia.Tests
                 Assert.Equal(Color.White.ToArgb(), back.GetPixel(104, 100).ToArgb());
                 Color flank = back.GetPixel(54, 54);
                 Assert.True(flank.B > 200 && flank.R < 80, flank.ToString());
+            }
+        }
+
+        [Fact]
+        public void WaypointsAndListRowsDraw()
+        {
+            // Markers and pins are scaled copies (ColorKeyBitmap) that libgdiplus must draw into.
+            WayPoints wpts = new WayPoints();
+            wpts.Points.Add(new PoiItem(48.0, 11.0, 0f, "Hut", "water"));
+            FakeMap map = new FakeMap();
+            Point pixel = MapCore.Instance.FromLatLngToPixel(wpts.Points[0].Location, 16);
+            map.Origin = new Point(pixel.X - 100, pixel.Y - 100);
+            wpts.ParentMap = map;
+            Assert.Same(map, wpts.Points[0].ParentMap);
+
+            NmapInfo nmap = new NmapInfo("/maps/alps.nmap");
+            nmap.Type[12] = "OSM";
+            nmap.TileArea[12] = new Rectangle(1, 1, 2, 2);
+            List<UILibrary.KTouchList.ITouchListItem> rows = new List<UILibrary.KTouchList.ITouchListItem>();
+            rows.Add(wpts.Points[0]);
+            rows.Add(new GpxItem(typeof(TrackGraphTests).Assembly.Location));
+            rows.Add(new NmapItem(nmap));
+            using (Bitmap bmp = new Bitmap(300, 100))
+            using (Graphics g = Graphics.FromImage(bmp))
+            {
+                wpts.Render(g);
+                foreach (UILibrary.KTouchList.ITouchListItem row in rows)
+                {
+                    g.Clear(Color.Black);
+                    row.Selected = true;
+                    row.RenderListItem(g, new Rectangle(0, 0, 300, 100));
+                    // A selected row is shaded from white to silver.
+                    Assert.InRange(bmp.GetPixel(298, 98).G, 180, 200);
+                }
             }
         }
     }

@@ -97,9 +97,10 @@ namespace MiteVia.Controls
             set
             {
                 if (compassBG != null) compassBG.Dispose();
-                // Scales the image by the device factor into a 16-bit buffer. With a factor of 2,
+                // Scales the image by the device factor into a 32-bit buffer (Mono's libgdiplus
+                // cannot draw into 16-bit RGB565). With a factor of 2,
                 // a 200x200 source becomes 400x400.
-                compassBG = new Bitmap((int)(value.Width * DeviceProperties.ScaleFactor), (int)(value.Height * DeviceProperties.ScaleFactor), System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+                compassBG = new Bitmap((int)(value.Width * DeviceProperties.ScaleFactor), (int)(value.Height * DeviceProperties.ScaleFactor), System.Drawing.Imaging.PixelFormat.Format32bppRgb);
 
                 Graphics g = Graphics.FromImage(compassBG);
                 g.DrawImage(value, new Rectangle(0, 0, compassBG.Width, compassBG.Height), new Rectangle(0, 0, value.Width, value.Height), GraphicsUnit.Pixel);
