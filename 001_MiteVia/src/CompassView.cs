@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.ComponentModel;
 
-using MiteVia.Database;
 using MiteVia.GPS;
 using MiteVia.Map;
 using MiteVia.Controls;

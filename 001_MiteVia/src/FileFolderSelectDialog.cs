@@ -28,7 +28,7 @@ namespace MiteVia
 
                     // Empty segments are dropped, so "\" gives an empty pathArray (root only) and
                     // "\Storage Card\Maps" gives ["Storage Card", "Maps"].
-                    string[] foldersInPath = selectedFullPath.Split('\\');
+                    string[] foldersInPath = selectedFullPath.Split(Path.DirectorySeparatorChar);
 
                     pathArray.Clear();
                     for (int i = 0; i < foldersInPath.Length; i++)
@@ -59,7 +59,7 @@ namespace MiteVia
             else
             {
                 // A missing or nonexistent folder starts the dialog at the root.
-                SelectedFullPath = "\\";
+                SelectedFullPath = Path.DirectorySeparatorChar.ToString();
             }
         } //FileFolderSelectDialog
         #endregion // Public Methods
@@ -72,7 +72,7 @@ namespace MiteVia
             listBo.BeginUpdate();
             listBo.Items.Clear();
 
-            listBo.Items.Add("\\");
+            listBo.Items.Add(Path.DirectorySeparatorChar.ToString());
 
             // Each level is indented three more spaces than its parent, and subfolders get one
             // level beyond the last path entry.
@@ -94,7 +94,7 @@ namespace MiteVia
 
             foreach (string dirPath in Directory.GetDirectories(selectedFullPath))
             {
-                folderPath = dirPath.Split('\\');
+                folderPath = dirPath.Split(Path.DirectorySeparatorChar);
                 listBo.Items.Add(currentPath + folderPath[folderPath.Length - 1]);
             }
             // Selects the deepest path entry, because the root sits at index 0.
@@ -131,7 +131,7 @@ namespace MiteVia
                     // separator. Selecting index 2 of "\", "A", "B" gives "\A\B".
                     if (i != 0 && i != listBo.SelectedIndex)
                     {
-                        selectedPath = selectedPath + "\\";
+                        selectedPath = selectedPath + Path.DirectorySeparatorChar;
                     }
                 }
             }
@@ -144,7 +144,7 @@ namespace MiteVia
                     // it: "\" + "A\" + "sub" gives "\A\sub".
                     if (i != 0)
                     {
-                        selectedPath = selectedPath + "\\";
+                        selectedPath = selectedPath + Path.DirectorySeparatorChar;
                     }
                 }
                 selectedPath = selectedPath + (listBo.SelectedItem as string).TrimStart(' ');

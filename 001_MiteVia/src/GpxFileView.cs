@@ -228,7 +228,7 @@ namespace MiteVia
                 // the graph is hidden and the waypoint list takes its place.
                 if ((track != null) && (track.Points.Count > 1))
                 {
-                    if (settings.DisplayUnits == DisplayUnits.Kilometers)
+                    if (settings.DisplayUnits == Units.Metric)
                         labelDistance.Text = Translation.Distance + ": " + track.Distance.ToString("F3") + " km";
                     else
                         labelDistance.Text = Translation.Distance + ": " + (track.Distance * 0.621).ToString("F3") + " mi";

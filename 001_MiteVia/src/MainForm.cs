@@ -48,7 +48,7 @@ namespace MiteVia
         /// <summary>
         /// Holds the application path, initialized on program startup.
         /// </summary>
-        public static string ApplicationPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+        public static string ApplicationPath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 
         private System.ComponentModel.IContainer components;
         private MainMenu mainMenu;
@@ -148,7 +148,7 @@ namespace MiteVia
             {
                 this.FormBorderStyle = FormBorderStyle.None;
                 this.WindowState = FormWindowState.Maximized;
-                multiViewMain.NaviBarPos = NaviBarPositon.Disabled;
+                multiViewMain.NaviBarPos = NaviBarPositon.None;
 
                 //add a menu item for each site
                 MenuItem item1 = new MenuItem();
@@ -231,11 +231,11 @@ namespace MiteVia
             {
                 // Toggles between fullscreen without a nav bar and a windowed form with the nav
                 // bar on top. navBarVisibleFlag remembers the choice across rotations.
-                if (multiViewMain.NaviBarPos != NaviBarPositon.Disabled)
+                if (multiViewMain.NaviBarPos != NaviBarPositon.None)
                 {
                     this.FormBorderStyle = FormBorderStyle.None;
                     this.WindowState = FormWindowState.Maximized;
-                    multiViewMain.NaviBarPos = NaviBarPositon.Disabled;
+                    multiViewMain.NaviBarPos = NaviBarPositon.None;
                     menuItemView.Text = Translation.View;
                     navBarVisibleFlag = false;
                 }
@@ -355,7 +355,7 @@ namespace MiteVia
                     if (this.Width > this.Height)
                     {
                         multiViewMain.SelectedIndex = 0;
-                        multiViewMain.NaviBarPos = NaviBarPositon.Disabled;
+                        multiViewMain.NaviBarPos = NaviBarPositon.None;
                         menuItemView.Enabled = false;
                         menuItemView.Text = Translation.View;
                     }
@@ -390,7 +390,7 @@ namespace MiteVia
 
         private void menuItemHelp_Click(object sender, EventArgs e)
         {
-            System.Diagnostics.Process.Start(ApplicationPath + @"\Help\MiteViaHelp.htm",
+            System.Diagnostics.Process.Start(Path.Combine(ApplicationPath, Path.Combine("Help", "MiteViaHelp.htm")),
               "");
         }
 

@@ -544,7 +544,7 @@ namespace MiteVia
             {
                 // The online fetcher reads MapSources.xml from the directory of the running
                 // assembly.
-                mapControl.TileFetcher = new OsmTileFetcher(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\MapSources.xml", 5, 3);
+                mapControl.TileFetcher = new OsmTileFetcher(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath) + "\\MapSources.xml", 5, 3);
                 mapControl.RenderMap();
             }
             else

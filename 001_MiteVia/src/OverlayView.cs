@@ -92,7 +92,7 @@ namespace MiteVia
                                 overlayListView.Height -= gradientPanelDetails.Height + 10;
                                 gradientPanelDetails.Visible = true;
                             }
-                            if (settings.DisplayUnits == UnitType.Kilometers)
+                            if (settings.DisplayUnits == Units.Metric)
                             {
                                 transparentLabelDistance.Text = Properties.Translation.Distance + ": " + selectedTrack.Distance.ToString("F3") + " km";
                             }

@@ -154,8 +154,8 @@ namespace MiteVia
         /// </summary>
         private static void SetDefaultSettings(Settings settings)
         {
-            settings.MapDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + @"\Maps";
-            settings.LogDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + @"\Logs";
+            settings.MapDirectory = Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath), "Maps");
+            settings.LogDirectory = Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath), "Logs");
             settings.LastMapZoom = 3;
             settings.LastMapCenterPosition = new PointLatLng(20, 12);
             settings.PreventStandby = true;
