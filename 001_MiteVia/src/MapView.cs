@@ -85,6 +85,20 @@ namespace MiteVia
             get { return mapControl.ZoomLevel; }
         }
 
+        private POI selectedPoi;
+        /// <summary>
+        /// Raised when SelectedPoi changes.
+        /// </summary>
+        public event EventHandler SelectedPOIChanged;
+        /// <summary>
+        /// The point of interest picked on the map, or null. Nothing picks one in this version:
+        /// POI.ClickTest answers false to every tap, so this stays null.
+        /// </summary>
+        public POI SelectedPoi
+        {
+            get { return selectedPoi; }
+        }
+
         public Gps GpsDevice
         {
             get
