@@ -60,8 +60,15 @@ namespace MiteVia.Controls
             parent.SelectedIndex = index;
         }
 
+        /// <summary>
+        /// The bar is first laid out before its view has a size; the buttons wait for a real one.
+        /// </summary>
         private void PlaceButtons()
         {
+            if (Width / 3 - 2 <= 0 || Height - 4 <= 0)
+            {
+                return;
+            }
             int left = 1;
             foreach (GradientButton button in buttons)
             {
