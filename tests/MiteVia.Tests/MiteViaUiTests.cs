@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace MiteVia.Tests
+{
+    /// <summary>
+    /// Settings, the options dialog and the folder dialog: job 12 (options saved to
+    /// settings.config) and the paths that reach SQLite raw.
+    /// </summary>
+    public class MiteViaOptionsTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "mitevia-ui-" + Guid.NewGuid().ToString("N"));
+
+        public MiteViaOptionsTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        private static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        [Fact]
+        public void DefaultFoldersArePlainPathsBesideTheProgram()
+        {
+            Settings settings = Settings.LoadSettings(Path.Combine(dir, "missing.config"));
+            // Beside MiteVia.dll (the runner may load a shadow copy from elsewhere).
+            string programDir = Path.GetDirectoryName(settings.MapDirectory);
+            Assert.True(File.Exists(Path.Combine(programDir, "MiteVia.dll")), programDir);
+            Assert.Equal(Path.Combine(programDir, "Maps"), settings.MapDirectory);
+            Assert.Equal(Path.Combine(programDir, "Logs"), settings.LogDirectory);
+        }
+
+        [Fact]
+        public void OptionsOkWritesBackAndTheFileKeepsIt_CancelLeavesThem()
+        {
+            Settings settings = Settings.LoadSettings(Path.Combine(dir, "missing.config"));
+            settings.PreventStandby = true;
+            List<string> changed = new List<string>();
+            settings.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+
+            using (OptionsForm form = new OptionsForm(settings))
+            {
+                Field<ComboBox>(form, "comboBoxUnits").SelectedIndex = 1;
+                Field<CheckBox>(form, "checkBoxPreventStandby").Checked = false;
+                Field<Button>(form, "buttonLogDirectory").Text = dir;
+                Field<MenuItem>(form, "menuItemCancel").PerformClick();
+            }
+            Assert.Equal(Units.Metric, settings.DisplayUnits);
+            Assert.Empty(changed);
+
+            using (OptionsForm form = new OptionsForm(settings))
+            {
+                Field<ComboBox>(form, "comboBoxUnits").SelectedIndex = 1;
+                Field<CheckBox>(form, "checkBoxPreventStandby").Checked = false;
+                Field<Button>(form, "buttonLogDirectory").Text = dir;
+                Field<MenuItem>(form, "menuItemOk").PerformClick();
+                Assert.Equal(DialogResult.OK, form.DialogResult);
+            }
+            Assert.Equal(Units.US, settings.DisplayUnits);
+            Assert.Equal(new[] { "LogDirectory", "PreventStandby", "DisplayUnits" }, changed);
+
+            string file = Path.Combine(dir, "settings.config");
+            Assert.True(Settings.SaveSettings(file, settings));
+            Settings read = Settings.LoadSettings(file);
+            Assert.Equal(Units.US, read.DisplayUnits);
+            Assert.False(read.PreventStandby);
+            Assert.Equal(dir, read.LogDirectory);
+            Assert.Equal(settings.MapDirectory, read.MapDirectory);
+        }
+
+        [Fact]
+        public void FolderDialogBuildsPathsWithTheSystemSeparator()
+        {
+            string sub = Path.Combine(dir, "Maps");
+            Directory.CreateDirectory(sub);
+            string root = Path.DirectorySeparatorChar.ToString();
+
+            using (FileFolderSelectDialog dialog = new FileFolderSelectDialog(dir))
+            {
+                ListBox list = Field<ListBox>(dialog, "listBo");
+                Assert.Equal(dir, dialog.SelectedFullPath);
+                Assert.Equal("Maps", ((string)list.Items[list.Items.Count - 1]).Trim());
+
+                // A subfolder goes one level down, a path entry back up to its level.
+                list.SelectedIndex = list.Items.Count - 1;
+                Assert.Equal(sub, dialog.SelectedFullPath);
+                list.SelectedIndex = 1;
+                Assert.Equal(root + dir.Split(Path.DirectorySeparatorChar)[1], dialog.SelectedFullPath);
+                list.SelectedIndex = 0;
+                Assert.Equal(root, dialog.SelectedFullPath);
+            }
+
+            using (FileFolderSelectDialog dialog = new FileFolderSelectDialog(Path.Combine(dir, "none")))
+            {
+                Assert.Equal(root, dialog.SelectedFullPath);
+            }
+        }
+    }
+}
