@@ -34,9 +34,9 @@ namespace MiteVia.Tests
         public void DefaultFoldersArePlainPathsBesideTheProgram()
         {
             Settings settings = Settings.LoadSettings(Path.Combine(dir, "missing.config"));
-            // Beside MiteVia.dll (the runner may load a shadow copy from elsewhere).
+            // Beside MiteVia.exe (the runner may load a shadow copy from elsewhere).
             string programDir = Path.GetDirectoryName(settings.MapDirectory);
-            Assert.True(File.Exists(Path.Combine(programDir, "MiteVia.dll")), programDir);
+            Assert.True(File.Exists(Path.Combine(programDir, "MiteVia.exe")), programDir);
             Assert.Equal(Path.Combine(programDir, "Maps"), settings.MapDirectory);
             Assert.Equal(Path.Combine(programDir, "Logs"), settings.LogDirectory);
         }

@@ -9,7 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using MiteVia.Map;
 using Xunit;
-using MainForm = NaviMapperApp::NaviMapper.MainForm;
+using NaviMainForm = NaviMapperApp::NaviMapper.MainForm;
 using NaviOsmTileFetcher = NaviMapperApp::MiteVia.Map.OsmTileFetcher;
 using NaviSettings = NaviMapperApp::NaviMapper.Properties.Settings;
 
@@ -41,7 +41,7 @@ namespace MiteVia.Tests
         [Fact]
         public void MainFormDownloadsTheSelectionAndCancels()
         {
-            using (MainForm form = new MainForm())
+            using (NaviMainForm form = new NaviMainForm())
             {
                 // The map control reads MapSources.xml beside the program; here the stand-in's.
                 NaviOsmTileFetcher fetcher = (NaviOsmTileFetcher)form.mapControl.TileFetcher;
@@ -92,7 +92,7 @@ namespace MiteVia.Tests
             }
         }
 
-        static string[] Items(MainForm form)
+        static string[] Items(NaviMainForm form)
         {
             string[] items = new string[form.listZoomLevels.Items.Count];
             form.listZoomLevels.Items.CopyTo(items, 0);
@@ -105,7 +105,7 @@ namespace MiteVia.Tests
                 .Invoke(control, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
         }
 
-        static void WaitFor(MainForm form, string state)
+        static void WaitFor(NaviMainForm form, string state)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (form.labelState.Text != state && watch.ElapsedMilliseconds < 60000)
