@@ -257,6 +257,10 @@ namespace UILibrary
 			this.backBufferGfx=Graphics.FromImage(this.backBuffer);
 			// Top-row indexes range over 0..Count-1; an empty list gives -1.
 			this.vs.Maximum=items.Count-1;
+			// Laid out while empty, the bar's value went down to -1 with the maximum; once there
+			// are items the top row is 0 again.
+			if (this.vs.Value<0 && items.Count>0)
+				this.vs.Value=0;
 
 			this.Invalidate();
 		}

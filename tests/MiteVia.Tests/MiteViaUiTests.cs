@@ -8,9 +8,18 @@ using Xunit;
 namespace MiteVia.Tests
 {
     /// <summary>
+    /// Windows Forms under Mono want one UI thread at a time: these tests run alone.
+    /// </summary>
+    [CollectionDefinition("MiteVia UI", DisableParallelization = true)]
+    public class MiteViaUiCollection
+    {
+    }
+
+    /// <summary>
     /// Settings, the options dialog and the folder dialog: job 12 (options saved to
     /// settings.config) and the paths that reach SQLite raw.
     /// </summary>
+    [Collection("MiteVia UI")]
     public class MiteViaOptionsTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "mitevia-ui-" + Guid.NewGuid().ToString("N"));
