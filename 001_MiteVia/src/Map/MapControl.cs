@@ -510,8 +510,8 @@ namespace MiteVia.Map
 				backBufferGfx.Dispose();
 			}
 
-			// 16-bit RGB565 halves the buffer memory compared with 32 bpp.
-			backBuffer = new Bitmap((int)(Width / scaleFactor), (int)(Height / scaleFactor), System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+			// 32-bit RGB: Mono's libgdiplus cannot draw into RGB565.
+			backBuffer = new Bitmap((int)(Width / scaleFactor), (int)(Height / scaleFactor), System.Drawing.Imaging.PixelFormat.Format32bppRgb);
 			backBufferGfx = Graphics.FromImage(backBuffer);
 
 			RenderMap();
