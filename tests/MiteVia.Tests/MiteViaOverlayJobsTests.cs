@@ -1,0 +1,356 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using MiteVia.Controls;
+using MiteVia.Map;
+using UILibrary;
+using Xunit;
+
+namespace MiteVia.Tests
+{
+    /// <summary>
+    /// Jobs 9 to 11 of the Overlays page (bookmarks, GPX files, offline maps), driven through
+    /// MainForm as the program joins it: its folder (settings.config, Bookmarks.nbm) is a
+    /// temporary one, the window is shown as Load leaves it after the licence check.
+    /// </summary>
+    [Collection("MiteVia UI")]
+    public class MiteViaOverlayJobsTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "mitevia-overlays-" + Guid.NewGuid().ToString("N"));
+        private readonly string appPath = MainForm.ApplicationPath;
+        private readonly List<MainForm> forms = new List<MainForm>();
+
+        public MiteViaOverlayJobsTests()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "Maps"));
+            Directory.CreateDirectory(Path.Combine(dir, "Logs"));
+            Settings settings = Settings.LoadSettings(Path.Combine(dir, "none.config"));
+            settings.MapDirectory = Path.Combine(dir, "Maps");
+            settings.LogDirectory = Path.Combine(dir, "Logs");
+            Settings.SaveSettings(Path.Combine(dir, "settings.config"), settings);
+            MainForm.ApplicationPath = dir;
+        }
+
+        public void Dispose()
+        {
+            foreach (MainForm form in forms)
+            {
+                form.Dispose();
+            }
+            MainForm.ApplicationPath = appPath;
+            SQLiteConnection.ClearAllPools();
+            Directory.Delete(dir, true);
+        }
+
+        private static object Get(object owner, string name)
+        {
+            for (Type t = owner.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                if (f != null)
+                {
+                    return f.GetValue(owner);
+                }
+            }
+            throw new MissingFieldException(owner.GetType().Name, name);
+        }
+
+        private static void Call(object owner, string name, EventArgs e)
+        {
+            for (Type t = owner.GetType(); t != null; t = t.BaseType)
+            {
+                MethodInfo m = t.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly, null, new[] { e.GetType() }, null);
+                if (m != null)
+                {
+                    m.Invoke(owner, new object[] { e });
+                    Application.DoEvents();
+                    return;
+                }
+            }
+            throw new MissingMethodException(owner.GetType().Name, name);
+        }
+
+        /// <summary>MainForm as Load leaves it once the licence check has passed.</summary>
+        private MainForm Start()
+        {
+            MainForm form = new MainForm();
+            forms.Add(form);
+            form.Load -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), form, "MainForm_Load");
+            form.GetType().GetMethod("InitMultiViewMain", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+            form.Show();
+            Application.DoEvents();
+            return form;
+        }
+
+        /// <summary>Opens the Overlays page and, on its nav bar, the page of the given button.</summary>
+        private static IMultiViewPage Overlays(MainForm form, int button)
+        {
+            MultiView main = (MultiView)Get(form, "multiViewMain");
+            main.SelectedIndex = 2;
+            MultiView nested = (MultiView)Get(Get(form, "overlayView"), "multiView");
+            Call(((GradientButton[])Get(nested.NavBar, "buttons"))[button], "OnClick", EventArgs.Empty);
+            Assert.Equal(button, nested.SelectedIndex);
+            return nested.Pages[button];
+        }
+
+        private static void Tap(KTouchList list, int row)
+        {
+            MouseEventArgs e = new MouseEventArgs(MouseButtons.Left, 1, 10, row * list.ItemHeight + list.ItemHeight / 2, 0);
+            Call(list, "OnMouseDown", e);
+            Call(list, "OnMouseUp", e);
+        }
+
+        /// <summary>What a held press does: the row under it selected, then the menu's item.</summary>
+        private static void Menu(KTouchList list, int row, string text)
+        {
+            list.SelectedIndex = row;
+            list.ContextMenu.MenuItems.Cast<MenuItem>().Single(i => i.Text == text).PerformClick();
+            Application.DoEvents();
+        }
+
+        /// <summary>
+        /// Once a form that act accepts is open, act answers it; after 10 s any dialog is closed,
+        /// so a test whose dialog never comes or differs fails instead of hanging.
+        /// </summary>
+        private static void Answer(Func<Form, bool> act)
+        {
+            Timer timer = new Timer();
+            timer.Interval = 50;
+            DateTime end = DateTime.Now.AddSeconds(10);
+            timer.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                {
+                    if (f.Visible && (act(f) || (DateTime.Now > end && f.Modal)))
+                    {
+                        if (DateTime.Now > end)
+                        {
+                            f.Close();
+                        }
+                        timer.Dispose();
+                        return;
+                    }
+                }
+            };
+            timer.Start();
+        }
+
+        private static void AnswerOk(string question)
+        {
+            Answer(f =>
+            {
+                // Mono's message box draws its text itself and keeps it in a field.
+                Button ok = f.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "OK");
+                if (ok == null || !f.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Any(x => (x.GetValue(f) as string ?? "").Contains(question)))
+                {
+                    return false;
+                }
+                ok.PerformClick();
+                return true;
+            });
+        }
+
+        private static void AnswerPoi(string name, string lat, string lng)
+        {
+            Answer(f =>
+            {
+                if (!(f is EditPoiForm))
+                {
+                    return false;
+                }
+                ((TextBox)Get(f, "textBoxName")).Text = name;
+                ((TextBox)Get(f, "textBoxLat")).Text = lat;
+                ((TextBox)Get(f, "textBoxLng")).Text = lng;
+                ((MenuItem)Get(f, "menuItemOk")).PerformClick();
+                return true;
+            });
+        }
+
+        private static List<IOverlay> MapOverlays(MainForm form)
+        {
+            return ((MapControl)Get(Get(form, "mapView"), "mapControl")).Overlays ?? new List<IOverlay>();
+        }
+
+        private List<string> Rows()
+        {
+            List<string> rows = new List<string>();
+            using (SQLiteConnection conn = new SQLiteConnection("Data Source=\"" + Path.Combine(dir, "Bookmarks.nbm") + "\";"))
+            {
+                conn.Open();
+                using (SQLiteCommand cmd = new SQLiteCommand("SELECT Name, Lat, Lng FROM Bookmarks", conn))
+                using (SQLiteDataReader r = cmd.ExecuteReader())
+                {
+                    while (r.Read())
+                    {
+                        rows.Add(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", r.GetString(0), r.GetDouble(1), r.GetDouble(2)));
+                    }
+                }
+            }
+            return rows;
+        }
+
+        [Fact]
+        public void Job9_BookmarksListToggleGoToMapEditDelete()
+        {
+            MainForm form = Start();
+            MapView map = (MapView)Get(form, "mapView");
+            KTouchList list = (KTouchList)Overlays(form, 2).PageControl;
+            Assert.Equal(0, list.Count);
+
+            // Added from the map's context menu: saved, listed, shown on the map.
+            AnswerPoi("Cafe", "47.5", "8.5");
+            ((MenuItem)Get(map, "menuItemAddPoi")).PerformClick();
+            Assert.Equal(new[] { "Cafe 47.5 8.5" }, Rows());
+            form.Dispose();
+
+            // The next start lists it from Bookmarks.nbm, off the map until tapped.
+            form = Start();
+            map = (MapView)Get(form, "mapView");
+            list = (KTouchList)Overlays(form, 2).PageControl;
+            Assert.Equal(1, list.Count);
+            PoiItem cafe = (PoiItem)list[0];
+            Assert.Equal("Cafe", cafe.Name);
+            Assert.DoesNotContain(cafe, MapOverlays(form));
+            Tap(list, 0);
+            Assert.Contains(cafe, MapOverlays(form));
+            Tap(list, 0);
+            Assert.DoesNotContain(cafe, MapOverlays(form));
+
+            Menu(list, 0, "Go to map");
+            Assert.Equal(0, ((MultiView)Get(form, "multiViewMain")).SelectedIndex);
+            Assert.Contains(cafe, MapOverlays(form));
+            Assert.Equal(47.5, map.CenterPosition.Lat, 6);
+            Assert.Equal(8.5, map.CenterPosition.Lng, 6);
+
+            list = (KTouchList)Overlays(form, 2).PageControl;
+            AnswerPoi("Bridge", "47.25", "8.75");
+            Menu(list, 0, "Edit");
+            Assert.Equal(new[] { "Bridge 47.25 8.75" }, Rows());
+            Assert.Equal("Bridge", ((PoiItem)list[0]).Name);
+            Assert.Contains(cafe, MapOverlays(form));
+            Assert.Equal(47.25, cafe.Location.Lat, 6);
+
+            AnswerOk("Bridge");
+            Menu(list, 0, "Delete");
+            Assert.Empty(Rows());
+            Assert.Equal(0, list.Count);
+            Assert.DoesNotContain(cafe, MapOverlays(form));
+        }
+
+        [Fact]
+        public void Job10_GpxListOpenShowsTrackGraphWaypointsMapBackDelete()
+        {
+            // Eleven points 0.001 degrees apart along a meridian (111 m each), a minute apart.
+            StringBuilder gpx = new StringBuilder("<?xml version=\"1.0\"?><gpx version=\"1.1\" xmlns=\"http://www.topografix.com/GPX/1/1\">");
+            gpx.Append("<wpt lat=\"47.0\" lon=\"8.5\"><ele>400</ele><name>Start</name><desc>a</desc></wpt>");
+            gpx.Append("<wpt lat=\"47.01\" lon=\"8.5\"><ele>410</ele><name>End</name><desc>b</desc></wpt><trk><trkseg>");
+            for (int i = 0; i <= 10; i++)
+            {
+                gpx.AppendFormat(CultureInfo.InvariantCulture, "<trkpt lat=\"{0}\" lon=\"8.5\"><ele>{1}</ele><time>2026-05-01T09:{2:00}:00Z</time></trkpt>", 47 + i * 0.001, 400 + i, i);
+            }
+            File.WriteAllText(Path.Combine(dir, "Logs", "Walk.gpx"), gpx.Append("</trkseg></trk></gpx>").ToString());
+            File.WriteAllText(Path.Combine(dir, "Logs", "notes.txt"), "");
+
+            MainForm form = Start();
+            MapView map = (MapView)Get(form, "mapView");
+            IMultiViewPage page = Overlays(form, 0);
+            KTouchList list = (KTouchList)page.PageControl;
+            Assert.Equal(1, list.Count);
+            Assert.Equal("Walk.gpx", ((GpxItem)list[0]).Filename);
+
+            Tap(list, 0);
+            GpxFileView view = (GpxFileView)Get(page, "gpxFileView");
+            Assert.True(view.Visible);
+            Assert.StartsWith("Distance: 1.11", ((Label)Get(view, "labelDistance")).Text);
+            Assert.EndsWith(" km", ((Label)Get(view, "labelDistance")).Text);
+            Assert.Equal("Time: 00:10:00", ((Label)Get(view, "labelDuration")).Text);
+            TrackGraphControl graph = (TrackGraphControl)Get(view, "trackGraphControl");
+            Assert.True(graph.Visible);
+            Assert.Equal(11, graph.Track.Points.Count);
+            Assert.Contains(graph.Track, MapOverlays(form));
+
+            KTouchList waypoints = (KTouchList)Get(view, "kTouchListWpt");
+            Call(Get(view, "linkLabelWaypoints"), "OnClick", EventArgs.Empty);
+            Assert.True(waypoints.Visible);
+            Assert.False(graph.Visible);
+            Assert.Equal(new[] { "Start", "End" }, Enumerable.Range(0, waypoints.Count).Select(i => ((PoiItem)waypoints[i]).Name));
+
+            Call(Get(view, "gradientButtonMap"), "OnClick", EventArgs.Empty);
+            Assert.Equal(0, ((MultiView)Get(form, "multiViewMain")).SelectedIndex);
+            Assert.Equal(47.0, map.CenterPosition.Lat, 6);
+
+            ((MultiView)Get(form, "multiViewMain")).SelectedIndex = 2;
+            Track track = graph.Track;
+            Call(Get(view, "gradientButtonBack"), "OnClick", EventArgs.Empty);
+            Assert.False(view.Visible);
+            Assert.DoesNotContain(track, MapOverlays(form));
+
+            AnswerOk("Walk.gpx");
+            Menu(list, 0, "Delete");
+            Assert.Equal(0, list.Count);
+            Assert.False(File.Exists(Path.Combine(dir, "Logs", "Walk.gpx")));
+        }
+
+        [Fact]
+        public void Job11_MapsListShowOneDeleteAnother()
+        {
+            int port = MapLayerFixture.FreePort();
+            TileServer.TileServer server = new TileServer.TileServer(port, 16);
+            server.Start();
+            try
+            {
+                OsmTileFetcher fetcher = new OsmTileFetcher(MapLayerFixture.WriteSources(dir, port), 5, 3);
+                List<int> zooms = new List<int> { 10 };
+                int tiles = MapLayerFixture.Tiles(10).Count;
+                foreach (string name in new[] { "Streets.nmap", "Topo.nmap" })
+                {
+                    string file = Path.Combine(dir, "Maps", name);
+                    Assert.True(MapLayerFixture.Download(fetcher, zooms, file, tiles, new List<DownloadProgressEventArgs>()));
+                    MapLayerFixture.WaitForTiles(file, tiles);
+                    fetcher.Type = fetcher.MapSources[1];
+                }
+            }
+            finally
+            {
+                server.Stop();
+            }
+
+            MainForm form = Start();
+            MapView map = (MapView)Get(form, "mapView");
+            KTouchList list = (KTouchList)Overlays(form, 1).PageControl;
+            List<string> names = Enumerable.Range(0, list.Count).Select(i => ((NmapItem)list[i]).MapName).ToList();
+            Assert.Equal(new[] { "Streets.nmap", "Topo.nmap" }, names.OrderBy(n => n));
+            int topo = names.IndexOf("Topo.nmap");
+            NmapInfo topoInfo = ((NmapItem)list[topo]).NmapInfo;
+
+            Menu(list, topo, "Show map");
+            Assert.Equal(0, ((MultiView)Get(form, "multiViewMain")).SelectedIndex);
+            Assert.Equal(10, map.Zoom);
+            Assert.Same(topoInfo, ((NmapTileFetcher)map.TileFetcher).ActualMap);
+            Assert.InRange(map.CenterPosition.Lat, MapLayerFixture.Area.BottomRight.Lat, MapLayerFixture.Area.TopLeft.Lat);
+            Assert.InRange(map.CenterPosition.Lng, MapLayerFixture.Area.TopLeft.Lng, MapLayerFixture.Area.BottomRight.Lng);
+
+            // The map on show cannot be deleted, the other one can.
+            list = (KTouchList)Overlays(form, 1).PageControl;
+            MenuItem delete = list.ContextMenu.MenuItems.Cast<MenuItem>().Single(i => i.Text == "Delete");
+            list.SelectedIndex = topo;
+            Call(list.ContextMenu, "OnPopup", EventArgs.Empty);
+            Assert.False(delete.Enabled);
+            list.SelectedIndex = 1 - topo;
+            Call(list.ContextMenu, "OnPopup", EventArgs.Empty);
+            Assert.True(delete.Enabled);
+
+            AnswerOk("Streets.nmap");
+            Menu(list, 1 - topo, "Delete");
+            Assert.False(File.Exists(Path.Combine(dir, "Maps", "Streets.nmap")));
+            Assert.Equal(1, list.Count);
+            Assert.Equal(new[] { topoInfo }, ((NmapTileFetcher)map.TileFetcher).Maps);
+        }
+    }
+}
