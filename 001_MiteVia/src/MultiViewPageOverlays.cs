@@ -68,6 +68,9 @@ namespace MiteVia
             }
             else {
                 PageControl.Visible = true;
+                // Files saved or downloaded on the other pages since the last visit.
+                this.gpxPage.Init();
+                this.mapPage.Init();
             }
         }
         

@@ -285,15 +285,20 @@ namespace MiteVia.Tests
             Assert.Equal(0, ((MultiView)Get(form, "multiViewMain")).SelectedIndex);
             Assert.Equal(47.0, map.CenterPosition.Lat, 6);
 
+            // A file saved meanwhile is listed on the way back; the open file stays in front.
+            File.Copy(Path.Combine(dir, "Logs", "Walk.gpx"), Path.Combine(dir, "Logs", "Saved.gpx"));
             ((MultiView)Get(form, "multiViewMain")).SelectedIndex = 2;
+            Assert.Equal(2, list.Count);
+            Assert.True(view.Visible);
             Track track = graph.Track;
             Call(Get(view, "gradientButtonBack"), "OnClick", EventArgs.Empty);
             Assert.False(view.Visible);
             Assert.DoesNotContain(track, MapOverlays(form));
 
             AnswerOk("Walk.gpx");
-            Menu(list, 0, "Delete");
-            Assert.Equal(0, list.Count);
+            Menu(list, ((GpxItem)list[0]).Filename == "Walk.gpx" ? 0 : 1, "Delete");
+            Assert.Equal("Saved.gpx", ((GpxItem)list[0]).Filename);
+            Assert.Equal(1, list.Count);
             Assert.False(File.Exists(Path.Combine(dir, "Logs", "Walk.gpx")));
         }
 
