@@ -320,42 +320,45 @@ namespace MiteVia.Tests
                     MapLayerFixture.WaitForTiles(file, tiles);
                     fetcher.Type = fetcher.MapSources[1];
                 }
+
+                // In online mode (as the map's menu sets it, here with the stand-in's sources).
+                MainForm form = Start();
+                MapView map = (MapView)Get(form, "mapView");
+                map.TileFetcher = new OsmTileFetcher(MapLayerFixture.WriteSources(dir, port), 5, 3);
+                KTouchList list = (KTouchList)Overlays(form, 1).PageControl;
+                List<string> names = Enumerable.Range(0, list.Count).Select(i => ((NmapItem)list[i]).MapName).ToList();
+                Assert.Equal(new[] { "Streets.nmap", "Topo.nmap" }, names.OrderBy(n => n));
+                int topo = names.IndexOf("Topo.nmap");
+
+                Menu(list, topo, "Show map");
+                Assert.Equal(0, ((MultiView)Get(form, "multiViewMain")).SelectedIndex);
+                Assert.Equal(10, map.Zoom);
+                NmapInfo shown = ((NmapTileFetcher)map.TileFetcher).ActualMap;
+                Assert.EndsWith("Topo.nmap", shown.Path);
+                Assert.InRange(map.CenterPosition.Lat, MapLayerFixture.Area.BottomRight.Lat, MapLayerFixture.Area.TopLeft.Lat);
+                Assert.InRange(map.CenterPosition.Lng, MapLayerFixture.Area.TopLeft.Lng, MapLayerFixture.Area.BottomRight.Lng);
+
+                // Back on the page, the map on show cannot be deleted, the other one can.
+                list = (KTouchList)Overlays(form, 1).PageControl;
+                topo = ((NmapItem)list[0]).MapName == "Topo.nmap" ? 0 : 1;
+                MenuItem delete = list.ContextMenu.MenuItems.Cast<MenuItem>().Single(i => i.Text == "Delete");
+                list.SelectedIndex = topo;
+                Call(list.ContextMenu, "OnPopup", EventArgs.Empty);
+                Assert.False(delete.Enabled);
+                list.SelectedIndex = 1 - topo;
+                Call(list.ContextMenu, "OnPopup", EventArgs.Empty);
+                Assert.True(delete.Enabled);
+
+                AnswerOk("Streets.nmap");
+                Menu(list, 1 - topo, "Delete");
+                Assert.False(File.Exists(Path.Combine(dir, "Maps", "Streets.nmap")));
+                Assert.Equal(1, list.Count);
+                Assert.Equal(new[] { shown }, ((NmapTileFetcher)map.TileFetcher).Maps);
             }
             finally
             {
                 server.Stop();
             }
-
-            MainForm form = Start();
-            MapView map = (MapView)Get(form, "mapView");
-            KTouchList list = (KTouchList)Overlays(form, 1).PageControl;
-            List<string> names = Enumerable.Range(0, list.Count).Select(i => ((NmapItem)list[i]).MapName).ToList();
-            Assert.Equal(new[] { "Streets.nmap", "Topo.nmap" }, names.OrderBy(n => n));
-            int topo = names.IndexOf("Topo.nmap");
-            NmapInfo topoInfo = ((NmapItem)list[topo]).NmapInfo;
-
-            Menu(list, topo, "Show map");
-            Assert.Equal(0, ((MultiView)Get(form, "multiViewMain")).SelectedIndex);
-            Assert.Equal(10, map.Zoom);
-            Assert.Same(topoInfo, ((NmapTileFetcher)map.TileFetcher).ActualMap);
-            Assert.InRange(map.CenterPosition.Lat, MapLayerFixture.Area.BottomRight.Lat, MapLayerFixture.Area.TopLeft.Lat);
-            Assert.InRange(map.CenterPosition.Lng, MapLayerFixture.Area.TopLeft.Lng, MapLayerFixture.Area.BottomRight.Lng);
-
-            // The map on show cannot be deleted, the other one can.
-            list = (KTouchList)Overlays(form, 1).PageControl;
-            MenuItem delete = list.ContextMenu.MenuItems.Cast<MenuItem>().Single(i => i.Text == "Delete");
-            list.SelectedIndex = topo;
-            Call(list.ContextMenu, "OnPopup", EventArgs.Empty);
-            Assert.False(delete.Enabled);
-            list.SelectedIndex = 1 - topo;
-            Call(list.ContextMenu, "OnPopup", EventArgs.Empty);
-            Assert.True(delete.Enabled);
-
-            AnswerOk("Streets.nmap");
-            Menu(list, 1 - topo, "Delete");
-            Assert.False(File.Exists(Path.Combine(dir, "Maps", "Streets.nmap")));
-            Assert.Equal(1, list.Count);
-            Assert.Equal(new[] { topoInfo }, ((NmapTileFetcher)map.TileFetcher).Maps);
         }
     }
 }
