@@ -1,0 +1,585 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using MiteVia.Controls;
+using MiteVia.GPS;
+using MiteVia.Map;
+using UILibrary;
+using Xunit;
+
+namespace MiteVia.Tests
+{
+    /// <summary>
+    /// A program folder for MainForm (MainForm.ApplicationPath): settings.config with Maps and Logs
+    /// beside it, Maps holding an .nmap of MapLayerFixture.Area at zoom 10 to 12 downloaded from
+    /// the tile-server stand-in (its own process), and the GPS stand-in playing a walk north
+    /// through the map.
+    /// </summary>
+    public class MiteViaRun : IDisposable
+    {
+        public static readonly PointLatLng Center = MapLayerFixture.Inside;
+
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "mitevia-jobs-" + Guid.NewGuid().ToString("N"));
+        public readonly string Maps, Logs, Sources, Walk;
+        private readonly Process server;
+        private readonly object trialMinutes = Registry.CurrentUser.GetValue("SysCount");
+
+        public MiteViaRun()
+        {
+            Maps = Path.Combine(Dir, "Maps");
+            Logs = Path.Combine(Dir, "Logs");
+            Directory.CreateDirectory(Maps);
+            Directory.CreateDirectory(Logs);
+            int port = MapLayerFixture.FreePort();
+            server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TileServer.exe") + "\" " + port + " 16 600") { UseShellExecute = false, RedirectStandardOutput = true });
+            server.StandardOutput.ReadLine();
+            Sources = MapLayerFixture.WriteSources(Dir, port);
+
+            OsmTileFetcher fetcher = new OsmTileFetcher(Sources, 5, 3);
+            fetcher.Type = fetcher.MapSources[1];
+            List<int> zooms = new List<int> { 10, 11, 12 };
+            int tiles = zooms.Sum(z => MapLayerFixture.Tiles(z).Count);
+            Walk = Path.Combine(Maps, "Walk.nmap");
+            Assert.True(MapLayerFixture.Download(fetcher, zooms, Walk, tiles, new List<DownloadProgressEventArgs>()));
+            MapLayerFixture.WaitForTiles(Walk, tiles);
+
+            string track = Path.Combine(Dir, "walk.txt");
+            File.WriteAllLines(track, Enumerable.Range(0, 60).Select(i => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F6} 11.550000 {1} 5.0 0.0 7", 48.09 + i * 0.0002, 400 + i)).ToArray());
+            Track = track;
+            // The program folder holds the help page like the one the build ships.
+            Directory.CreateDirectory(Path.Combine(Dir, "Help"));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Help", "MiteViaHelp.htm"), Path.Combine(Dir, "Help", "MiteViaHelp.htm"));
+            MainForm.ApplicationPath = Dir;
+        }
+
+        public readonly string Track;
+
+        /// <summary>A fresh settings.config: zoom 11 inside the map.</summary>
+        public void Reset()
+        {
+            Settings settings = Settings.LoadSettings(Path.Combine(Dir, "none"));
+            settings.MapDirectory = Maps;
+            settings.LogDirectory = Logs;
+            settings.LastMapZoom = 11;
+            settings.LastMapCenterPosition = Center;
+            Settings.SaveSettings(Path.Combine(Dir, "settings.config"), settings);
+            File.Delete(Path.Combine(Dir, "Bookmarks.nbm"));
+            foreach (string file in Directory.GetFiles(Logs))
+                File.Delete(file);
+            Environment.SetEnvironmentVariable("MITEVIA_GPS_TRACK", Track);
+            TrialMinutes(0);
+        }
+
+        /// <summary>The trial minutes LicenseProtector keeps in the registry.</summary>
+        public static void TrialMinutes(int minutes)
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Registry.CurrentUser.SetValue("SysCount", minutes, RegistryValueKind.DWord);
+        }
+
+        public void Dispose()
+        {
+            server.Kill();
+            server.WaitForExit();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            if (trialMinutes == null)
+                Registry.CurrentUser.DeleteValue("SysCount", false);
+            else
+                Registry.CurrentUser.SetValue("SysCount", trialMinutes, RegistryValueKind.DWord);
+            Directory.Delete(Dir, true);
+        }
+    }
+
+    /// <summary>
+    /// The jobs of MiteVia through MainForm as the program joins it. Modal dialogs and message
+    /// boxes are answered from a timer while they run.
+    /// </summary>
+    [Collection("MiteVia UI")]
+    public class MiteViaJobTests : IClassFixture<MiteViaRun>, IDisposable
+    {
+        private readonly MiteViaRun run;
+        private readonly List<string> dialogs = new List<string>();
+        private readonly List<System.Windows.Forms.Timer> timers = new List<System.Windows.Forms.Timer>();
+        private MainForm form;
+
+        public MiteViaJobTests(MiteViaRun run)
+        {
+            this.run = run;
+            run.Reset();
+        }
+
+        public void Dispose()
+        {
+            if (form != null && !form.IsDisposed)
+            {
+                Answer("SaveGpxForm", f => Press(f, "menuItemCancel"));
+                form.Close();
+                form.Dispose();
+            }
+            // Nothing may keep the forms (and their licence checks) alive past the test.
+            timers.ForEach(t => t.Dispose());
+            form = null;
+        }
+
+        private static T F<T>(object owner, string name)
+        {
+            for (Type t = owner.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo field = t.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                if (field != null)
+                    return (T)field.GetValue(owner);
+            }
+            throw new MissingFieldException(owner.GetType().Name, name);
+        }
+
+        private static void Call(object owner, string method, params object[] args)
+        {
+            owner.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
+        }
+
+        private static void Tap(Control button)
+        {
+            Call(button, "OnClick", EventArgs.Empty);
+        }
+
+        private static bool Pump(Func<bool> done, double seconds = 10)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return done();
+        }
+
+        /// <summary>Runs the action on the next form of that type name to open (MessageBoxForm for
+        /// message boxes) and notes its name.</summary>
+        private void Answer(string type, Action<Form> action)
+        {
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timers.Add(timer);
+            timer.Tick += (s, e) =>
+            {
+                Form open = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == type && f.Visible);
+                if (open != null)
+                {
+                    timer.Stop();
+                    dialogs.Add(type);
+                    action(open);
+                }
+            };
+            timer.Start();
+        }
+
+        /// <summary>Clicks a menu item field, or a message box button by its text.</summary>
+        private static void Press(Form f, string name)
+        {
+            if (f.GetType().Name == "MessageBoxForm")
+                Descendants(f).OfType<Button>().First(b => b.Text == name).PerformClick();
+            else
+                F<MenuItem>(f, name).PerformClick();
+        }
+
+        private static IEnumerable<Control> Descendants(Control c)
+        {
+            foreach (Control child in c.Controls)
+            {
+                yield return child;
+                foreach (Control d in Descendants(child))
+                    yield return d;
+            }
+        }
+
+        private MainForm Start()
+        {
+            Answer("DonateForm", f => f.Close());
+            form = new MainForm();
+            form.Show();
+            Assert.True(Pump(() => Main.PageCount == 3 && Map.IsHandleCreated));
+            return form;
+        }
+
+        private MultiView Main { get { return F<MultiView>(form, "multiViewMain"); } }
+        private MapView Map { get { return F<MapView>(form, "mapView"); } }
+        private MapControl MapControl { get { return F<MapControl>(Map, "mapControl"); } }
+        private MultiViewPageOverlays Overlays { get { return F<MultiViewPageOverlays>(form, "overlayView"); } }
+        private Settings Settings { get { return F<Settings>(form, "settings"); } }
+
+        /// <summary>Shows the overlays page with its nested page (0 GPX, 1 maps, 2 bookmarks).</summary>
+        private MultiView ShowOverlays(int page)
+        {
+            Main.SelectedIndex = 2;
+            MultiView nested = (MultiView)Overlays.PageControl;
+            nested.SelectedIndex = page;
+            Application.DoEvents();
+            return nested;
+        }
+
+        [Fact]
+        public void Job01_StartChecksTheTrialAndShowsThePagesWithTheSavedView()
+        {
+            MiteViaRun.TrialMinutes(300);
+            Start();
+            Assert.Equal(new[] { "DonateForm" }, dialogs);
+            Assert.Equal(new[] { typeof(MapView), typeof(TrackView), typeof(MultiViewPageOverlays) }, Main.Pages.Select(p => p.GetType()));
+            Assert.IsType<MultiViewNavBarMain>(Main.NavBar);
+            Assert.Equal(NaviBarPositon.Top, Main.NaviBarPos);
+            Assert.True(F<TitleBar>(form, "titleBar").Visible);
+            Assert.Equal(0, Main.SelectedIndex);
+            Assert.Equal(11, Map.Zoom);
+            Assert.Equal(MiteViaRun.Center.Lat, Map.CenterPosition.Lat, 3);
+            form.Close();
+
+            MiteViaRun.TrialMinutes(0);
+            dialogs.Clear();
+            Start();
+            Pump(() => false, 0.5);
+            Assert.Empty(dialogs);
+        }
+
+        [Fact]
+        public void Job02_OfflineMapZoomsToTheMapsLevelsAndPans()
+        {
+            Start();
+            NmapTileFetcher fetcher = Assert.IsType<NmapTileFetcher>(Map.TileFetcher);
+            Assert.Equal(run.Walk, fetcher.ActualMap.Path);
+            Assert.NotNull(fetcher.GetTile(MapCore.Instance.FromPixelToTileXY(MapControl.CenterPositionPixel), 11));
+
+            GradientButton zoomIn = F<GradientButton>(Map, "buttonZoomIn"), zoomOut = F<GradientButton>(Map, "buttonZoomOut");
+            Tap(zoomIn);
+            Assert.Equal(12, Map.Zoom);
+            Tap(zoomIn);
+            Assert.Equal(12, Map.Zoom);
+            Tap(zoomOut);
+            Tap(zoomOut);
+            Tap(zoomOut);
+            Assert.Equal(10, Map.Zoom);
+
+            PointLatLng before = Map.CenterPosition;
+            Call(MapControl, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 100, 100, 0));
+            Call(MapControl, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 100, 100, 0));
+            Call(MapControl, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 40, 130, 0));
+            Call(MapControl, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 40, 130, 0));
+            // The map follows the finger: dragged left and down, the centre moves east and north.
+            Assert.True(Map.CenterPosition.Lng > before.Lng);
+            Assert.True(Map.CenterPosition.Lat > before.Lat);
+        }
+
+        [Fact]
+        public void Job03_ContextMenuFollowsGpsScalesAndListsTheMapTypes()
+        {
+            Start();
+            Call(Map, "contextMenu_Popup", MapControl, new ContextPopupEventArgs(10, 10));
+            Assert.Equal(new[] { "Stand-in Topo" }, F<MenuItem>(Map, "menuItemMap").MenuItems.Cast<MenuItem>().Select(m => m.Text));
+            Assert.False(F<MenuItem>(Map, "menuItemDownload").Enabled);
+
+            bool follow = MapControl.Autoscroll;
+            F<MenuItem>(Map, "menuItemCenterMap").PerformClick();
+            Assert.Equal(!follow, MapControl.Autoscroll);
+            F<MenuItem>(Map, "menuItemScaleUp").PerformClick();
+            Assert.Equal(2.0, MapControl.ScaleFactor);
+            F<MenuItem>(Map, "menuItemScaleUp").PerformClick();
+            Assert.Equal(1.0, MapControl.ScaleFactor);
+        }
+
+        [Fact]
+        public void Job04_05_OnlineModeShowsTheSourcesAndDownloadsTheVisibleArea()
+        {
+            Start();
+            // MapSources.xml beside the program names real servers: for the test, the stand-in's.
+            string sources = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MapSources.xml");
+            string shipped = File.ReadAllText(sources);
+            File.Copy(run.Sources, sources, true);
+            try
+            {
+                Call(Map, "contextMenu_Popup", MapControl, new ContextPopupEventArgs(10, 10));
+                F<MenuItem>(Map, "menuItemOnlineMode").PerformClick();
+            }
+            finally
+            {
+                File.WriteAllText(sources, shipped);
+            }
+            OsmTileFetcher online = Assert.IsType<OsmTileFetcher>(Map.TileFetcher);
+            Assert.Equal("Stand-in Streets", online.Type.Name);
+            Point tile = MapCore.Instance.FromPixelToTileXY(MapControl.CenterPositionPixel);
+            Assert.True(Pump(() => online.GetTile(tile, 11) != null));
+
+            Answer("DownloadForm", f =>
+            {
+                F<TextBox>(f, "textBoxMapName").Text = "Area";
+                CheckList zooms = F<CheckList>(f, "checkListZoomLevels");
+                ((CheckItem)zooms.Items[0]).CheckState = true;
+                Call(f, "checkListZoomLevels_SelectedIndexChanged", zooms, EventArgs.Empty);
+                Answer("MessageBoxForm", m => Press(m, "OK"));
+                Press(f, "menuItemStart");
+            });
+            Call(Map, "contextMenu_Popup", MapControl, new ContextPopupEventArgs(10, 10));
+            Assert.True(F<MenuItem>(Map, "menuItemDownload").Enabled);
+            F<MenuItem>(Map, "menuItemDownload").PerformClick();
+            Assert.Equal(new[] { "DownloadForm", "MessageBoxForm" }, dialogs);
+            Rectangle visible = MapCore.Instance.FromLatLngToPixelRect(MapCore.Instance.FromPixelToLatLngRect(MapControl.ViewAreaPixel, 11), 11);
+            MapLayerFixture.WaitForTiles(Path.Combine(run.Maps, "Area.nmap"), MapCore.Instance.GetAreaTileCount(visible));
+            using (NmapTileFetcher maps = new NmapTileFetcher(run.Maps, 5))
+            {
+                NmapInfo area = maps.Maps.Single(m => m.Path.EndsWith("Area.nmap"));
+                Assert.Equal(new[] { 11 }, area.TileArea.Keys);
+                Assert.Equal("Stand-in Streets", area.Type[11]);
+            }
+            File.Delete(Path.Combine(run.Maps, "Area.nmap"));
+
+            Call(Map, "contextMenu_Popup", MapControl, new ContextPopupEventArgs(10, 10));
+            F<MenuItem>(Map, "menuItemOnlineMode").PerformClick();
+            Assert.IsType<NmapTileFetcher>(Map.TileFetcher);
+        }
+
+        [Fact]
+        public void Job06_GpsShowsItsStateAndPositionAndTheMapFollows()
+        {
+            Start();
+            TitleBar title = F<TitleBar>(form, "titleBar");
+            MapControl.Autoscroll = true;
+            F<MenuItem>(form, "menuItemGPS").PerformClick();
+            Assert.True(F<Gps>(form, "gpsDevice").Opened);
+            Assert.True(Pump(() => MapControl.ActualGpsPosition != PointLatLng.Empty && F<Control>(title, "labelGpsState").Text == "Fixed"));
+            Assert.Equal("9.3kmh", F<Control>(title, "labelSpeed").Text);
+            Assert.EndsWith("m", F<Control>(title, "labelHeigth").Text);
+            Assert.Equal("7(7)", F<Control>(title, "labelSatCount").Text);
+            Assert.Equal(0.0, MapControl.ActualGpsHeading);
+            Assert.True(Pump(() => Math.Abs(Map.CenterPosition.Lat - MapControl.ActualGpsPosition.Lat) < 0.001));
+
+            F<MenuItem>(form, "menuItemGPS").PerformClick();
+            Assert.False(F<Gps>(form, "gpsDevice").Opened);
+            Assert.True(Pump(() => F<Control>(title, "labelGpsState").Text == "Off"));
+        }
+
+        [Fact]
+        public void Job07_TrackLogsShowsAndSavesTheWalkAndResumesIt()
+        {
+            Start();
+            TrackView track = F<TrackView>(form, "trackView");
+            F<System.Windows.Forms.Timer>(track, "timerTrackpoint").Interval = 250;
+            F<MenuItem>(form, "menuItemGPS").PerformClick();
+            Main.SelectedIndex = 1;
+            GradientButton startStop = F<GradientButton>(track, "buttonStartStop");
+            Tap(startStop);
+            Assert.True(track.TrackLoggingActive);
+            Track walk = F<Track>(track, "actualTrack");
+            Assert.True(Pump(() => walk.Points.Count >= 4, 15));
+            Assert.Contains(walk, MapControl.Overlays);
+            Assert.Same(walk, F<TrackGraphControl>(track, "trackGraph").Track);
+            Assert.EndsWith(" km", F<Control>(track, "labelDistance").Text);
+            Assert.EndsWith(" kmh", F<Control>(track, "labelVAverage").Text);
+
+            // An unfinished track: its working file is kept and offered at the next start.
+            string working = Path.Combine(run.Logs, "act.track"), kept = Path.Combine(run.Dir, "act.track");
+            Answer("SaveGpxForm", f => { File.Copy(working, kept, true); Press(f, "menuItemCancel"); });
+            Tap(startStop);
+            Assert.False(File.Exists(working));
+            File.Move(kept, working);
+            Answer("MessageBoxForm", m => Press(m, "Yes"));
+            Tap(startStop);
+            Track resumed = F<Track>(track, "actualTrack");
+            Assert.True(resumed.Points.Count >= 4);
+
+            Answer("SaveGpxForm", f =>
+            {
+                F<TextBox>(f, "textBoxFileName").Text = "walk";
+                F<NumericUpDown>(f, "numericUpDownIntervall").Value = 0;
+                Press(f, "menuItemOk");
+            });
+            Tap(startStop);
+            Assert.Equal(new[] { "SaveGpxForm", "MessageBoxForm", "SaveGpxForm" }, dialogs);
+            Assert.False(track.TrackLoggingActive);
+            Track saved = new Track(Path.Combine(run.Logs, "walk.gpx"));
+            // The file keeps every sample, the track on screen only points 3 m apart.
+            Assert.True(saved.Points.Count >= resumed.Points.Count);
+            Assert.InRange(saved.Distance, resumed.Distance - 0.01, resumed.Distance + 0.01);
+            Assert.False(File.Exists(working));
+        }
+
+        [Fact]
+        public void Job08_APoiFromTheMapBecomesABookmarkOrAWaypoint()
+        {
+            Start();
+            Answer("EditPoiForm", f => { F<TextBox>(f, "textBoxName").Text = "Cafe"; Press(f, "menuItemOk"); });
+            F<MenuItem>(Map, "menuItemAddPoi").PerformClick();
+            Assert.Contains(MapControl.Overlays, o => o is PoiItem && ((PoiItem)o).Name == "Cafe");
+            Assert.True(File.Exists(Path.Combine(run.Dir, "Bookmarks.nbm")));
+            ShowOverlays(2);
+            Assert.Equal(1, F<KTouchList>(Overlays.BookmarksPage, "kTouchListBookmarks").Count);
+
+            TrackView track = F<TrackView>(form, "trackView");
+            F<MenuItem>(form, "menuItemGPS").PerformClick();
+            Tap(F<GradientButton>(track, "buttonStartStop"));
+            Answer("EditPoiForm", f => { F<TextBox>(f, "textBoxName").Text = "Bridge"; F<ComboBox>(f, "comboBoxAddTo").SelectedIndex = 1; Press(f, "menuItemOk"); });
+            F<MenuItem>(Map, "menuItemAddPoi").PerformClick();
+            Assert.Equal("Bridge", F<List<POI>>(track, "waypoints").Single().Name);
+        }
+
+        [Fact]
+        public void Job09_BookmarksListShowGoToEditAndDelete()
+        {
+            Start();
+            Overlays.BookmarksPage.AddBookmark(new PoiItem(47.37, 8.55, 410, "Tower", "old"));
+            MultiView nested = ShowOverlays(2);
+            KTouchList list = F<KTouchList>(Overlays.BookmarksPage, "kTouchListBookmarks");
+            Assert.Equal(1, list.Count);
+            PoiItem tower = (PoiItem)list[0];
+            Call(Overlays.BookmarksPage, "kTouchListBookmarks_ItemClicked", tower, EventArgs.Empty);
+            Assert.Contains(tower, MapControl.Overlays);
+            Call(Overlays.BookmarksPage, "kTouchListBookmarks_ItemClicked", tower, EventArgs.Empty);
+            Assert.DoesNotContain(tower, MapControl.Overlays);
+
+            list.SelectedIndex = 0;
+            list.ContextMenu.MenuItems[0].PerformClick();
+            Assert.Equal(0, Main.SelectedIndex);
+            Assert.Equal(47.37, Map.CenterPosition.Lat, 6);
+
+            ShowOverlays(2);
+            list.SelectedIndex = 0;
+            Answer("EditPoiForm", f => { F<TextBox>(f, "textBoxComment").Text = "new"; Press(f, "menuItemOk"); });
+            list.ContextMenu.MenuItems[1].PerformClick();
+            Overlays.BookmarksPage.Init();
+            Assert.Equal("new", ((PoiItem)list[0]).Comment);
+
+            list.SelectedIndex = 0;
+            Answer("MessageBoxForm", m => Press(m, "OK"));
+            list.ContextMenu.MenuItems[2].PerformClick();
+            Overlays.BookmarksPage.Init();
+            Assert.Equal(0, list.Count);
+        }
+
+        [Fact]
+        public void Job10_GpxFilesOpenGoToTheMapAndDelete()
+        {
+            string gpx = Path.Combine(run.Logs, "route.gpx");
+            File.WriteAllText(gpx, "<?xml version=\"1.0\"?><gpx version=\"1.1\" creator=\"test\" xmlns=\"http://www.topografix.com/GPX/1/1\">" +
+                "<wpt lat=\"47.3650\" lon=\"8.5450\"><name>Start</name></wpt><trk><name>route</name><trkseg>" +
+                "<trkpt lat=\"47.3650\" lon=\"8.5450\"><ele>400</ele><time>2020-01-01T10:00:00Z</time></trkpt>" +
+                "<trkpt lat=\"47.3700\" lon=\"8.5450\"><ele>420</ele><time>2020-01-01T10:06:00Z</time></trkpt>" +
+                "</trkseg></trk></gpx>");
+            Start();
+            ShowOverlays(0);
+            KTouchList list = F<KTouchList>(Overlays.GpxPage, "kTouchListGpx");
+            Assert.Equal(1, list.Count);
+            Call(Overlays.GpxPage, "kTouchListGpx_ItemClicked", list[0], EventArgs.Empty);
+            GpxFileView view = F<GpxFileView>(Overlays.GpxPage, "gpxFileView");
+            Assert.True(view.Visible);
+            Assert.Equal("Distance: 0.557 km", F<Control>(view, "labelDistance").Text);
+            Assert.Equal("Time: 00:06:00", F<Control>(view, "labelDuration").Text);
+            Assert.Equal(1, F<KTouchList>(view, "kTouchListWpt").Count);
+            Assert.Contains(MapControl.Overlays, o => o is Track);
+
+            Tap(F<GradientButton>(view, "gradientButtonMap"));
+            Assert.Equal(0, Main.SelectedIndex);
+            Assert.Equal(47.365, Map.CenterPosition.Lat, 4);
+            ShowOverlays(0);
+            Tap(F<GradientButton>(view, "gradientButtonBack"));
+            Assert.False(view.Visible);
+            Assert.DoesNotContain(MapControl.Overlays ?? new List<IOverlay>(), o => o is Track);
+
+            list = F<KTouchList>(Overlays.GpxPage, "kTouchListGpx");
+            list.SelectedIndex = 0;
+            Answer("MessageBoxForm", m => Press(m, "OK"));
+            list.ContextMenu.MenuItems[0].PerformClick();
+            Assert.False(File.Exists(gpx));
+            Assert.Equal(0, list.Count);
+        }
+
+        [Fact]
+        public void Job11_OfflineMapsListShowAndDelete()
+        {
+            string copy = Path.Combine(run.Maps, "Copy.nmap");
+            File.Copy(run.Walk, copy);
+            Start();
+            ShowOverlays(1);
+            KTouchList list = F<KTouchList>(Overlays.MapPage, "kTouchListMaps");
+            Assert.Equal(new[] { "Copy.nmap", "Walk.nmap" }, Enumerable.Range(0, list.Count).Select(i => ((NmapItem)list[i]).MapName).OrderBy(n => n));
+
+            list.SelectedIndex = Enumerable.Range(0, list.Count).First(i => ((NmapItem)list[i]).MapName == "Walk.nmap");
+            F<MenuItem>(Overlays.MapPage, "menuItemShowMap").PerformClick();
+            Assert.Equal(0, Main.SelectedIndex);
+            Assert.Equal(10, Map.Zoom);
+
+            ShowOverlays(1);
+            list.SelectedIndex = Enumerable.Range(0, list.Count).First(i => ((NmapItem)list[i]).MapName == "Copy.nmap");
+            Answer("MessageBoxForm", m => Press(m, "OK"));
+            F<MenuItem>(Overlays.MapPage, "menuItemDelete").PerformClick();
+            Assert.False(File.Exists(copy));
+            Assert.Equal(1, list.Count);
+        }
+
+        [Fact]
+        public void Job12_OptionsAreSavedAndAppliedAtOnce()
+        {
+            Start();
+            string logs2 = Path.Combine(run.Dir, "Logs2");
+            Directory.CreateDirectory(logs2);
+            Answer("OptionsForm", f =>
+            {
+                F<ComboBox>(f, "comboBoxUnits").SelectedIndex = 1;
+                F<CheckBox>(f, "checkBoxPreventStandby").Checked = false;
+                F<Button>(f, "buttonLogDirectory").Text = logs2;
+                Press(f, "menuItemOk");
+            });
+            F<MenuItem>(form, "menuItemOptions").PerformClick();
+            Assert.Equal(Units.US, MapControl.DisplayUnits);
+            Assert.False(F<System.Windows.Forms.Timer>(form, "timerPreventStandby").Enabled);
+            Assert.Equal("0 mi", F<Control>(F<TrackView>(form, "trackView"), "labelDistance").Text);
+            Settings saved = Settings.LoadSettings(Path.Combine(run.Dir, "settings.config"));
+            Assert.Equal(Units.US, saved.DisplayUnits);
+            Assert.Equal(logs2, saved.LogDirectory);
+            Assert.False(saved.PreventStandby);
+        }
+
+        [Fact]
+        public void Job13_FullscreenLandscapeAndExitKeepTheView()
+        {
+            Start();
+            MenuItem view = F<MenuItem>(form, "menuItemView");
+            view.PerformClick();
+            Assert.Equal(NaviBarPositon.None, Main.NaviBarPos);
+            Assert.Equal("View", view.Text);
+            view.PerformClick();
+            Assert.Equal(NaviBarPositon.Top, Main.NaviBarPos);
+            Assert.Equal("Fullscreen", view.Text);
+
+            Main.SelectedIndex = 1;
+            form.WindowState = FormWindowState.Normal;
+            form.Size = new Size(400, 200);
+            Assert.True(Pump(() => Main.SelectedIndex == 0));
+            Assert.Equal(NaviBarPositon.None, Main.NaviBarPos);
+            Assert.False(view.Enabled);
+            form.Size = new Size(240, 320);
+            Assert.True(Pump(() => Main.NaviBarPos == NaviBarPositon.Top && view.Enabled));
+
+            Tap(F<GradientButton>(Map, "buttonZoomIn"));
+            Map.SetCenterPosition(new PointLatLng(48.05, 11.5));
+            F<MenuItem>(form, "menuItemExit").PerformClick();
+            Assert.True(Pump(() => form.IsDisposed || !form.Visible));
+            Start();
+            Assert.Equal(12, Map.Zoom);
+            Assert.Equal(48.05, Map.CenterPosition.Lat, 4);
+        }
+
+        [Fact]
+        public void Job14_AboutTellsTheTrial()
+        {
+            Start();
+            string licence = null;
+            Answer("AboutForm", f => { licence = F<Label>(f, "labelLicense").Text; f.Close(); });
+            F<MenuItem>(form, "menuItemAbout").PerformClick();
+            Assert.Equal("Trial version", licence);
+        }
+    }
+}
