@@ -222,6 +222,12 @@ namespace MiteVia
             settings.LastMapCenterPosition = mapView.CenterPosition;
 
             Settings.SaveSettings(configFile, settings);
+
+            // The licence counts the trial time in its finalizer. Under Mono a finalizer run at
+            // shutdown can no longer write the registry, so it is run now.
+            licenseProtector = null;
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
         }
 
         private void menuItemView_Click(object sender, EventArgs e)

@@ -245,6 +245,10 @@ namespace MiteVia.Tests
             Start();
             Pump(() => false, 0.5);
             Assert.Empty(dialogs);
+
+            // Closing the main window counts the trial time (at least 10 minutes a run).
+            form.Close();
+            Assert.Equal(10, Registry.CurrentUser.GetValue("SysCount"));
         }
 
         [Fact]
