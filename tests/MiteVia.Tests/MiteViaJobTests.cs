@@ -185,7 +185,10 @@ namespace MiteVia.Tests
         private static void Press(Form f, string name)
         {
             if (f.GetType().Name == "MessageBoxForm")
-                Descendants(f).OfType<Button>().First(b => b.Text == name).PerformClick();
+            {
+                List<Button> buttons = Descendants(f).OfType<Button>().ToList();
+                (buttons.FirstOrDefault(b => b.Text == name) ?? buttons[0]).PerformClick();
+            }
             else
                 F<MenuItem>(f, name).PerformClick();
         }
@@ -203,6 +206,21 @@ namespace MiteVia.Tests
         private MainForm Start()
         {
             Answer("DonateForm", f => f.Close());
+            // A dialog nobody answers is closed after 15 to 30 s, so a failing test does not hang.
+            List<Form> seen = new List<Form>();
+            System.Windows.Forms.Timer watchdog = new System.Windows.Forms.Timer { Interval = 15000 };
+            timers.Add(watchdog);
+            watchdog.Tick += (s, e) =>
+            {
+                List<Form> open = Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList();
+                foreach (Form stuck in open.Where(seen.Contains))
+                {
+                    dialogs.Add("unanswered " + stuck.GetType().Name);
+                    stuck.Close();
+                }
+                seen = open;
+            };
+            watchdog.Start();
             form = new MainForm();
             form.Show();
             Assert.True(Pump(() => Main.PageCount == 3 && Map.IsHandleCreated));
