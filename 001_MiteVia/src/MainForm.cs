@@ -396,8 +396,16 @@ namespace MiteVia
 
         private void menuItemHelp_Click(object sender, EventArgs e)
         {
-            System.Diagnostics.Process.Start(Path.Combine(ApplicationPath, Path.Combine("Help", "MiteViaHelp.htm")),
-              "");
+            string helpPage = Path.Combine(ApplicationPath, Path.Combine("Help", "MiteViaHelp.htm"));
+            try
+            {
+                System.Diagnostics.Process.Start(helpPage, "");
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                // Mono 6.8 on Linux gives up before trying its xdg-open handler: start it here.
+                System.Diagnostics.Process.Start("xdg-open", "\"" + helpPage + "\"");
+            }
         }
 
         private void MainForm_Load(object sender, EventArgs e)

@@ -595,13 +595,30 @@ namespace MiteVia.Tests
         }
 
         [Fact]
-        public void Job14_AboutTellsTheTrial()
+        public void Job14_AboutTellsTheTrialAndHelpOpensThePage()
         {
             Start();
             string licence = null;
             Answer("AboutForm", f => { licence = F<Label>(f, "labelLicense").Text; f.Close(); });
             F<MenuItem>(form, "menuItemAbout").PerformClick();
             Assert.Equal("Trial version", licence);
+
+            // Help hands the program folder's page to the desktop's opener: one first on PATH notes it.
+            string bin = Path.Combine(run.Dir, "bin"), opened = Path.Combine(run.Dir, "opened.txt"), path = Environment.GetEnvironmentVariable("PATH");
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" > \"" + opened + ".part\" && mv \"" + opened + ".part\" \"" + opened + "\"\n");
+            Process.Start(new ProcessStartInfo("chmod", "+x \"" + Path.Combine(bin, "xdg-open") + "\"") { UseShellExecute = false }).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try
+            {
+                F<MenuItem>(form, "menuItemHelp").PerformClick();
+                Assert.True(Pump(() => File.Exists(opened)));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+            Assert.Equal(Path.Combine(run.Dir, "Help", "MiteViaHelp.htm"), File.ReadAllText(opened).Trim());
         }
     }
 }
