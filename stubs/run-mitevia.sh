@@ -11,7 +11,7 @@ dotnet build MiteVia.sln -v q -nologo
 
 # A fixed folder that keeps what the program saves beside itself (settings, Maps, Logs).
 run="${TMPDIR:-/tmp}/mitevia-run"
-mkdir -p "$run/Maps"
+mkdir -p "$run/Maps" "$run/Logs"
 cp -r 001_MiteVia/bin/Debug/net48/. "$run"
 cp stubs/TileServer/MapSources.xml "$run"
 

@@ -135,6 +135,8 @@ namespace MiteVia.Map {
             writer.Write((double)p.Location.Lat);
             writer.Write((double)p.Location.Lng);
             writer.Write((float)p.Altitude);
+            // On the file at once, so a track cut off by a crash or reset can be resumed.
+            writer.Flush();
         }
 
         /// <summary>
