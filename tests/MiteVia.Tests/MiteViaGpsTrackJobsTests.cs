@@ -13,6 +13,7 @@ using System.Xml;
 using MiteVia.GPS;
 using MiteVia.Map;
 using UILibrary;
+using Microsoft.Win32;
 using Xunit;
 using Timer = System.Windows.Forms.Timer;
 
@@ -20,17 +21,18 @@ namespace MiteVia.Tests
 {
     /// <summary>
     /// Issue 7, jobs 3 (map context menu), 6 (GPS on and off), 7 (track page) and 8 (add a POI),
-    /// on the real MainForm as it starts: the GPS stand-in plays a walk heading east inside the
-    /// maps of MapLayerFixture (two types at zoom 11); settings point the map folder at those maps
-    /// and the log folder at a fresh one. A held right press (real X input) opens the map menu.
+    /// on the real MainForm as it starts from a program folder of its own: the GPS stand-in plays
+    /// a walk heading east inside the maps of MapLayerFixture (two types at zoom 11), and
+    /// settings.config names those maps, a fresh log folder and zoom 11 at the walk's start. A
+    /// held right press (real X input) opens the map menu.
     /// </summary>
     [Collection("MiteVia UI")]
     public class MiteViaGpsTrackJobsTests : IClassFixture<MapLayerFixture>, IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "mitevia-jobs-" + Guid.NewGuid().ToString("N"));
         private readonly string logs;
-        private readonly string settingsFile = Path.Combine(MainForm.ApplicationPath, "settings.config");
-        private readonly byte[] settingsBefore;
+        private readonly string programPath = MainForm.ApplicationPath;
+        private readonly object trialMinutes = Registry.CurrentUser.GetValue("SysCount");
         private readonly MainForm form;
         private readonly MapView mapView;
         private readonly MapControl map;
@@ -51,16 +53,19 @@ namespace MiteVia.Tests
                 fixes.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture, "48.1 {0:F4} 512 2.5 90 7", 11.55 + i * 0.0003));
             File.WriteAllLines(track, fixes.ToArray());
             Environment.SetEnvironmentVariable("MITEVIA_GPS_TRACK", track);
-            settingsBefore = File.Exists(settingsFile) ? File.ReadAllBytes(settingsFile) : null;
+            Settings settings = Settings.LoadSettings(Path.Combine(dir, "none"));
+            settings.MapDirectory = maps.Folder;
+            settings.LogDirectory = logs;
+            settings.LastMapZoom = 11;
+            settings.LastMapCenterPosition = MapLayerFixture.Inside;
+            Settings.SaveSettings(Path.Combine(dir, "settings.config"), settings);
+            MainForm.ApplicationPath = dir;
 
             dialogTimer.Tick += AnswerDialogs;
             dialogTimer.Start();
             form = new MainForm();
             form.Show();
             WaitFor(() => Field<MultiView>(form, "multiViewMain").Pages.Count == 3);
-            Settings settings = Field<Settings>(form, "settings");
-            settings.MapDirectory = maps.Folder;
-            settings.LogDirectory = logs;
             mapView = Field<MapView>(form, "mapView");
             map = Field<MapControl>(mapView, "mapControl");
             trackView = Field<TrackView>(form, "trackView");
@@ -68,9 +73,6 @@ namespace MiteVia.Tests
             gps = Field<Gps>(form, "gpsDevice");
             // Sampled each second instead of every five, to keep the runs short.
             Field<Timer>(trackView, "timerTrackpoint").Interval = 1000;
-            Field<MultiViewPageOverlays>(form, "overlayView").BookmarksPage.GetType()
-                .GetField("bookmarksFile", BindingFlags.NonPublic | BindingFlags.Instance)
-                .SetValue(Field<MultiViewPageOverlays>(form, "overlayView").BookmarksPage, Path.Combine(dir, "Bookmarks.nbm"));
         }
 
         public void Dispose()
@@ -83,10 +85,14 @@ namespace MiteVia.Tests
             Application.DoEvents();
             form.Dispose();
             dialogTimer.Dispose();
-            if (settingsBefore == null)
-                File.Delete(settingsFile);
+            MainForm.ApplicationPath = programPath;
+            // The licence counts trial minutes for each run: the machine's count is kept.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            if (trialMinutes == null)
+                Registry.CurrentUser.DeleteValue("SysCount", false);
             else
-                File.WriteAllBytes(settingsFile, settingsBefore);
+                Registry.CurrentUser.SetValue("SysCount", trialMinutes, RegistryValueKind.DWord);
             Directory.Delete(dir, true);
         }
 
@@ -197,7 +203,7 @@ namespace MiteVia.Tests
         public void Job3_MapMenuTogglesFollowGpsAndScaleAndSwitchesTheMapType()
         {
             GpsOn();
-            Assert.Equal(11, mapView.SetZoom(11, false, false));
+            Assert.Equal(11, map.ZoomLevel);
             NmapTileFetcher maps = (NmapTileFetcher)mapView.TileFetcher;
             string first = maps.Type;
 
@@ -320,8 +326,6 @@ namespace MiteVia.Tests
         [Fact]
         public void Job8_AddPoiFromTheMapMenuAsBookmarkOrAsWaypointOfTheTrack()
         {
-            mapView.CenterPosition = MapLayerFixture.Inside;
-            Assert.Equal(11, mapView.SetZoom(11, false, false));
             HoldOnMap(new Point(100, 100));
             PointLatLng at = map.ScreenPixelToLatLng(new Point(100, 100));
             answers.Enqueue(f =>
