@@ -86,9 +86,7 @@ namespace MiteVia.Tests
             form.Dispose();
             dialogTimer.Dispose();
             MainForm.ApplicationPath = programPath;
-            // The licence counts trial minutes for each run (when it is finalized): the machine's
-            // count is kept.
-            typeof(MainForm).GetField("licenseProtector", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, null);
+            // The licence counts trial minutes for each run: the machine's count is kept.
             GC.Collect();
             GC.WaitForPendingFinalizers();
             if (trialMinutes == null)
