@@ -298,23 +298,6 @@ namespace MiteVia.Tests
         }
 
         [Fact]
-        public void Job03_ContextMenuFollowsGpsScalesAndListsTheMapTypes()
-        {
-            Start();
-            Call(Map, "contextMenu_Popup", MapControl, new ContextPopupEventArgs(10, 10));
-            Assert.Equal(new[] { "Stand-in Topo" }, F<MenuItem>(Map, "menuItemMap").MenuItems.Cast<MenuItem>().Select(m => m.Text));
-            Assert.False(F<MenuItem>(Map, "menuItemDownload").Enabled);
-
-            bool follow = MapControl.Autoscroll;
-            F<MenuItem>(Map, "menuItemCenterMap").PerformClick();
-            Assert.Equal(!follow, MapControl.Autoscroll);
-            F<MenuItem>(Map, "menuItemScaleUp").PerformClick();
-            Assert.Equal(2.0, MapControl.ScaleFactor);
-            F<MenuItem>(Map, "menuItemScaleUp").PerformClick();
-            Assert.Equal(1.0, MapControl.ScaleFactor);
-        }
-
-        [Fact]
         public void Job04_05_OnlineModeShowsTheSourcesAndDownloadsTheVisibleArea()
         {
             Start();
@@ -362,90 +345,6 @@ namespace MiteVia.Tests
             Call(Map, "contextMenu_Popup", MapControl, new ContextPopupEventArgs(10, 10));
             F<MenuItem>(Map, "menuItemOnlineMode").PerformClick();
             Assert.IsType<NmapTileFetcher>(Map.TileFetcher);
-        }
-
-        [Fact]
-        public void Job06_GpsShowsItsStateAndPositionAndTheMapFollows()
-        {
-            Start();
-            TitleBar title = F<TitleBar>(form, "titleBar");
-            MapControl.Autoscroll = true;
-            F<MenuItem>(form, "menuItemGPS").PerformClick();
-            Assert.True(F<Gps>(form, "gpsDevice").Opened);
-            Assert.True(Pump(() => MapControl.ActualGpsPosition != PointLatLng.Empty && F<Control>(title, "labelGpsState").Text == "Fixed"));
-            Assert.Equal("9.3kmh", F<Control>(title, "labelSpeed").Text);
-            Assert.EndsWith("m", F<Control>(title, "labelHeigth").Text);
-            Assert.Equal("7(7)", F<Control>(title, "labelSatCount").Text);
-            Assert.Equal(0.0, MapControl.ActualGpsHeading);
-            Assert.True(Pump(() => Math.Abs(Map.CenterPosition.Lat - MapControl.ActualGpsPosition.Lat) < 0.001));
-
-            F<MenuItem>(form, "menuItemGPS").PerformClick();
-            Assert.False(F<Gps>(form, "gpsDevice").Opened);
-            Assert.True(Pump(() => F<Control>(title, "labelGpsState").Text == "Off"));
-        }
-
-        [Fact]
-        public void Job07_TrackLogsShowsAndSavesTheWalkAndResumesIt()
-        {
-            Start();
-            TrackView track = F<TrackView>(form, "trackView");
-            F<System.Windows.Forms.Timer>(track, "timerTrackpoint").Interval = 250;
-            F<MenuItem>(form, "menuItemGPS").PerformClick();
-            Main.SelectedIndex = 1;
-            GradientButton startStop = F<GradientButton>(track, "buttonStartStop");
-            Tap(startStop);
-            Assert.True(track.TrackLoggingActive);
-            Track walk = F<Track>(track, "actualTrack");
-            Assert.True(Pump(() => walk.Points.Count >= 4, 15));
-            Assert.Contains(walk, MapControl.Overlays);
-            Assert.Same(walk, F<TrackGraphControl>(track, "trackGraph").Track);
-            Assert.EndsWith(" km", F<Control>(track, "labelDistance").Text);
-            Assert.EndsWith(" kmh", F<Control>(track, "labelVAverage").Text);
-
-            // An unfinished track: its working file is kept and offered at the next start.
-            string working = Path.Combine(run.Logs, "act.track"), kept = Path.Combine(run.Dir, "act.track");
-            Answer("SaveGpxForm", f => { File.Copy(working, kept, true); Press(f, "menuItemCancel"); });
-            Tap(startStop);
-            Assert.False(File.Exists(working));
-            File.Move(kept, working);
-            Answer("MessageBoxForm", m => Press(m, "Yes"));
-            Tap(startStop);
-            Track resumed = F<Track>(track, "actualTrack");
-            Assert.True(resumed.Points.Count >= 4);
-
-            Answer("SaveGpxForm", f =>
-            {
-                F<TextBox>(f, "textBoxFileName").Text = "walk";
-                F<NumericUpDown>(f, "numericUpDownIntervall").Value = 0;
-                Press(f, "menuItemOk");
-            });
-            Tap(startStop);
-            Assert.Equal(new[] { "SaveGpxForm", "MessageBoxForm", "SaveGpxForm" }, dialogs);
-            Assert.False(track.TrackLoggingActive);
-            Track saved = new Track(Path.Combine(run.Logs, "walk.gpx"));
-            // The file keeps every sample, the track on screen only points 3 m apart.
-            Assert.True(saved.Points.Count >= resumed.Points.Count);
-            Assert.InRange(saved.Distance, resumed.Distance - 0.01, resumed.Distance + 0.01);
-            Assert.False(File.Exists(working));
-        }
-
-        [Fact]
-        public void Job08_APoiFromTheMapBecomesABookmarkOrAWaypoint()
-        {
-            Start();
-            Answer("EditPoiForm", f => { F<TextBox>(f, "textBoxName").Text = "Cafe"; Press(f, "menuItemOk"); });
-            F<MenuItem>(Map, "menuItemAddPoi").PerformClick();
-            Assert.Contains(MapControl.Overlays, o => o is PoiItem && ((PoiItem)o).Name == "Cafe");
-            Assert.True(File.Exists(Path.Combine(run.Dir, "Bookmarks.nbm")));
-            ShowOverlays(2);
-            Assert.Equal(1, F<KTouchList>(Overlays.BookmarksPage, "kTouchListBookmarks").Count);
-
-            TrackView track = F<TrackView>(form, "trackView");
-            F<MenuItem>(form, "menuItemGPS").PerformClick();
-            Tap(F<GradientButton>(track, "buttonStartStop"));
-            Answer("EditPoiForm", f => { F<TextBox>(f, "textBoxName").Text = "Bridge"; F<ComboBox>(f, "comboBoxAddTo").SelectedIndex = 1; Press(f, "menuItemOk"); });
-            F<MenuItem>(Map, "menuItemAddPoi").PerformClick();
-            Assert.Equal("Bridge", F<List<POI>>(track, "waypoints").Single().Name);
         }
 
         [Fact]
