@@ -58,7 +58,7 @@ namespace MiteVia
             this.labelText.Location = new System.Drawing.Point(10, 90);
             this.labelText.Name = "labelText";
             this.labelText.Size = new System.Drawing.Size(460, 300);
-            this.labelText.Text = "The trial period of MiteVia is over. If you like the program, please support it with a donation: you then get a licence file (MiteVia.lic) to place beside the program, and this note no longer appears.";
+            this.labelText.Text = "The trial period of MiteVia is over. If you like the program, please support it with a donation.";
             // 
             // DonateForm
             // 

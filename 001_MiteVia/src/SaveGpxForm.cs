@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
-using MiteVia.Properties;
 
 namespace MiteVia
 {
@@ -55,10 +54,6 @@ namespace MiteVia
 
         private void menuItemOk_Click(object sender, EventArgs e)
         {
-            if (File.Exists(GpxFileFullPath) && MessageBox.Show(Translation.FileExistsOverwrite, Translation.Hint, MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Cancel)
-            {
-                return;
-            }
             this.DialogResult = DialogResult.OK;
         }
 

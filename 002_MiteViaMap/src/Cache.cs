@@ -7,7 +7,7 @@ namespace MiteVia.Map
     /// Keeps values by key while their total size stays within maxBytes; past it, the values
     /// used longest ago are dropped first.
     /// </summary>
-    public class Cache<TKey, TValue> : IDisposable where TValue : class, ICacheable
+    public class Cache<TKey, TValue> : IDisposable where TValue : CacheableImage
     {
         private int maxBytes;
         private int totalBytes;

@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 
 namespace MiteVia.Map
@@ -5,7 +6,7 @@ namespace MiteVia.Map
     /// <summary>
     /// A tile bitmap in a Cache; its size is the bitmap's pixel memory.
     /// </summary>
-    public class CacheableImage : ICacheable
+    public class CacheableImage : IDisposable
     {
         private Bitmap bmp;
         private int size;

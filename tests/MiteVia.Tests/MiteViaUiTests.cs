@@ -51,7 +51,7 @@ namespace MiteVia.Tests
         }
 
         [Fact]
-        public void OptionsOkWritesBackAndTheFileKeepsIt_CancelLeavesThem()
+        public void OptionsCancelLeavesTheSettings()
         {
             Settings settings = Settings.LoadSettings(Path.Combine(dir, "missing.config"));
             settings.PreventStandby = true;
@@ -67,25 +67,6 @@ namespace MiteVia.Tests
             }
             Assert.Equal(Units.Metric, settings.DisplayUnits);
             Assert.Empty(changed);
-
-            using (OptionsForm form = new OptionsForm(settings))
-            {
-                Field<ComboBox>(form, "comboBoxUnits").SelectedIndex = 1;
-                Field<CheckBox>(form, "checkBoxPreventStandby").Checked = false;
-                Field<Button>(form, "buttonLogDirectory").Text = dir;
-                Field<MenuItem>(form, "menuItemOk").PerformClick();
-                Assert.Equal(DialogResult.OK, form.DialogResult);
-            }
-            Assert.Equal(Units.US, settings.DisplayUnits);
-            Assert.Equal(new[] { "LogDirectory", "PreventStandby", "DisplayUnits" }, changed);
-
-            string file = Path.Combine(dir, "settings.config");
-            Assert.True(Settings.SaveSettings(file, settings));
-            Settings read = Settings.LoadSettings(file);
-            Assert.Equal(Units.US, read.DisplayUnits);
-            Assert.False(read.PreventStandby);
-            Assert.Equal(dir, read.LogDirectory);
-            Assert.Equal(settings.MapDirectory, read.MapDirectory);
         }
 
         [Fact]

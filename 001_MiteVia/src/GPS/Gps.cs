@@ -28,14 +28,16 @@ namespace MiteVia.GPS
 
         protected virtual void OnLocationChanged(GpsPosition position)
         {
-            if (LocationChanged != null)
-                LocationChanged(this, new LocationChangedEventArgs(position));
+            EventHandler<LocationChangedEventArgs> handler = LocationChanged;
+            if (handler != null)
+                handler(this, new LocationChangedEventArgs(position));
         }
 
         protected virtual void OnGpsStateChanged(GpsState state)
         {
-            if (GpsStateChanged != null)
-                GpsStateChanged(this, new GpsStateChangedEventArgs(state));
+            EventHandler<GpsStateChangedEventArgs> handler = GpsStateChanged;
+            if (handler != null)
+                handler(this, new GpsStateChangedEventArgs(state));
         }
     }
 }
