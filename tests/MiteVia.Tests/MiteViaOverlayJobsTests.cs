@@ -9,6 +9,7 @@ using System.Text;
 using System.Windows.Forms;
 using MiteVia.Controls;
 using MiteVia.Map;
+using Microsoft.Win32;
 using UILibrary;
 using Xunit;
 
@@ -17,7 +18,7 @@ namespace MiteVia.Tests
     /// <summary>
     /// Jobs 9 to 11 of the Overlays page (bookmarks, GPX files, offline maps), driven through
     /// MainForm as the program joins it: its folder (settings.config, Bookmarks.nbm) is a
-    /// temporary one, the window is shown as Load leaves it after the licence check.
+    /// temporary one, the window is shown and Load runs the licence check.
     /// </summary>
     [Collection("MiteVia UI")]
     public class MiteViaOverlayJobsTests : IDisposable
@@ -25,6 +26,7 @@ namespace MiteVia.Tests
         private readonly string dir = Path.Combine(Path.GetTempPath(), "mitevia-overlays-" + Guid.NewGuid().ToString("N"));
         private readonly string appPath = MainForm.ApplicationPath;
         private readonly List<MainForm> forms = new List<MainForm>();
+        private readonly object trialMinutes = Registry.CurrentUser.GetValue("SysCount");
 
         public MiteViaOverlayJobsTests()
         {
@@ -44,6 +46,13 @@ namespace MiteVia.Tests
                 form.Dispose();
             }
             MainForm.ApplicationPath = appPath;
+            // The licence counts trial minutes for each run: the machine's count is kept.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            if (trialMinutes == null)
+                Registry.CurrentUser.DeleteValue("SysCount", false);
+            else
+                Registry.CurrentUser.SetValue("SysCount", trialMinutes, RegistryValueKind.DWord);
             SQLiteConnection.ClearAllPools();
             Directory.Delete(dir, true);
         }
@@ -76,14 +85,18 @@ namespace MiteVia.Tests
             throw new MissingMethodException(owner.GetType().Name, name);
         }
 
-        /// <summary>MainForm as Load leaves it once the licence check has passed.</summary>
+        /// <summary>MainForm after its licence check: a DonateForm (trial over) is closed.</summary>
         private MainForm Start()
         {
             MainForm form = new MainForm();
             forms.Add(form);
-            form.Load -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), form, "MainForm_Load");
-            form.GetType().GetMethod("InitMultiViewMain", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+            // Load shows the DonateForm modally, so it comes and goes within Show.
+            Timer donate = new Timer();
+            donate.Interval = 50;
+            donate.Tick += delegate { foreach (DonateForm f in Application.OpenForms.OfType<DonateForm>().ToArray()) f.Close(); };
+            donate.Start();
             form.Show();
+            donate.Dispose();
             Application.DoEvents();
             return form;
         }
