@@ -1,20 +1,16 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using MiteVia.GPS;
 using MiteVia.Map;
 using UILibrary;
-using Microsoft.Win32;
 using Xunit;
+using static MiteVia.Tests.MiteViaTestKit;
 using Timer = System.Windows.Forms.Timer;
 
 namespace MiteVia.Tests
@@ -29,10 +25,9 @@ namespace MiteVia.Tests
     [Collection("MiteVia UI")]
     public class MiteViaGpsTrackJobsTests : IClassFixture<MapLayerFixture>, IDisposable
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "mitevia-jobs-" + Guid.NewGuid().ToString("N"));
-        private readonly string logs;
-        private readonly string programPath = MainForm.ApplicationPath;
-        private readonly object trialMinutes = Registry.CurrentUser.GetValue("SysCount");
+        private readonly ProgramFolder program = new ProgramFolder();
+        private readonly Dialogs dialogs = new Dialogs();
+        private readonly string dir, logs;
         private readonly MainForm form;
         private readonly MapView mapView;
         private readonly MapControl map;
@@ -41,38 +36,41 @@ namespace MiteVia.Tests
         private readonly Gps gps;
         /// <summary>The program's modal dialogs get these answers in turn (a DonateForm is closed).</summary>
         private readonly Queue<Action<Form>> answers = new Queue<Action<Form>>();
-        private readonly Timer dialogTimer = new Timer { Interval = 100 };
 
         public MiteViaGpsTrackJobsTests(MapLayerFixture maps)
         {
-            logs = Path.Combine(dir, "Logs");
-            Directory.CreateDirectory(logs);
+            dir = program.Dir;
+            logs = program.Logs;
             string track = Path.Combine(dir, "walk.txt");
             List<string> fixes = new List<string>();
             for (int i = 0; i < 120; i++)
                 fixes.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture, "48.1 {0:F4} 512 2.5 90 7", 11.55 + i * 0.0003));
             File.WriteAllLines(track, fixes.ToArray());
             Environment.SetEnvironmentVariable("MITEVIA_GPS_TRACK", track);
-            Settings settings = Settings.LoadSettings(Path.Combine(dir, "none"));
-            settings.MapDirectory = maps.Folder;
-            settings.LogDirectory = logs;
-            settings.LastMapZoom = 11;
-            settings.LastMapCenterPosition = MapLayerFixture.Inside;
-            Settings.SaveSettings(Path.Combine(dir, "settings.config"), settings);
-            MainForm.ApplicationPath = dir;
+            program.WriteSettings(s =>
+            {
+                s.MapDirectory = maps.Folder;
+                s.LastMapZoom = 11;
+                s.LastMapCenterPosition = MapLayerFixture.Inside;
+            });
 
-            dialogTimer.Tick += AnswerDialogs;
-            dialogTimer.Start();
+            dialogs.Answer("DonateForm", f => f.Close());
+            dialogs.Answer(f =>
+            {
+                if (f != form && f.Modal && answers.Count > 0)
+                    answers.Dequeue()(f);
+                return false;
+            });
             form = new MainForm();
             form.Show();
-            WaitFor(() => Field<MultiView>(form, "multiViewMain").Pages.Count == 3);
-            mapView = Field<MapView>(form, "mapView");
-            map = Field<MapControl>(mapView, "mapControl");
-            trackView = Field<TrackView>(form, "trackView");
-            titleBar = Field<TitleBar>(form, "titleBar");
-            gps = Field<Gps>(form, "gpsDevice");
+            Pump(() => F<MultiView>(form, "multiViewMain").Pages.Count == 3);
+            mapView = F<MapView>(form, "mapView");
+            map = F<MapControl>(mapView, "mapControl");
+            trackView = F<TrackView>(form, "trackView");
+            titleBar = F<TitleBar>(form, "titleBar");
+            gps = F<Gps>(form, "gpsDevice");
             // Sampled each second instead of every five, to keep the runs short.
-            Field<Timer>(trackView, "timerTrackpoint").Interval = 1000;
+            F<Timer>(trackView, "timerTrackpoint").Interval = 1000;
         }
 
         public void Dispose()
@@ -84,59 +82,16 @@ namespace MiteVia.Tests
             form.Close();
             Application.DoEvents();
             form.Dispose();
-            dialogTimer.Dispose();
-            MainForm.ApplicationPath = programPath;
-            // The licence counts trial minutes for each run: the machine's count is kept.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            if (trialMinutes == null)
-                Registry.CurrentUser.DeleteValue("SysCount", false);
-            else
-                Registry.CurrentUser.SetValue("SysCount", trialMinutes, RegistryValueKind.DWord);
-            Directory.Delete(dir, true);
-        }
-
-        private void AnswerDialogs(object sender, EventArgs e)
-        {
-            foreach (Form dialog in new ArrayList(Application.OpenForms))
-            {
-                if (dialog == form || !dialog.Visible || !dialog.Modal)
-                    continue;
-                if (dialog is DonateForm)
-                    dialog.Close();
-                else if (answers.Count > 0)
-                    answers.Dequeue()(dialog);
-            }
-        }
-
-        private static T Field<T>(object owner, string name)
-        {
-            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
-        }
-
-        private static void Call(object owner, string handler)
-        {
-            owner.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, new object[] { owner, EventArgs.Empty });
-        }
-
-        private static bool WaitFor(Func<bool> done, int seconds = 10)
-        {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!done() && DateTime.Now < end)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-            Application.DoEvents();
-            return done();
+            dialogs.Dispose();
+            program.Dispose();
         }
 
         private void GpsOn()
         {
-            Call(form, "menuItemMenu_Popup");
-            Assert.False(Field<MenuItem>(form, "menuItemGPS").Checked);
-            Field<MenuItem>(form, "menuItemGPS").PerformClick();
-            Assert.True(WaitFor(() => Field<LinkLabel>(titleBar, "labelGpsState").Text == "Fixed"));
+            Call(form, "menuItemMenu_Popup", form, EventArgs.Empty);
+            Assert.False(F<MenuItem>(form, "menuItemGPS").Checked);
+            F<MenuItem>(form, "menuItemGPS").PerformClick();
+            Assert.True(Pump(() => F<LinkLabel>(titleBar, "labelGpsState").Text == "Fixed"));
         }
 
         /// <summary>
@@ -164,7 +119,7 @@ namespace MiteVia.Tests
             {
                 XInput.MoveTo(map.PointToScreen(at).X, map.PointToScreen(at).Y);
                 XInput.Button(3, true);
-                Assert.True(WaitFor(() => popups > 0 && !dismiss.Enabled));
+                Assert.True(Pump(() => popups > 0 && !dismiss.Enabled));
             }
             finally
             {
@@ -177,16 +132,16 @@ namespace MiteVia.Tests
 
         private MenuItem MapMenu(string name)
         {
-            return Field<MenuItem>(mapView, name);
+            return F<MenuItem>(mapView, name);
         }
 
         private static Action<Form> SaveGpx(string name)
         {
             return f =>
             {
-                Field<TextBox>(f, "textBoxFileName").Text = name;
-                Field<NumericUpDown>(f, "numericUpDownIntervall").Value = 0;
-                Field<MenuItem>(f, "menuItemOk").PerformClick();
+                F<TextBox>(f, "textBoxFileName").Text = name;
+                F<NumericUpDown>(f, "numericUpDownIntervall").Value = 0;
+                F<MenuItem>(f, "menuItemOk").PerformClick();
             };
         }
 
@@ -229,7 +184,7 @@ namespace MiteVia.Tests
             // Not following: the centre stays while the fixes move on.
             PointLatLng centre = map.CenterPosition;
             PointLatLng fix = map.ActualGpsPosition;
-            Assert.True(WaitFor(() => map.ActualGpsPosition.Lng > fix.Lng + 0.0005));
+            Assert.True(Pump(() => map.ActualGpsPosition.Lng > fix.Lng + 0.0005));
             Assert.Equal(centre, map.CenterPosition);
 
             HoldOnMap(new Point(100, 100));
@@ -250,48 +205,48 @@ namespace MiteVia.Tests
         {
             GpsOn();
             Assert.True(gps.Opened);
-            Call(form, "menuItemMenu_Popup");
-            Assert.True(Field<MenuItem>(form, "menuItemGPS").Checked);
-            Assert.Equal("512m", Field<TransparentLabel>(titleBar, "labelHeigth").Text);
-            Assert.Equal((2.5 * 1.852).ToString("F1") + "kmh", Field<TransparentLabel>(titleBar, "labelSpeed").Text);
-            Assert.Equal("7(7)", Field<TransparentLabel>(titleBar, "labelSatCount").Text);
+            Call(form, "menuItemMenu_Popup", form, EventArgs.Empty);
+            Assert.True(F<MenuItem>(form, "menuItemGPS").Checked);
+            Assert.Equal("512m", F<TransparentLabel>(titleBar, "labelHeigth").Text);
+            Assert.Equal((2.5 * 1.852).ToString("F1") + "kmh", F<TransparentLabel>(titleBar, "labelSpeed").Text);
+            Assert.Equal("7(7)", F<TransparentLabel>(titleBar, "labelSatCount").Text);
 
             // The marker heads east and the map follows it.
             Assert.Equal(48.1, map.ActualGpsPosition.Lat, 6);
             Assert.Equal(90.0, map.ActualGpsHeading);
             PointLatLng fix = map.ActualGpsPosition;
-            Assert.True(WaitFor(() => map.ActualGpsPosition.Lng > fix.Lng + 0.0005));
-            Assert.True(WaitFor(() => map.CenterPosition == map.ActualGpsPosition));
+            Assert.True(Pump(() => map.ActualGpsPosition.Lng > fix.Lng + 0.0005));
+            Assert.True(Pump(() => map.CenterPosition == map.ActualGpsPosition));
             Assert.True(map.ZoomLevel >= 10);
             Point marker = map.PositionPixelToScreenPixel(map.ActualGpsPositionPixel);
-            Assert.Equal(Color.Blue.ToArgb(), ((Bitmap)Field<Image>(map, "backBuffer")).GetPixel(marker.X + 6, marker.Y).ToArgb());
+            Assert.Equal(Color.Blue.ToArgb(), ((Bitmap)F<Image>(map, "backBuffer")).GetPixel(marker.X + 6, marker.Y).ToArgb());
 
             // A tap on the state in the title bar switches the receiver off.
-            LinkLabel state = Field<LinkLabel>(titleBar, "labelGpsState");
+            LinkLabel state = F<LinkLabel>(titleBar, "labelGpsState");
             XInput.MoveTo(state.PointToScreen(new Point(4, 4)).X, state.PointToScreen(new Point(4, 4)).Y);
             XInput.Button(1, true);
             XInput.Button(1, false);
-            Assert.True(WaitFor(() => !gps.Opened && state.Text == "Off"));
+            Assert.True(Pump(() => !gps.Opened && state.Text == "Off"));
             Assert.Equal(Color.Red, state.BackColor);
-            Assert.True(WaitFor(() => map.ActualGpsPosition == PointLatLng.Empty));
+            Assert.True(Pump(() => map.ActualGpsPosition == PointLatLng.Empty));
         }
 
         [Fact]
         public void Job7_TrackPageLogsShowsAndSavesTheTrack_AndResumesOneCutOff()
         {
             GpsOn();
-            Field<MultiView>(form, "multiViewMain").SelectedIndex = 1;
-            Call(trackView, "buttonStartStop_Click");
+            F<MultiView>(form, "multiViewMain").SelectedIndex = 1;
+            Call(trackView, "buttonStartStop_Click", trackView, EventArgs.Empty);
             Assert.True(trackView.TrackLoggingActive);
-            Track track = Field<Track>(trackView, "actualTrack");
-            Assert.True(WaitFor(() => track.Points.Count >= 3));
+            Track track = F<Track>(trackView, "actualTrack");
+            Assert.True(Pump(() => track.Points.Count >= 3));
 
             Assert.True(track.Distance > 0.04f);
-            Assert.Equal(track.Distance.ToString("F3") + " km", Field<TransparentLabel>(trackView, "labelDistance").Text);
-            Assert.EndsWith(" kmh", Field<TransparentLabel>(trackView, "labelVAverage").Text);
-            Assert.NotEqual("00:00:00", Field<TransparentLabel>(trackView, "labelTrackTime").Text);
+            Assert.Equal(track.Distance.ToString("F3") + " km", F<TransparentLabel>(trackView, "labelDistance").Text);
+            Assert.EndsWith(" kmh", F<TransparentLabel>(trackView, "labelVAverage").Text);
+            Assert.NotEqual("00:00:00", F<TransparentLabel>(trackView, "labelTrackTime").Text);
             Assert.Contains(track, map.Overlays);
-            Assert.Same(track, Field<TrackGraphControl>(trackView, "trackGraph").Track);
+            Assert.Same(track, F<TrackGraphControl>(trackView, "trackGraph").Track);
 
             // What the working file holds when the program is cut off here.
             int points = track.Points.Count;
@@ -299,25 +254,25 @@ namespace MiteVia.Tests
             File.Copy(Path.Combine(logs, "act.track"), Path.Combine(dir, "cut.track"));
 
             answers.Enqueue(SaveGpx("first"));
-            Call(trackView, "buttonStartStop_Click");
+            Call(trackView, "buttonStartStop_Click", trackView, EventArgs.Empty);
             Assert.False(trackView.TrackLoggingActive);
             Assert.False(File.Exists(Path.Combine(logs, "act.track")));
             Assert.True(GpxNodes(Path.Combine(logs, "first.gpx"), "trkpt").Count >= points);
 
             File.Copy(Path.Combine(dir, "cut.track"), Path.Combine(logs, "act.track"));
             answers.Enqueue(f => f.DialogResult = DialogResult.Yes);
-            Call(trackView, "buttonStartStop_Click");
-            Track resumed = Field<Track>(trackView, "actualTrack");
+            Call(trackView, "buttonStartStop_Click", trackView, EventArgs.Empty);
+            Track resumed = F<Track>(trackView, "actualTrack");
             Assert.NotSame(track, resumed);
             Assert.Equal(points, resumed.Points.Count);
             Assert.Equal(distance, resumed.Distance);
-            Assert.Equal(distance.ToString("F3") + " km", Field<TransparentLabel>(trackView, "labelDistance").Text);
+            Assert.Equal(distance.ToString("F3") + " km", F<TransparentLabel>(trackView, "labelDistance").Text);
             Assert.DoesNotContain(track, map.Overlays);
             Assert.Contains(resumed, map.Overlays);
 
-            Assert.True(WaitFor(() => resumed.Points.Count > points + 1));
+            Assert.True(Pump(() => resumed.Points.Count > points + 1));
             answers.Enqueue(SaveGpx("second"));
-            Call(trackView, "buttonStartStop_Click");
+            Call(trackView, "buttonStartStop_Click", trackView, EventArgs.Empty);
             XmlNodeList saved = GpxNodes(Path.Combine(logs, "second.gpx"), "trkpt");
             Assert.True(saved.Count > points + 1);
             Assert.Equal(resumed.Points[0].Location.Lng.ToString(System.Globalization.CultureInfo.InvariantCulture), saved[0].Attributes["lon"].Value);
@@ -331,9 +286,9 @@ namespace MiteVia.Tests
             answers.Enqueue(f =>
             {
                 // No track runs: only bookmarks.
-                Assert.False(Field<ComboBox>(f, "comboBoxAddTo").Enabled);
-                Field<TextBox>(f, "textBoxName").Text = "Bench";
-                Field<MenuItem>(f, "menuItemOk").PerformClick();
+                Assert.False(F<ComboBox>(f, "comboBoxAddTo").Enabled);
+                F<TextBox>(f, "textBoxName").Text = "Bench";
+                F<MenuItem>(f, "menuItemOk").PerformClick();
             });
             MapMenu("menuItemAddPoi").PerformClick();
             Assert.Empty(answers);
@@ -356,24 +311,24 @@ namespace MiteVia.Tests
             }
 
             GpsOn();
-            Call(trackView, "buttonStartStop_Click");
-            Assert.True(WaitFor(() => Field<Track>(trackView, "actualTrack").Points.Count >= 2));
+            Call(trackView, "buttonStartStop_Click", trackView, EventArgs.Empty);
+            Assert.True(Pump(() => F<Track>(trackView, "actualTrack").Points.Count >= 2));
             HoldOnMap(new Point(60, 80));
             answers.Enqueue(f =>
             {
-                Assert.True(Field<ComboBox>(f, "comboBoxAddTo").Enabled);
-                Field<TextBox>(f, "textBoxName").Text = "Gate";
-                Field<ComboBox>(f, "comboBoxAddTo").SelectedIndex = 1;
-                Field<MenuItem>(f, "menuItemOk").PerformClick();
+                Assert.True(F<ComboBox>(f, "comboBoxAddTo").Enabled);
+                F<TextBox>(f, "textBoxName").Text = "Gate";
+                F<ComboBox>(f, "comboBoxAddTo").SelectedIndex = 1;
+                F<MenuItem>(f, "menuItemOk").PerformClick();
             });
             MapMenu("menuItemAddPoi").PerformClick();
             Assert.Empty(answers);
-            POI gate = Assert.Single(Field<List<POI>>(trackView, "waypoints"));
+            POI gate = Assert.Single(F<List<POI>>(trackView, "waypoints"));
             Assert.Equal("Gate", gate.Name);
             Assert.Contains(gate, map.Overlays);
 
             answers.Enqueue(SaveGpx("walk"));
-            Call(trackView, "buttonStartStop_Click");
+            Call(trackView, "buttonStartStop_Click", trackView, EventArgs.Empty);
             XmlNodeList wpt = GpxNodes(Path.Combine(logs, "walk.gpx"), "wpt");
             Assert.Equal(1, wpt.Count);
             Assert.Equal("Gate", wpt[0]["name"].InnerText);
@@ -382,33 +337,6 @@ namespace MiteVia.Tests
                 db.Open();
                 using (SQLiteCommand cmd = new SQLiteCommand("SELECT COUNT(*) FROM Bookmarks", db))
                     Assert.Equal(1L, Convert.ToInt64(cmd.ExecuteScalar()));
-            }
-        }
-
-        /// <summary>Real pointer input through the X server's XTest extension.</summary>
-        private static class XInput
-        {
-            [DllImport("libX11.so.6")]
-            private static extern IntPtr XOpenDisplay(string name);
-            [DllImport("libX11.so.6")]
-            private static extern int XFlush(IntPtr display);
-            [DllImport("libXtst.so.6")]
-            private static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, UIntPtr delay);
-            [DllImport("libXtst.so.6")]
-            private static extern int XTestFakeButtonEvent(IntPtr display, uint button, int isPress, UIntPtr delay);
-
-            private static readonly IntPtr display = XOpenDisplay(null);
-
-            public static void MoveTo(int x, int y)
-            {
-                XTestFakeMotionEvent(display, -1, x, y, UIntPtr.Zero);
-                XFlush(display);
-            }
-
-            public static void Button(int button, bool press)
-            {
-                XTestFakeButtonEvent(display, (uint)button, press ? 1 : 0, UIntPtr.Zero);
-                XFlush(display);
             }
         }
     }

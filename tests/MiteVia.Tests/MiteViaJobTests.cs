@@ -4,98 +4,55 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using MiteVia.Controls;
-using MiteVia.GPS;
 using MiteVia.Map;
 using UILibrary;
 using Xunit;
+using static MiteVia.Tests.MiteViaTestKit;
 
 namespace MiteVia.Tests
 {
     /// <summary>
-    /// A program folder for MainForm (MainForm.ApplicationPath): settings.config with Maps and Logs
-    /// beside it, Maps holding an .nmap of MapLayerFixture.Area at zoom 10 to 12 downloaded from
-    /// the tile-server stand-in (its own process), and the GPS stand-in playing a walk north
+    /// A program folder whose Maps hold an .nmap of MapLayerFixture.Area at zoom 10 to 12
+    /// downloaded from the tile-server stand-in, and the GPS stand-in playing a walk north
     /// through the map.
     /// </summary>
-    public class MiteViaRun : IDisposable
+    public class MiteViaRun : ProgramFolder
     {
         public static readonly PointLatLng Center = MapLayerFixture.Inside;
 
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "mitevia-jobs-" + Guid.NewGuid().ToString("N"));
-        public readonly string Maps, Logs, Sources, Walk;
-        private readonly Process server;
-        private readonly object trialMinutes = Registry.CurrentUser.GetValue("SysCount");
+        public readonly string Sources, Walk, Track;
 
         public MiteViaRun()
         {
-            Maps = Path.Combine(Dir, "Maps");
-            Logs = Path.Combine(Dir, "Logs");
-            Directory.CreateDirectory(Maps);
-            Directory.CreateDirectory(Logs);
-            int port = MapLayerFixture.FreePort();
-            server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TileServer.exe") + "\" " + port + " 16 600") { UseShellExecute = false, RedirectStandardOutput = true });
-            server.StandardOutput.ReadLine();
-            Sources = MapLayerFixture.WriteSources(Dir, port);
-
+            Sources = MapLayerFixture.WriteSources(Dir, StartTileServer());
             OsmTileFetcher fetcher = new OsmTileFetcher(Sources, 5, 3);
             fetcher.Type = fetcher.MapSources[1];
-            List<int> zooms = new List<int> { 10, 11, 12 };
-            int tiles = zooms.Sum(z => MapLayerFixture.Tiles(z).Count);
             Walk = Path.Combine(Maps, "Walk.nmap");
-            Assert.True(MapLayerFixture.Download(fetcher, zooms, Walk, tiles, new List<DownloadProgressEventArgs>()));
-            MapLayerFixture.WaitForTiles(Walk, tiles);
+            Download(fetcher, new List<int> { 10, 11, 12 }, Walk);
 
-            string track = Path.Combine(Dir, "walk.txt");
-            File.WriteAllLines(track, Enumerable.Range(0, 60).Select(i => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F6} 11.550000 {1} 5.0 0.0 7", 48.09 + i * 0.0002, 400 + i)).ToArray());
-            Track = track;
+            Track = Path.Combine(Dir, "walk.txt");
+            File.WriteAllLines(Track, Enumerable.Range(0, 60).Select(i => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F6} 11.550000 {1} 5.0 0.0 7", 48.09 + i * 0.0002, 400 + i)).ToArray());
             // The program folder holds the help page like the one the build ships.
             Directory.CreateDirectory(Path.Combine(Dir, "Help"));
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Help", "MiteViaHelp.htm"), Path.Combine(Dir, "Help", "MiteViaHelp.htm"));
-            MainForm.ApplicationPath = Dir;
         }
-
-        public readonly string Track;
 
         /// <summary>A fresh settings.config: zoom 11 inside the map.</summary>
         public void Reset()
         {
-            Settings settings = Settings.LoadSettings(Path.Combine(Dir, "none"));
-            settings.MapDirectory = Maps;
-            settings.LogDirectory = Logs;
-            settings.LastMapZoom = 11;
-            settings.LastMapCenterPosition = Center;
-            Settings.SaveSettings(Path.Combine(Dir, "settings.config"), settings);
+            WriteSettings(s =>
+            {
+                s.LastMapZoom = 11;
+                s.LastMapCenterPosition = Center;
+            });
             File.Delete(Path.Combine(Dir, "Bookmarks.nbm"));
             foreach (string file in Directory.GetFiles(Logs))
                 File.Delete(file);
             Environment.SetEnvironmentVariable("MITEVIA_GPS_TRACK", Track);
             TrialMinutes(0);
-        }
-
-        /// <summary>The trial minutes LicenseProtector keeps in the registry.</summary>
-        public static void TrialMinutes(int minutes)
-        {
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            Registry.CurrentUser.SetValue("SysCount", minutes, RegistryValueKind.DWord);
-        }
-
-        public void Dispose()
-        {
-            server.Kill();
-            server.WaitForExit();
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            if (trialMinutes == null)
-                Registry.CurrentUser.DeleteValue("SysCount", false);
-            else
-                Registry.CurrentUser.SetValue("SysCount", trialMinutes, RegistryValueKind.DWord);
-            Directory.Delete(Dir, true);
         }
     }
 
@@ -107,78 +64,27 @@ namespace MiteVia.Tests
     public class MiteViaJobTests : IClassFixture<MiteViaRun>, IDisposable
     {
         private readonly MiteViaRun run;
-        private readonly List<string> dialogs = new List<string>();
-        private readonly List<System.Windows.Forms.Timer> timers = new List<System.Windows.Forms.Timer>();
+        private readonly Dialogs answers = new Dialogs();
+        private readonly List<string> dialogs;
         private MainForm form;
 
         public MiteViaJobTests(MiteViaRun run)
         {
             this.run = run;
             run.Reset();
+            dialogs = answers.Seen;
         }
 
         public void Dispose()
         {
             if (form != null && !form.IsDisposed)
             {
-                Answer("SaveGpxForm", f => Press(f, "menuItemCancel"));
+                answers.Answer("SaveGpxForm", f => Press(f, "menuItemCancel"));
                 form.Close();
                 form.Dispose();
             }
-            // Nothing may keep the forms (and their licence checks) alive past the test.
-            timers.ForEach(t => t.Dispose());
+            answers.Dispose();
             form = null;
-        }
-
-        private static T F<T>(object owner, string name)
-        {
-            for (Type t = owner.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo field = t.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-                if (field != null)
-                    return (T)field.GetValue(owner);
-            }
-            throw new MissingFieldException(owner.GetType().Name, name);
-        }
-
-        private static void Call(object owner, string method, params object[] args)
-        {
-            owner.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
-        }
-
-        private static void Tap(Control button)
-        {
-            Call(button, "OnClick", EventArgs.Empty);
-        }
-
-        private static bool Pump(Func<bool> done, double seconds = 10)
-        {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!done() && DateTime.Now < end)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-            return done();
-        }
-
-        /// <summary>Runs the action on the next form of that type name to open (MessageBoxForm for
-        /// message boxes) and notes its name.</summary>
-        private void Answer(string type, Action<Form> action)
-        {
-            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timers.Add(timer);
-            timer.Tick += (s, e) =>
-            {
-                Form open = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == type && f.Visible);
-                if (open != null)
-                {
-                    timer.Stop();
-                    dialogs.Add(type);
-                    action(open);
-                }
-            };
-            timer.Start();
         }
 
         /// <summary>Clicks a menu item field, or a message box button by its text.</summary>
@@ -205,11 +111,10 @@ namespace MiteVia.Tests
 
         private MainForm Start()
         {
-            Answer("DonateForm", f => f.Close());
+            answers.Answer("DonateForm", f => f.Close());
             // A dialog nobody answers is closed after 15 to 30 s, so a failing test does not hang.
             List<Form> seen = new List<Form>();
-            System.Windows.Forms.Timer watchdog = new System.Windows.Forms.Timer { Interval = 15000 };
-            timers.Add(watchdog);
+            System.Windows.Forms.Timer watchdog = answers.Timer(15000);
             watchdog.Tick += (s, e) =>
             {
                 List<Form> open = Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList();
@@ -230,18 +135,7 @@ namespace MiteVia.Tests
         private MultiView Main { get { return F<MultiView>(form, "multiViewMain"); } }
         private MapView Map { get { return F<MapView>(form, "mapView"); } }
         private MapControl MapControl { get { return F<MapControl>(Map, "mapControl"); } }
-        private MultiViewPageOverlays Overlays { get { return F<MultiViewPageOverlays>(form, "overlayView"); } }
         private Settings Settings { get { return F<Settings>(form, "settings"); } }
-
-        /// <summary>Shows the overlays page with its nested page (0 GPX, 1 maps, 2 bookmarks).</summary>
-        private MultiView ShowOverlays(int page)
-        {
-            Main.SelectedIndex = 2;
-            MultiView nested = (MultiView)Overlays.PageControl;
-            nested.SelectedIndex = page;
-            Application.DoEvents();
-            return nested;
-        }
 
         [Fact]
         public void Job01_StartChecksTheTrialAndShowsThePagesWithTheSavedView()
@@ -275,7 +169,7 @@ namespace MiteVia.Tests
             Start();
             string logs2 = Path.Combine(run.Dir, "Logs2");
             Directory.CreateDirectory(logs2);
-            Answer("OptionsForm", f =>
+            answers.Answer("OptionsForm", f =>
             {
                 F<ComboBox>(f, "comboBoxUnits").SelectedIndex = 1;
                 F<CheckBox>(f, "checkBoxPreventStandby").Checked = false;
@@ -327,7 +221,7 @@ namespace MiteVia.Tests
         {
             Start();
             string licence = null;
-            Answer("AboutForm", f => { licence = F<Label>(f, "labelLicense").Text; f.Close(); });
+            answers.Answer("AboutForm", f => { licence = F<Label>(f, "labelLicense").Text; f.Close(); });
             F<MenuItem>(form, "menuItemAbout").PerformClick();
             Assert.Equal("Trial version", licence);
 

@@ -1,77 +1,47 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using MiteVia.Map;
 using UILibrary;
 using Xunit;
+using static MiteVia.Tests.MiteViaTestKit;
 
 namespace MiteVia.Tests
 {
     /// <summary>
-    /// A program folder for MainForm (MainForm.ApplicationPath, restored afterwards) with a Maps
-    /// folder holding two maps of MapLayerFixture.Area from the tile-server stand-in (its own
-    /// process, on a free port): streets at zoom 10 and 11, topo at zoom 11. The stand-in's
-    /// MapSources.xml, pointed at that port, stands beside MiteVia.exe, where MapView reads it
-    /// for online mode; the file it replaces comes back afterwards.
+    /// A program folder whose Maps hold two maps of MapLayerFixture.Area from the tile-server
+    /// stand-in: streets at zoom 10 and 11, topo at zoom 11. The stand-in's MapSources.xml,
+    /// pointed at that port, stands beside MiteVia.exe, where MapView reads it for online mode;
+    /// the file it replaces comes back afterwards.
     /// </summary>
-    public class MiteViaProgramFolder : IDisposable
+    public class MiteViaProgramFolder : ProgramFolder
     {
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "mitevia-program-" + Guid.NewGuid().ToString("N"));
-        public readonly string Maps;
-        private readonly Process server;
-        private readonly string applicationPath = MainForm.ApplicationPath;
         private readonly string sources = Path.Combine(Path.GetDirectoryName(new Uri(typeof(MainForm).Assembly.CodeBase).LocalPath), "MapSources.xml");
         private readonly byte[] sourcesBefore;
 
         public MiteViaProgramFolder()
         {
-            Maps = Path.Combine(Dir, "Maps");
-            Directory.CreateDirectory(Maps);
-            int port = MapLayerFixture.FreePort();
-            server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TileServer.exe") + "\" " + port + " 16 600") { UseShellExecute = false, RedirectStandardOutput = true });
-            server.StandardOutput.ReadLine();
+            int port = StartTileServer();
             sourcesBefore = File.Exists(sources) ? File.ReadAllBytes(sources) : null;
             File.Copy(MapLayerFixture.WriteSources(Dir, port), sources, true);
 
             OsmTileFetcher fetcher = new OsmTileFetcher(sources, 5, 3);
-            int tiles = MapLayerFixture.Tiles(10).Count + MapLayerFixture.Tiles(11).Count;
-            Assert.True(MapLayerFixture.Download(fetcher, new List<int> { 10, 11 }, Path.Combine(Maps, "streets.nmap"), tiles, new List<DownloadProgressEventArgs>()));
-            MapLayerFixture.WaitForTiles(Path.Combine(Maps, "streets.nmap"), tiles);
+            Download(fetcher, new List<int> { 10, 11 }, Path.Combine(Maps, "streets.nmap"));
             fetcher.Type = fetcher.MapSources[1];
-            tiles = MapLayerFixture.Tiles(11).Count;
-            Assert.True(MapLayerFixture.Download(fetcher, new List<int> { 11 }, Path.Combine(Maps, "topo.nmap"), tiles, new List<DownloadProgressEventArgs>()));
-            MapLayerFixture.WaitForTiles(Path.Combine(Maps, "topo.nmap"), tiles);
-            MainForm.ApplicationPath = Dir;
+            Download(fetcher, new List<int> { 11 }, Path.Combine(Maps, "topo.nmap"));
         }
 
-        /// <summary>A settings.config for the next start: the map folder, zoom and centre.</summary>
-        public void WriteSettings(int zoom, PointLatLng centre)
+        public override void Dispose()
         {
-            Settings settings = Settings.LoadSettings(Path.Combine(Dir, "none"));
-            settings.MapDirectory = Maps;
-            settings.LogDirectory = Path.Combine(Dir, "Logs");
-            settings.LastMapZoom = zoom;
-            settings.LastMapCenterPosition = centre;
-            Assert.True(Settings.SaveSettings(Path.Combine(Dir, "settings.config"), settings));
-        }
-
-        public void Dispose()
-        {
-            MainForm.ApplicationPath = applicationPath;
             if (sourcesBefore == null)
                 File.Delete(sources);
             else
                 File.WriteAllBytes(sources, sourcesBefore);
-            server.Kill();
-            server.WaitForExit();
-            Directory.Delete(Dir, true);
+            base.Dispose();
         }
     }
 
@@ -83,7 +53,7 @@ namespace MiteVia.Tests
     public class MiteViaMapJobsTests : IClassFixture<MiteViaProgramFolder>, IDisposable
     {
         private readonly MiteViaProgramFolder program;
-        private readonly List<System.Windows.Forms.Timer> timers = new List<System.Windows.Forms.Timer>();
+        private readonly Dialogs dialogs = new Dialogs();
         private MainForm form;
         private MapView mapView;
         private MapControl map;
@@ -92,7 +62,7 @@ namespace MiteVia.Tests
         {
             this.program = program;
             // A trial that is over shows the DonateForm on start; closing it goes on.
-            Answer("DonateForm", f => f.Close());
+            dialogs.Answer("DonateForm", f => f.Close());
         }
 
         public void Dispose()
@@ -102,71 +72,21 @@ namespace MiteVia.Tests
                 form.Close();
                 form.Dispose();
             }
-            timers.ForEach(t => t.Dispose());
+            dialogs.Dispose();
         }
 
         private void Start(int zoom)
         {
-            program.WriteSettings(zoom, MapLayerFixture.Inside);
+            program.WriteSettings(s =>
+            {
+                s.LastMapZoom = zoom;
+                s.LastMapCenterPosition = MapLayerFixture.Inside;
+            });
             form = new MainForm();
             form.Show();
-            Assert.True(WaitFor(() => F<MultiView>(form, "multiViewMain").Pages.Count == 3));
+            Assert.True(Pump(() => F<MultiView>(form, "multiViewMain").Pages.Count == 3, 20));
             mapView = F<MapView>(form, "mapView");
             map = F<MapControl>(mapView, "mapControl");
-        }
-
-        private static T F<T>(object owner, string name)
-        {
-            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
-        }
-
-        private static void Call(object owner, string method, params object[] args)
-        {
-            for (Type t = owner.GetType(); t != null; t = t.BaseType)
-            {
-                MethodInfo m = t.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
-                if (m != null)
-                {
-                    m.Invoke(owner, args);
-                    return;
-                }
-            }
-            throw new MissingMethodException(owner.GetType().Name, method);
-        }
-
-        private static void Mouse(Control control, string handler, MouseButtons button, int x, int y)
-        {
-            Call(control, handler, new MouseEventArgs(button, 1, x, y, 0));
-        }
-
-        private static bool WaitFor(Func<bool> done, int seconds = 20)
-        {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!done() && DateTime.Now < end)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-            Application.DoEvents();
-            return done();
-        }
-
-        /// <summary>Runs the action once on the next shown form of that type name
-        /// (MessageBoxForm for message boxes).</summary>
-        private void Answer(string type, Action<Form> action)
-        {
-            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timers.Add(timer);
-            timer.Tick += (s, e) =>
-            {
-                Form open = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == type && f.Visible);
-                if (open != null)
-                {
-                    timer.Stop();
-                    action(open);
-                }
-            };
-            timer.Start();
         }
 
         /// <summary>The map's menu as a hold on the map opens it (the menu itself not shown).</summary>
@@ -261,7 +181,7 @@ namespace MiteVia.Tests
             F<MenuItem>(mapView, "menuItemOnlineMode").PerformClick();
             OsmTileFetcher online = Assert.IsType<OsmTileFetcher>(mapView.TileFetcher);
             Assert.Equal(11, map.ZoomLevel);
-            Assert.True(WaitFor(() => ShowsTile("streets")));
+            Assert.True(Pump(() => ShowsTile("streets"), 20));
 
             Assert.True(Menu("menuItemOnlineMode").Checked);
             Assert.True(F<MenuItem>(mapView, "menuItemDownload").Enabled);
@@ -270,7 +190,7 @@ namespace MiteVia.Tests
             Assert.True(types[0].Checked);
             types[1].PerformClick();
             Assert.Equal("Stand-in Topo", online.Type.Name);
-            Assert.True(WaitFor(() => ShowsTile("topo")));
+            Assert.True(Pump(() => ShowsTile("topo"), 20));
 
             // Off again: the maps of the map folder.
             Menu("menuItemOnlineMode").PerformClick();
@@ -287,7 +207,7 @@ namespace MiteVia.Tests
             RectLatLng visible = MapCore.Instance.FromPixelToLatLngRect(map.ViewAreaPixel, 11);
             int[] counts = new int[2];
             bool succeeded = false;
-            Answer("DownloadForm", f =>
+            dialogs.Answer("DownloadForm", f =>
             {
                 CheckList levels = F<CheckList>(f, "checkListZoomLevels");
                 // Zoom 11 (the map's) up to the source's 18.
@@ -301,7 +221,7 @@ namespace MiteVia.Tests
                 }
                 Assert.Equal("0 / " + (counts[0] + counts[1]), F<Label>(f, "labelStatusTotal").Text);
                 F<TextBox>(f, "textBoxMapName").Text = "Visible";
-                Answer("MessageBoxForm", m =>
+                dialogs.Answer("MessageBoxForm", m =>
                 {
                     // The success message has one button; a map with errors asks yes or no.
                     succeeded = m.Controls.OfType<Button>().Count() == 1;

@@ -4,14 +4,13 @@ using System.Data.SQLite;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using MiteVia.Controls;
 using MiteVia.Map;
-using Microsoft.Win32;
 using UILibrary;
 using Xunit;
+using static MiteVia.Tests.MiteViaTestKit;
 
 namespace MiteVia.Tests
 {
@@ -23,20 +22,15 @@ namespace MiteVia.Tests
     [Collection("MiteVia UI")]
     public class MiteViaOverlayJobsTests : IDisposable
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "mitevia-overlays-" + Guid.NewGuid().ToString("N"));
-        private readonly string appPath = MainForm.ApplicationPath;
+        private readonly ProgramFolder program = new ProgramFolder();
+        private readonly Dialogs dialogs = new Dialogs();
+        private readonly string dir;
         private readonly List<MainForm> forms = new List<MainForm>();
-        private readonly object trialMinutes = Registry.CurrentUser.GetValue("SysCount");
 
         public MiteViaOverlayJobsTests()
         {
-            Directory.CreateDirectory(Path.Combine(dir, "Maps"));
-            Directory.CreateDirectory(Path.Combine(dir, "Logs"));
-            Settings settings = Settings.LoadSettings(Path.Combine(dir, "none.config"));
-            settings.MapDirectory = Path.Combine(dir, "Maps");
-            settings.LogDirectory = Path.Combine(dir, "Logs");
-            Settings.SaveSettings(Path.Combine(dir, "settings.config"), settings);
-            MainForm.ApplicationPath = dir;
+            dir = program.Dir;
+            program.WriteSettings();
         }
 
         public void Dispose()
@@ -45,44 +39,8 @@ namespace MiteVia.Tests
             {
                 form.Dispose();
             }
-            MainForm.ApplicationPath = appPath;
-            // The licence counts trial minutes for each run: the machine's count is kept.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            if (trialMinutes == null)
-                Registry.CurrentUser.DeleteValue("SysCount", false);
-            else
-                Registry.CurrentUser.SetValue("SysCount", trialMinutes, RegistryValueKind.DWord);
-            SQLiteConnection.ClearAllPools();
-            Directory.Delete(dir, true);
-        }
-
-        private static object Get(object owner, string name)
-        {
-            for (Type t = owner.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
-                if (f != null)
-                {
-                    return f.GetValue(owner);
-                }
-            }
-            throw new MissingFieldException(owner.GetType().Name, name);
-        }
-
-        private static void Call(object owner, string name, EventArgs e)
-        {
-            for (Type t = owner.GetType(); t != null; t = t.BaseType)
-            {
-                MethodInfo m = t.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly, null, new[] { e.GetType() }, null);
-                if (m != null)
-                {
-                    m.Invoke(owner, new object[] { e });
-                    Application.DoEvents();
-                    return;
-                }
-            }
-            throw new MissingMethodException(owner.GetType().Name, name);
+            dialogs.Dispose();
+            program.Dispose();
         }
 
         /// <summary>MainForm after its licence check: a DonateForm (trial over) is closed.</summary>
@@ -91,12 +49,8 @@ namespace MiteVia.Tests
             MainForm form = new MainForm();
             forms.Add(form);
             // Load shows the DonateForm modally, so it comes and goes within Show.
-            Timer donate = new Timer();
-            donate.Interval = 50;
-            donate.Tick += delegate { foreach (DonateForm f in Application.OpenForms.OfType<DonateForm>().ToArray()) f.Close(); };
-            donate.Start();
+            dialogs.Answer("DonateForm", f => f.Close());
             form.Show();
-            donate.Dispose();
             Application.DoEvents();
             return form;
         }
@@ -104,19 +58,12 @@ namespace MiteVia.Tests
         /// <summary>Opens the Overlays page and, on its nav bar, the page of the given button.</summary>
         private static IMultiViewPage Overlays(MainForm form, int button)
         {
-            MultiView main = (MultiView)Get(form, "multiViewMain");
+            MultiView main = F<MultiView>(form, "multiViewMain");
             main.SelectedIndex = 2;
-            MultiView nested = (MultiView)Get(Get(form, "overlayView"), "multiView");
-            Call(((GradientButton[])Get(nested.NavBar, "buttons"))[button], "OnClick", EventArgs.Empty);
+            MultiView nested = F<MultiView>(F<object>(form, "overlayView"), "multiView");
+            Tap(F<GradientButton[]>(nested.NavBar, "buttons")[button]);
             Assert.Equal(button, nested.SelectedIndex);
             return nested.Pages[button];
-        }
-
-        private static void Tap(KTouchList list, int row)
-        {
-            MouseEventArgs e = new MouseEventArgs(MouseButtons.Left, 1, 10, row * list.ItemHeight + list.ItemHeight / 2, 0);
-            Call(list, "OnMouseDown", e);
-            Call(list, "OnMouseUp", e);
         }
 
         /// <summary>What a held press does: the row under it selected, then the menu's item.</summary>
@@ -127,67 +74,25 @@ namespace MiteVia.Tests
             Application.DoEvents();
         }
 
-        /// <summary>
-        /// Once a form that act accepts is open, act answers it; after 10 s any dialog is closed,
-        /// so a test whose dialog never comes or differs fails instead of hanging.
-        /// </summary>
-        private static void Answer(Func<Form, bool> act)
+        private void AnswerPoi(string name, string lat, string lng)
         {
-            Timer timer = new Timer();
-            timer.Interval = 50;
-            DateTime end = DateTime.Now.AddSeconds(10);
-            timer.Tick += delegate
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
-                {
-                    if (f.Visible && (act(f) || (DateTime.Now > end && f.Modal)))
-                    {
-                        if (DateTime.Now > end)
-                        {
-                            f.Close();
-                        }
-                        timer.Dispose();
-                        return;
-                    }
-                }
-            };
-            timer.Start();
-        }
-
-        private static void AnswerOk(string question)
-        {
-            Answer(f =>
-            {
-                // Mono's message box draws its text itself and keeps it in a field.
-                Button ok = f.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "OK");
-                if (ok == null || !f.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Any(x => (x.GetValue(f) as string ?? "").Contains(question)))
-                {
-                    return false;
-                }
-                ok.PerformClick();
-                return true;
-            });
-        }
-
-        private static void AnswerPoi(string name, string lat, string lng)
-        {
-            Answer(f =>
+            dialogs.Answer(f =>
             {
                 if (!(f is EditPoiForm))
                 {
                     return false;
                 }
-                ((TextBox)Get(f, "textBoxName")).Text = name;
-                ((TextBox)Get(f, "textBoxLat")).Text = lat;
-                ((TextBox)Get(f, "textBoxLng")).Text = lng;
-                ((MenuItem)Get(f, "menuItemOk")).PerformClick();
+                F<TextBox>(f, "textBoxName").Text = name;
+                F<TextBox>(f, "textBoxLat").Text = lat;
+                F<TextBox>(f, "textBoxLng").Text = lng;
+                F<MenuItem>(f, "menuItemOk").PerformClick();
                 return true;
-            });
+            }, 10);
         }
 
         private static List<IOverlay> MapOverlays(MainForm form)
         {
-            return ((MapControl)Get(Get(form, "mapView"), "mapControl")).Overlays ?? new List<IOverlay>();
+            return F<MapControl>(F<object>(form, "mapView"), "mapControl").Overlays ?? new List<IOverlay>();
         }
 
         private List<string> Rows()
@@ -212,19 +117,19 @@ namespace MiteVia.Tests
         public void Job9_BookmarksListToggleGoToMapEditDelete()
         {
             MainForm form = Start();
-            MapView map = (MapView)Get(form, "mapView");
+            MapView map = F<MapView>(form, "mapView");
             KTouchList list = (KTouchList)Overlays(form, 2).PageControl;
             Assert.Equal(0, list.Count);
 
             // Added from the map's context menu: saved, listed, shown on the map.
             AnswerPoi("Cafe", "47.5", "8.5");
-            ((MenuItem)Get(map, "menuItemAddPoi")).PerformClick();
+            F<MenuItem>(map, "menuItemAddPoi").PerformClick();
             Assert.Equal(new[] { "Cafe 47.5 8.5" }, Rows());
             form.Dispose();
 
             // The next start lists it from Bookmarks.nbm, off the map until tapped.
             form = Start();
-            map = (MapView)Get(form, "mapView");
+            map = F<MapView>(form, "mapView");
             list = (KTouchList)Overlays(form, 2).PageControl;
             Assert.Equal(1, list.Count);
             PoiItem cafe = (PoiItem)list[0];
@@ -236,7 +141,7 @@ namespace MiteVia.Tests
             Assert.DoesNotContain(cafe, MapOverlays(form));
 
             Menu(list, 0, "Go to map");
-            Assert.Equal(0, ((MultiView)Get(form, "multiViewMain")).SelectedIndex);
+            Assert.Equal(0, F<MultiView>(form, "multiViewMain").SelectedIndex);
             Assert.Contains(cafe, MapOverlays(form));
             Assert.Equal(47.5, map.CenterPosition.Lat, 6);
             Assert.Equal(8.5, map.CenterPosition.Lng, 6);
@@ -249,7 +154,7 @@ namespace MiteVia.Tests
             Assert.Contains(cafe, MapOverlays(form));
             Assert.Equal(47.25, cafe.Location.Lat, 6);
 
-            AnswerOk("Bridge");
+            dialogs.AnswerOk("Bridge");
             Menu(list, 0, "Delete");
             Assert.Empty(Rows());
             Assert.Equal(0, list.Count);
@@ -271,44 +176,44 @@ namespace MiteVia.Tests
             File.WriteAllText(Path.Combine(dir, "Logs", "notes.txt"), "");
 
             MainForm form = Start();
-            MapView map = (MapView)Get(form, "mapView");
+            MapView map = F<MapView>(form, "mapView");
             IMultiViewPage page = Overlays(form, 0);
             KTouchList list = (KTouchList)page.PageControl;
             Assert.Equal(1, list.Count);
             Assert.Equal("Walk.gpx", ((GpxItem)list[0]).Filename);
 
             Tap(list, 0);
-            GpxFileView view = (GpxFileView)Get(page, "gpxFileView");
+            GpxFileView view = F<GpxFileView>(page, "gpxFileView");
             Assert.True(view.Visible);
-            Assert.StartsWith("Distance: 1.11", ((Label)Get(view, "labelDistance")).Text);
-            Assert.EndsWith(" km", ((Label)Get(view, "labelDistance")).Text);
-            Assert.Equal("Time: 00:10:00", ((Label)Get(view, "labelDuration")).Text);
-            TrackGraphControl graph = (TrackGraphControl)Get(view, "trackGraphControl");
+            Assert.StartsWith("Distance: 1.11", F<Label>(view, "labelDistance").Text);
+            Assert.EndsWith(" km", F<Label>(view, "labelDistance").Text);
+            Assert.Equal("Time: 00:10:00", F<Label>(view, "labelDuration").Text);
+            TrackGraphControl graph = F<TrackGraphControl>(view, "trackGraphControl");
             Assert.True(graph.Visible);
             Assert.Equal(11, graph.Track.Points.Count);
             Assert.Contains(graph.Track, MapOverlays(form));
 
-            KTouchList waypoints = (KTouchList)Get(view, "kTouchListWpt");
-            Call(Get(view, "linkLabelWaypoints"), "OnClick", EventArgs.Empty);
+            KTouchList waypoints = F<KTouchList>(view, "kTouchListWpt");
+            Tap(F<Control>(view, "linkLabelWaypoints"));
             Assert.True(waypoints.Visible);
             Assert.False(graph.Visible);
             Assert.Equal(new[] { "Start", "End" }, Enumerable.Range(0, waypoints.Count).Select(i => ((PoiItem)waypoints[i]).Name));
 
-            Call(Get(view, "gradientButtonMap"), "OnClick", EventArgs.Empty);
-            Assert.Equal(0, ((MultiView)Get(form, "multiViewMain")).SelectedIndex);
+            Tap(F<Control>(view, "gradientButtonMap"));
+            Assert.Equal(0, F<MultiView>(form, "multiViewMain").SelectedIndex);
             Assert.Equal(47.0, map.CenterPosition.Lat, 6);
 
             // A file saved meanwhile is listed on the way back; the open file stays in front.
             File.Copy(Path.Combine(dir, "Logs", "Walk.gpx"), Path.Combine(dir, "Logs", "Saved.gpx"));
-            ((MultiView)Get(form, "multiViewMain")).SelectedIndex = 2;
+            F<MultiView>(form, "multiViewMain").SelectedIndex = 2;
             Assert.Equal(2, list.Count);
             Assert.True(view.Visible);
             Track track = graph.Track;
-            Call(Get(view, "gradientButtonBack"), "OnClick", EventArgs.Empty);
+            Tap(F<Control>(view, "gradientButtonBack"));
             Assert.False(view.Visible);
             Assert.DoesNotContain(track, MapOverlays(form));
 
-            AnswerOk("Walk.gpx");
+            dialogs.AnswerOk("Walk.gpx");
             Menu(list, ((GpxItem)list[0]).Filename == "Walk.gpx" ? 0 : 1, "Delete");
             Assert.Equal("Saved.gpx", ((GpxItem)list[0]).Filename);
             Assert.Equal(1, list.Count);
@@ -336,7 +241,7 @@ namespace MiteVia.Tests
 
                 // In online mode (as the map's menu sets it, here with the stand-in's sources).
                 MainForm form = Start();
-                MapView map = (MapView)Get(form, "mapView");
+                MapView map = F<MapView>(form, "mapView");
                 map.TileFetcher = new OsmTileFetcher(MapLayerFixture.WriteSources(dir, port), 5, 3);
                 KTouchList list = (KTouchList)Overlays(form, 1).PageControl;
                 List<string> names = Enumerable.Range(0, list.Count).Select(i => ((NmapItem)list[i]).MapName).ToList();
@@ -344,7 +249,7 @@ namespace MiteVia.Tests
                 int topo = names.IndexOf("Topo.nmap");
 
                 Menu(list, topo, "Show map");
-                Assert.Equal(0, ((MultiView)Get(form, "multiViewMain")).SelectedIndex);
+                Assert.Equal(0, F<MultiView>(form, "multiViewMain").SelectedIndex);
                 Assert.Equal(10, map.Zoom);
                 NmapInfo shown = ((NmapTileFetcher)map.TileFetcher).ActualMap;
                 Assert.EndsWith("Topo.nmap", shown.Path);
@@ -362,7 +267,7 @@ namespace MiteVia.Tests
                 Call(list.ContextMenu, "OnPopup", EventArgs.Empty);
                 Assert.True(delete.Enabled);
 
-                AnswerOk("Streets.nmap");
+                dialogs.AnswerOk("Streets.nmap");
                 Menu(list, 1 - topo, "Delete");
                 Assert.False(File.Exists(Path.Combine(dir, "Maps", "Streets.nmap")));
                 Assert.Equal(1, list.Count);

@@ -1,20 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+using static MiteVia.Tests.MiteViaTestKit;
 
 namespace MiteVia.Tests
 {
-    /// <summary>
-    /// Windows Forms under Mono want one UI thread at a time: these tests run alone.
-    /// </summary>
-    [CollectionDefinition("MiteVia UI", DisableParallelization = true)]
-    public class MiteViaUiCollection
-    {
-    }
-
     /// <summary>
     /// Settings, the options dialog and the folder dialog: job 12 (options saved to
     /// settings.config) and the paths that reach SQLite raw.
@@ -32,11 +24,6 @@ namespace MiteVia.Tests
         public void Dispose()
         {
             Directory.Delete(dir, true);
-        }
-
-        private static T Field<T>(object owner, string name)
-        {
-            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
         [Fact]
@@ -60,10 +47,10 @@ namespace MiteVia.Tests
 
             using (OptionsForm form = new OptionsForm(settings))
             {
-                Field<ComboBox>(form, "comboBoxUnits").SelectedIndex = 1;
-                Field<CheckBox>(form, "checkBoxPreventStandby").Checked = false;
-                Field<Button>(form, "buttonLogDirectory").Text = dir;
-                Field<MenuItem>(form, "menuItemCancel").PerformClick();
+                F<ComboBox>(form, "comboBoxUnits").SelectedIndex = 1;
+                F<CheckBox>(form, "checkBoxPreventStandby").Checked = false;
+                F<Button>(form, "buttonLogDirectory").Text = dir;
+                F<MenuItem>(form, "menuItemCancel").PerformClick();
             }
             Assert.Equal(Units.Metric, settings.DisplayUnits);
             Assert.Empty(changed);
@@ -78,7 +65,7 @@ namespace MiteVia.Tests
 
             using (FileFolderSelectDialog dialog = new FileFolderSelectDialog(dir))
             {
-                ListBox list = Field<ListBox>(dialog, "listBo");
+                ListBox list = F<ListBox>(dialog, "listBo");
                 Assert.Equal(dir, dialog.SelectedFullPath);
                 Assert.Equal("Maps", ((string)list.Items[list.Items.Count - 1]).Trim());
 

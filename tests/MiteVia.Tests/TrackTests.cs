@@ -211,7 +211,7 @@ namespace MiteVia.Tests
     }
 
     // Needs the stand-ins for the phone's libraries (GetDeviceCaps, GradientFill) and a display.
-    [Collection("X input")]
+    [Collection("MiteVia UI")]
     public class TrackGraphTests
     {
         [Fact]

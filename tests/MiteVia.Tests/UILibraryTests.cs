@@ -1,17 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Runtime.InteropServices;
-using System.Threading;
 using System.Windows.Forms;
 using UILibrary;
 using Xunit;
+using static MiteVia.Tests.MiteViaTestKit;
 
 namespace MiteVia.Tests
 {
     // The controls run on the stand-ins for the phone's libraries (stubs/native): 96 DPI, so
     // sizes given at 192 DPI are halved. Presses are real X input (XTest) on a shown form.
-    [Collection("X input")]
+    [Collection("MiteVia UI")]
     public class UILibraryTests : IDisposable
     {
         private readonly Form form = new Form { StartPosition = FormStartPosition.Manual, Location = new Point(600, 300), ClientSize = new Size(300, 300) };
@@ -29,18 +28,6 @@ namespace MiteVia.Tests
             Pump(() => control.IsHandleCreated && control.Visible);
             control.Refresh();
             return control;
-        }
-
-        private static void Pump(Func<bool> done)
-        {
-            DateTime end = DateTime.Now.AddSeconds(3);
-            do
-            {
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
-            while (!done() && DateTime.Now < end);
-            Application.DoEvents();
         }
 
         private static void AssertColor(Color expected, Color actual)
@@ -273,36 +260,6 @@ namespace MiteVia.Tests
             // Resizing lays out again.
             view.Height = 200;
             Assert.Equal(new Rectangle(0, 40, 240, 160), pages[1].Bounds);
-        }
-
-        /// <summary>
-        /// Real pointer input through the X server's XTest extension.
-        /// </summary>
-        private static class XInput
-        {
-            [DllImport("libX11.so.6")]
-            private static extern IntPtr XOpenDisplay(string name);
-            [DllImport("libX11.so.6")]
-            private static extern int XFlush(IntPtr display);
-            [DllImport("libXtst.so.6")]
-            private static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, UIntPtr delay);
-            [DllImport("libXtst.so.6")]
-            private static extern int XTestFakeButtonEvent(IntPtr display, uint button, int isPress, UIntPtr delay);
-
-            private static readonly IntPtr display = XOpenDisplay(null);
-
-            public static void Move(Control control, int x, int y)
-            {
-                Point p = control.PointToScreen(new Point(x, y));
-                XTestFakeMotionEvent(display, -1, p.X, p.Y, UIntPtr.Zero);
-                XFlush(display);
-            }
-
-            public static void Button(int button, bool press)
-            {
-                XTestFakeButtonEvent(display, (uint)button, press ? 1 : 0, UIntPtr.Zero);
-                XFlush(display);
-            }
         }
     }
 }
