@@ -182,6 +182,12 @@ namespace MiteVia
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                if (gpsDevice != null)
+                    gpsDevice.LocationChanged -= new EventHandler<LocationChangedEventArgs>(Gps_LocationChanged);
+                timerCompass.Dispose();
+            }
             base.Dispose(disposing);
         }
 

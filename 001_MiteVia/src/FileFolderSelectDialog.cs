@@ -92,10 +92,21 @@ namespace MiteVia
             firstSubItemIndex = listBo.Items.Count;
             string[] folderPath;
 
-            foreach (string dirPath in Directory.GetDirectories(selectedFullPath))
+            try
             {
-                folderPath = dirPath.Split(Path.DirectorySeparatorChar);
-                listBo.Items.Add(currentPath + folderPath[folderPath.Length - 1]);
+                foreach (string dirPath in Directory.GetDirectories(selectedFullPath))
+                {
+                    folderPath = dirPath.Split(Path.DirectorySeparatorChar);
+                    listBo.Items.Add(currentPath + folderPath[folderPath.Length - 1]);
+                }
+            }
+            catch (UnauthorizedAccessException)
+            {
+                // A folder that cannot be read is listed without subfolders.
+            }
+            catch (IOException)
+            {
+                // So is one that was removed, such as a storage card taken out.
             }
             // Selects the deepest path entry, because the root sits at index 0.
             listBo.SelectedIndex = pathArray.Count;

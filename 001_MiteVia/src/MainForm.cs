@@ -279,6 +279,7 @@ namespace MiteVia
                 Settings.SaveSettings(configFile, settings);
                 this.Invalidate();
             }
+            oForm.Dispose();
         }
 
         void settings_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)

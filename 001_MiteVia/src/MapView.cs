@@ -577,6 +577,7 @@ namespace MiteVia
             // enabled only in online mode.
             DownloadForm form = new DownloadForm(Singleton<MapCore>.Instance.FromPixelToLatLngRect(mapControl.ViewAreaPixel, mapControl.ZoomLevel), mapControl.ZoomLevel, mapControl.TileFetcher as OsmTileFetcher, settings.MapDirectory);
             form.ShowDialog();
+            form.Dispose();
         }
 
         #region IMultiViewPage Members
@@ -630,6 +631,7 @@ namespace MiteVia
                 {
                     (parentMultiView.Pages[2] as MultiViewPageOverlays).BookmarksPage.AddBookmark(newBookmark);
                     AddMapOverlay(newBookmark);
+                    form.Dispose();
                     return;
                 }
                 else if (form.AddToSelection == 1)
@@ -637,6 +639,7 @@ namespace MiteVia
                     (parentMultiView.Pages[1] as TrackView).AddWaypoint(newBookmark);
                 }
             }
+            form.Dispose();
         }
 
         /// <summary>

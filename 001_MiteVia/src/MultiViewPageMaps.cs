@@ -102,6 +102,8 @@ namespace MiteVia
 				else
 					this.menuItemDelete.Enabled = true;
 			}
+			else
+				this.menuItemDelete.Enabled = true;
 		}
 
 		private void kTouchListMaps_BeforeContextPopup(object sender, ContextPopupEventArgs e)

@@ -77,6 +77,7 @@ namespace MiteVia
                 if (d.ShowDialog() == DialogResult.OK) {
                     button.Text = d.SelectedFullPath;
                 }
+                d.Dispose();
             }
         }
 

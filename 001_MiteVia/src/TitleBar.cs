@@ -223,6 +223,11 @@ namespace MiteVia
             {
                 components.Dispose();
             }
+            if (disposing && (gpsDevice != null))
+            {
+                gpsDevice.LocationChanged -= Gps_LocationChanged;
+                gpsDevice.GpsStateChanged -= Gps_StateChanged;
+            }
             base.Dispose(disposing);
         }
 

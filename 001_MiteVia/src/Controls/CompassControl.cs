@@ -220,6 +220,18 @@ namespace MiteVia.Controls
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                if (backBufferGfx != null)
+                    backBufferGfx.Dispose();
+                if (backBuffer != null)
+                    backBuffer.Dispose();
+                if (compassBG != null)
+                    compassBG.Dispose();
+                redBrush.Dispose();
+                blueBrush.Dispose();
+                contourPen.Dispose();
+            }
             base.Dispose(disposing);
         }
 

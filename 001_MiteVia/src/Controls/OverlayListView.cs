@@ -32,11 +32,17 @@ namespace MiteVia.Controls
         {
             if (index == this.SelectedIndex)
             {
-                g.FillRectangle(new SolidBrush(Color.Silver), itemArea);
+                using (SolidBrush brush = new SolidBrush(Color.Silver))
+                {
+                    g.FillRectangle(brush, itemArea);
+                }
             }
             else
             {
-                g.FillRectangle(new SolidBrush(Color.LightSteelBlue), itemArea);
+                using (SolidBrush brush = new SolidBrush(Color.LightSteelBlue))
+                {
+                    g.FillRectangle(brush, itemArea);
+                }
             }
             GpxItem item = this.Items[index] as GpxItem;
             if (item != null)
@@ -60,13 +66,16 @@ namespace MiteVia.Controls
                 {
                     g.DrawImage(pinImgGrey, destRect, 0, 0, pinImgRed.Width, pinImgRed.Height, GraphicsUnit.Pixel, imageAttributes);
                 }
+                imageAttributes.Dispose();
             }
         }
 
         Color BackgroundImageColor(Image image)
         {
-            Bitmap bitmap = new Bitmap(image);
-            return bitmap.GetPixel(0, 0);
+            using (Bitmap bitmap = new Bitmap(image))
+            {
+                return bitmap.GetPixel(0, 0);
+            }
         }
 
         /// <summary>
