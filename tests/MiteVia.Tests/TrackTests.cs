@@ -240,6 +240,21 @@ namespace MiteVia.Tests
                 Assert.Equal(Color.White.ToArgb(), back.GetPixel(104, 100).ToArgb());
                 Color flank = back.GetPixel(54, 54);
                 Assert.True(flank.B > 200 && flank.R < 80, flank.ToString());
+
+                // A flat track is a line at half height; a track that never moves, one at the left.
+                Track flat = new Track();
+                flat.AddTrackPoint(new Trackpoint(48.0, 11.0, TimeSpan.Zero, 500f), 0f);
+                flat.AddTrackPoint(new Trackpoint(48.0, 11.01, TimeSpan.Zero, 500f), 0f);
+                Track still = new Track();
+                still.AddTrackPoint(new Trackpoint(48.0, 11.0, TimeSpan.Zero, 0f), 0f);
+                still.AddTrackPoint(new Trackpoint(48.0, 11.0, TimeSpan.Zero, 100f), 0f);
+                foreach (Track t in new[] { flat, still })
+                {
+                    graph.Track = t;
+                    graph.Refresh();
+                    Color line = back.GetPixel(t == flat ? 104 : 4, 54);
+                    Assert.True(line.B > 200 && line.R < 80, line.ToString());
+                }
             }
         }
 

@@ -160,10 +160,10 @@ namespace MiteVia.Map
                 {
                     // For example, on a 108 px wide control, a point halfway along the track lands
                     // at x = 0.5 * 100 + 4 = 54.
-                    x = (int)(point.Distance / track.Distance * (Width - 8)) + 4;
-                    // When max and min altitude are equal, this divides by zero. The float result
-                    // is NaN or infinity, so the y value is undefined.
-                    y = (int)((track.MaxAltitude - point.Altitude) / (track.MaxAltitude - track.MinAltitude) * (Height - 8)) + 4;
+                    // A track of zero length stays at the left edge.
+                    x = track.Distance > 0 ? (int)(point.Distance / track.Distance * (Width - 8)) + 4 : 4;
+                    // When max and min altitude are equal, the flat profile is drawn at half height.
+                    y = track.MaxAltitude > track.MinAltitude ? (int)((track.MaxAltitude - point.Altitude) / (track.MaxAltitude - track.MinAltitude) * (Height - 8)) + 4 : Height / 2;
 
                     points.Add(new Point(x, y));
                 }
@@ -180,22 +180,24 @@ namespace MiteVia.Map
         /// </summary>
         private void DrawBackground(Graphics gr)
         {
+            SolidBrush bandBrush = new SolidBrush(StartColor);
+
             if (startOffsetValue > 0)
             {
                 if (fillDirectionValue == GradientFill.FillDirection.LeftToRight)
                 {
 
                     if (roundCorners)
-                        gr.FillRectangle(new SolidBrush(StartColor), 1, 1, (int)(startOffsetValue * (float)Width), Height - 2);
+                        gr.FillRectangle(bandBrush, 1, 1, (int)(startOffsetValue * (float)Width), Height - 2);
                     else
-                        gr.FillRectangle(new SolidBrush(StartColor), 0, 0, (int)(startOffsetValue * (float)Width), Height);
+                        gr.FillRectangle(bandBrush, 0, 0, (int)(startOffsetValue * (float)Width), Height);
                 }
                 else
                 {
                     if (roundCorners)
-                        gr.FillRectangle(new SolidBrush(StartColor), 1, 1, Width - 2, (int)(startOffsetValue * (float)Height));
+                        gr.FillRectangle(bandBrush, 1, 1, Width - 2, (int)(startOffsetValue * (float)Height));
                     else
-                        gr.FillRectangle(new SolidBrush(StartColor), 0, 0, Width, (int)(startOffsetValue * (float)Height));
+                        gr.FillRectangle(bandBrush, 0, 0, Width, (int)(startOffsetValue * (float)Height));
                 }
             }
 
@@ -240,19 +242,20 @@ namespace MiteVia.Map
 
             if (endOffsetValue > 0)
             {
+                bandBrush.Color = EndColor;
                 if (fillDirectionValue == GradientFill.FillDirection.LeftToRight)
                 {
                     if (roundCorners)
-                        gr.FillRectangle(new SolidBrush(EndColor), brushRect.X + brushRect.Width, 1, (int)(endOffsetValue * (float)Width), Height - 2);
+                        gr.FillRectangle(bandBrush, brushRect.X + brushRect.Width, 1, (int)(endOffsetValue * (float)Width), Height - 2);
                     else
-                        gr.FillRectangle(new SolidBrush(EndColor), brushRect.X + brushRect.Width, 0, (int)(endOffsetValue * (float)Width), Height);
+                        gr.FillRectangle(bandBrush, brushRect.X + brushRect.Width, 0, (int)(endOffsetValue * (float)Width), Height);
                 }
                 else
                 {
                     if (roundCorners)
-                        gr.FillRectangle(new SolidBrush(EndColor), 1, brushRect.Y + brushRect.Height, Width - 2, (int)(endOffsetValue * (float)Height) - 1);
+                        gr.FillRectangle(bandBrush, 1, brushRect.Y + brushRect.Height, Width - 2, (int)(endOffsetValue * (float)Height) - 1);
                     else
-                        gr.FillRectangle(new SolidBrush(EndColor), 0, brushRect.Y + brushRect.Height, Width, (int)(endOffsetValue * (float)Height));
+                        gr.FillRectangle(bandBrush, 0, brushRect.Y + brushRect.Height, Width, (int)(endOffsetValue * (float)Height));
                 }
             }
 
@@ -280,6 +283,7 @@ namespace MiteVia.Map
 
                 gr.DrawRectangle(boarderPen, brushRect);
             }
+            bandBrush.Dispose();
         }
         #endregion
 
