@@ -157,6 +157,17 @@ namespace MiteVia.Tests
         }
 
         [Fact]
+        public void WayPointsLetGoOfTheFile()
+        {
+            // A waypoint without its latitude fails the read; the file can be written again after.
+            string gpx = Write("broken.gpx", "<gpx><wpt lon=\"2\"/></gpx>");
+            Assert.ThrowsAny<Exception>(() => new WayPoints(gpx));
+            File.WriteAllText(gpx, "<gpx><wpt lat=\"1\" lon=\"2\"/></gpx>");
+            Assert.Single(new WayPoints(gpx).Points);
+            File.WriteAllText(gpx, "<gpx/>");
+        }
+
+        [Fact]
         public void AddTrackPointKeepsAMinimumDistance()
         {
             Track track = new Track();

@@ -29,52 +29,54 @@ namespace MiteVia.Map {
         public WayPoints(string gpxFile) {
             points = new List<PoiItem>();
 
-            XmlTextReader reader = new XmlTextReader(gpxFile);
-            // With no resolver, external DTDs or entities that the file refers to are not fetched.
-            reader.XmlResolver = null;
-            // Without whitespace nodes, Skip moves straight from one wpt to the next sibling
-            // element.
-            reader.WhitespaceHandling = WhitespaceHandling.None;
+            using (XmlTextReader reader = new XmlTextReader(gpxFile)) {
+                // With no resolver, external DTDs or entities that the file refers to are not
+                // fetched.
+                reader.XmlResolver = null;
+                // Without whitespace nodes, Skip moves straight from one wpt to the next sibling
+                // element.
+                reader.WhitespaceHandling = WhitespaceHandling.None;
 
-            reader.MoveToContent();
+                reader.MoveToContent();
 
-            if (reader.ReadToFollowing("wpt")) {
-                // Waypoints must be consecutive siblings. The first following element with another
-                // name ends the loop.
-                while (reader.Name.Equals("wpt")) {
-                    // Invariant culture is used because GPX has a decimal point. A missing lat or
-                    // lon attribute throws.
-                    double lat = double.Parse(reader.GetAttribute("lat"), NumberFormatInfo.InvariantInfo);
-                    double lon = double.Parse(reader.GetAttribute("lon"), NumberFormatInfo.InvariantInfo);
+                if (reader.ReadToFollowing("wpt")) {
+                    // Waypoints must be consecutive siblings. The first following element with
+                    // another name ends the loop.
+                    while (reader.Name.Equals("wpt")) {
+                        // Invariant culture is used because GPX has a decimal point. A missing lat
+                        // or lon attribute throws.
+                        double lat = double.Parse(reader.GetAttribute("lat"), NumberFormatInfo.InvariantInfo);
+                        double lon = double.Parse(reader.GetAttribute("lon"), NumberFormatInfo.InvariantInfo);
 
-                    // These defaults stay when the waypoint has no ele, name or cmt child.
-                    float altitude = 0f;
-                    string name = "";
-                    string cmt = "";
+                        // These defaults stay when the waypoint has no ele, name or cmt child.
+                        float altitude = 0f;
+                        string name = "";
+                        string cmt = "";
 
-                    if (!reader.IsEmptyElement) {
-                        do {
-                            reader.Read();
-                            // The checks are not exclusive. ReadElementContentAs moves past the
-                            // element, so the next check looks at the following node in the same
-                            // pass.
-                            if (reader.Name.Equals("ele")) {
-                                altitude = reader.ReadElementContentAsFloat();
-                            }
-                            if (reader.Name.Equals("name")) {
-                                name = reader.ReadElementContentAsString();
-                            }
-                            if (reader.Name.Equals("cmt")) {
-                                cmt = reader.ReadElementContentAsString();
-                            }
-                            if (reader.Name.Equals("wpt") && reader.NodeType == XmlNodeType.EndElement) {
-                                break;
-                            }
-                        } while (!reader.EOF);
+                        if (!reader.IsEmptyElement) {
+                            do {
+                                reader.Read();
+                                // The checks are not exclusive. ReadElementContentAs moves past
+                                // the element, so the next check looks at the following node in
+                                // the same pass.
+                                if (reader.Name.Equals("ele")) {
+                                    altitude = reader.ReadElementContentAsFloat();
+                                }
+                                if (reader.Name.Equals("name")) {
+                                    name = reader.ReadElementContentAsString();
+                                }
+                                if (reader.Name.Equals("cmt")) {
+                                    cmt = reader.ReadElementContentAsString();
+                                }
+                                if (reader.Name.Equals("wpt") && reader.NodeType == XmlNodeType.EndElement) {
+                                    break;
+                                }
+                            } while (!reader.EOF);
+                        }
+                        points.Add(new PoiItem(lat, lon, altitude, name, cmt));
+                        // Moves past the current wpt onto the next sibling.
+                        reader.Skip();
                     }
-                    points.Add(new PoiItem(lat, lon, altitude, name, cmt));
-                    // Moves past the current wpt onto the next sibling.
-                    reader.Skip();
                 }
             }
         }
