@@ -153,7 +153,10 @@ namespace MiteVia.Tests
         public void GpxItemRejectsOtherFiles()
         {
             Assert.False(new GpxItem(Write("a.gpx", "not xml at all")).ParseGpxContent());
-            Assert.False(new GpxItem(Write("b.gpx", "<gpx version=\"1.1\"><metadata/></gpx>")).ParseGpxContent());
+            GpxItem empty = new GpxItem(Write("b.gpx", "<gpx version=\"1.1\"><metadata/></gpx>"));
+            Assert.False(empty.ParseGpxContent());
+            // Asked again, the answer stays the same.
+            Assert.False(empty.ParseGpxContent());
         }
 
         [Fact]

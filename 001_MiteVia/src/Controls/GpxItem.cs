@@ -53,7 +53,7 @@ namespace MiteVia.Controls
 
         /// <summary>
         /// Counts stay zero until a parse runs; a failed parse part-way can leave partial counts
-        /// behind.
+        /// behind until the next parse.
         /// </summary>
         private int wptCount = 0;
         bool contentParsed = false;
@@ -90,13 +90,16 @@ namespace MiteVia.Controls
         public bool ParseGpxContent()
         {
             // A successful parse is cached, so later calls never reread the file even if it
-            // changed.
+            // changed, and give the same answer.
             if( contentParsed )
-                return true;
+                return ( wptCount > 0 || rteCount > 0 || trkCount > 0 );
 
+            // A parse that failed part-way is counted again from zero.
+            wptCount = rteCount = trkCount = 0;
+            XmlTextReader xr = null;
             try
             {
-                XmlTextReader xr = new XmlTextReader(this.fullpath);
+                xr = new XmlTextReader(this.fullpath);
 
                 // No resolver, so external DTDs or entities are never fetched while reading.
                 xr.XmlResolver = null;
@@ -132,10 +135,6 @@ namespace MiteVia.Controls
                 }
                 while (!xr.EOF);
 
-                // On an exception the reader is left open, because Close is only reached on
-                // success.
-                xr.Close();
-
                 contentParsed = true;
 
                 return ( wptCount > 0 || rteCount > 0 || trkCount > 0 );
@@ -143,6 +142,11 @@ namespace MiteVia.Controls
             catch
             {
                 return false;
+            }
+            finally
+            {
+                if (xr != null)
+                    xr.Close();
             }
         }
 
