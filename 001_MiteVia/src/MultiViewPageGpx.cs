@@ -90,10 +90,16 @@ namespace MiteVia
             GpxItem item = kTouchListGpx.SelectedItem as GpxItem;
             if (item != null && MessageBox.Show(item.Filename + Translation.DeleteAreYouSure, "", MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.OK)
             {
-                // The item is removed from the list before the file is deleted, so it is gone from
-                // the list even if File.Delete throws.
-                kTouchListGpx.RemoveItem(item);
-                File.Delete(item.Fullpath);
+                // The file is deleted before the item is removed, so a file that cannot be deleted
+                // stays in the list.
+                try
+                {
+                    File.Delete(item.Fullpath);
+                    kTouchListGpx.RemoveItem(item);
+                }
+                catch
+                {
+                }
             }
         }
 
