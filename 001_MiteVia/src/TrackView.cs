@@ -40,9 +40,10 @@ namespace MiteVia
 		private Gps gpsDevice;
 		/// <summary>
 		/// Written by the LocationChanged handler and read by the timer tick. Both sides lock on
-		/// the current position object.
+		/// positionLock.
 		/// </summary>
 		private GpsPosition lastPosition;
+		private object positionLock = new object();
 		private bool gpsFixed;
 		/// <summary>
 		/// Handle returned by SetPowerRequirement in StartLogging. StopLogging releases it.
@@ -221,8 +222,8 @@ namespace MiteVia
 		{
 			if(this.lastPosition != null)
 			{
-				// The first fix has no object to lock on, so it is stored without a lock.
-				lock(this.lastPosition)
+				// The first fix is stored without a lock; until then the tick skips the null position.
+				lock(this.positionLock)
 				{
 					this.lastPosition = e.Position;
 				}
@@ -243,7 +244,7 @@ namespace MiteVia
 				// the save dialog.
 				this.gpsFixed = false;
 				if(this.TrackLoggingActive)
-					this.StopLogging();
+					this.buttonStartStop_Click(this, EventArgs.Empty);
 			}
 			else
 				this.gpsFixed = false;
@@ -356,7 +357,7 @@ namespace MiteVia
 
 			if(lastPosition != null && gpsFixed)
 			{
-				lock(this.lastPosition)
+				lock(this.positionLock)
 				{
 					// A point needs latitude, longitude and at least one altitude. Sea-level
 					// altitude is preferred over ellipsoid altitude.
