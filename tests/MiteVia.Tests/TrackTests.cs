@@ -78,6 +78,12 @@ namespace MiteVia.Tests
         {
             TrackFileWriter writer = Log(1);
             Assert.Null(writer.StartAppend());
+
+            // Cut off before its first point, the log is still empty on disk: a new one starts.
+            File.WriteAllText(writer.File, "");
+            Assert.Null(writer.StartAppend());
+            writer.Start();
+            writer.Stop();
         }
 
         [Fact]

@@ -54,7 +54,14 @@ namespace MiteVia.Map {
             // MakeTrack read the records and the writer append after them on the same stream.
             this.stream = new FileStream(this.file, FileMode.Open, FileAccess.ReadWrite);
             this.writer = new BinaryWriter(this.stream);
-            Track track = MakeTrack();
+            Track track;
+            try {
+                track = MakeTrack();
+            }
+            catch {
+                // A file shorter than the header, or with a broken header date, cannot be resumed.
+                track = null;
+            }
             // Fewer than two readable points counts as a failed resume, and the file is closed
             // again.
             if (track == null) {
@@ -68,12 +75,14 @@ namespace MiteVia.Map {
         private void WriteHeader() {
             // The header is six UInt16 values in UTC, from year to second, 12 bytes in all.
             // MakeTrack and MakeGpx read them back in this order.
-            writer.Write((UInt16)DateTime.UtcNow.Year);
-            writer.Write((UInt16)DateTime.UtcNow.Month);
-            writer.Write((UInt16)DateTime.UtcNow.Day);
-            writer.Write((UInt16)DateTime.UtcNow.Hour);
-            writer.Write((UInt16)DateTime.UtcNow.Minute);
-            writer.Write((UInt16)DateTime.UtcNow.Second);
+            // The clock is read once, so all six come from the same moment.
+            DateTime now = DateTime.UtcNow;
+            writer.Write((UInt16)now.Year);
+            writer.Write((UInt16)now.Month);
+            writer.Write((UInt16)now.Day);
+            writer.Write((UInt16)now.Hour);
+            writer.Write((UInt16)now.Minute);
+            writer.Write((UInt16)now.Second);
         }
 
         /// <summary>
@@ -155,86 +164,83 @@ namespace MiteVia.Map {
         public void MakeGpx(string gpxFile, int intervall, List<POI> waypoints) {
             // This opens the track file separately from the logging stream and reads the header
             // from offset 0.
-            FileStream stream = new FileStream(this.file, FileMode.Open);
-            BinaryReader reader = new BinaryReader(stream);
-            XmlTextWriter writer = new XmlTextWriter(gpxFile, Encoding.UTF8);
-            writer.Formatting = System.Xml.Formatting.Indented;
+            using (FileStream stream = new FileStream(this.file, FileMode.Open))
+            using (BinaryReader reader = new BinaryReader(stream))
+            using (XmlTextWriter writer = new XmlTextWriter(gpxFile, Encoding.UTF8)) {
+                writer.Formatting = System.Xml.Formatting.Indented;
 
-            int year = (int)reader.ReadUInt16();
-            int month = (int)reader.ReadUInt16();
-            int day = (int)reader.ReadUInt16();
-            int hour = (int)reader.ReadUInt16();
-            int minute = (int)reader.ReadUInt16();
-            int second = (int)reader.ReadUInt16();
-            DateTime startTime = new DateTime(year, month, day, hour, minute, second);
+                int year = (int)reader.ReadUInt16();
+                int month = (int)reader.ReadUInt16();
+                int day = (int)reader.ReadUInt16();
+                int hour = (int)reader.ReadUInt16();
+                int minute = (int)reader.ReadUInt16();
+                int second = (int)reader.ReadUInt16();
+                DateTime startTime = new DateTime(year, month, day, hour, minute, second);
 
-            writer.WriteStartDocument();
-            writer.WriteStartElement("gpx");
-            writer.WriteAttributeString("version", "1.1");
-            writer.WriteAttributeString("creator", "MiteVia");
-            writer.WriteAttributeString("xmlns:xsi", "http://www.w3.org/2001/XMLSchema-instance");
-            writer.WriteAttributeString("xmlns", "http://www.topografix.com/GPX/1/0");
+                writer.WriteStartDocument();
+                writer.WriteStartElement("gpx");
+                writer.WriteAttributeString("version", "1.0");
+                writer.WriteAttributeString("creator", "MiteVia");
+                writer.WriteAttributeString("xmlns:xsi", "http://www.w3.org/2001/XMLSchema-instance");
+                writer.WriteAttributeString("xmlns", "http://www.topografix.com/GPX/1/0");
 
-            if (waypoints != null) {
-                foreach (POI poi in waypoints) {
-                    writer.WriteStartElement("wpt");
-                    // Replace turns a decimal comma from the current culture into the point that
-                    // GPX needs.
-                    writer.WriteAttributeString("lat", poi.Location.Lat.ToString().Replace(',', '.'));
-                    writer.WriteAttributeString("lon", poi.Location.Lng.ToString().Replace(',', '.'));
-                    writer.WriteElementString("name", poi.Name);
-                    writer.WriteElementString("cmt", poi.Comment);
-                    writer.WriteEndElement();
+                if (waypoints != null) {
+                    foreach (POI poi in waypoints) {
+                        writer.WriteStartElement("wpt");
+                        // Replace turns a decimal comma from the current culture into the point
+                        // that GPX needs.
+                        writer.WriteAttributeString("lat", poi.Location.Lat.ToString().Replace(',', '.'));
+                        writer.WriteAttributeString("lon", poi.Location.Lng.ToString().Replace(',', '.'));
+                        writer.WriteElementString("name", poi.Name);
+                        writer.WriteElementString("cmt", poi.Comment);
+                        writer.WriteEndElement();
+                    }
                 }
-            }
 
-            writer.WriteStartElement("trk");
+                writer.WriteStartElement("trk");
 
-            writer.WriteElementString("name", Path.GetFileNameWithoutExtension(gpxFile));
-            writer.WriteElementString("desc", startTime.ToString());
+                writer.WriteElementString("name", Path.GetFileNameWithoutExtension(gpxFile));
+                writer.WriteElementString("desc", startTime.ToString());
 
-            writer.WriteStartElement("trkseg");
+                writer.WriteStartElement("trkseg");
 
-            uint lastSeconds = 0;
+                uint lastSeconds = 0;
 
-            //Merke den letzten vollen Eintrag, falls ein Ãœberbleibsel dahinter steht
-            long length = stream.Length;
-            if ((stream.Length - 12) % 24 != 0) {
-                length = 12 + 24 * ((stream.Length - 12) / 24);
-            }
-
-            while (stream.Position < length) {
-                uint secondsFromStart = reader.ReadUInt32();
-                PointLatLng loc = new PointLatLng(reader.ReadDouble(), reader.ReadDouble());
-                float alt = reader.ReadSingle();
-                // A point is written only when at least intervall seconds have passed since the
-                // last written one, counting from 0. Example: with intervall 10 and records at 0,
-                // 4, 10, 13 and 21 seconds, only 10 and 21 are written. With 0, every record is
-                // written.
-                if (secondsFromStart - lastSeconds >= intervall) {
-                    lastSeconds = secondsFromStart;
-                    DateTime time = startTime.AddSeconds(secondsFromStart);
-                    string TimeString = time.ToString("s", CultureInfo.InvariantCulture);
-                    // The header time is UTC, so the sortable "s" format gets a Z suffix.
-                    TimeString += "Z";
-
-                    writer.WriteStartElement("trkpt");
-                    writer.WriteAttributeString("lat", loc.Lat.ToString().Replace(',', '.'));
-                    writer.WriteAttributeString("lon", loc.Lng.ToString().Replace(',', '.'));
-                    writer.WriteElementString("ele", alt.ToString().Replace(',', '.'));
-                    writer.WriteElementString("time", TimeString);
-                    writer.WriteEndElement();
+                //Merke den letzten vollen Eintrag, falls ein Ãœberbleibsel dahinter steht
+                long length = stream.Length;
+                if ((stream.Length - 12) % 24 != 0) {
+                    length = 12 + 24 * ((stream.Length - 12) / 24);
                 }
-            }
-            // These close trkseg, trk and gpx, in that order.
-            writer.WriteEndElement();
-            writer.WriteEndElement();
-            writer.WriteEndElement();
-            writer.WriteEndDocument();
 
-            stream.Close();
-            reader.Close();
-            writer.Close();
+                while (stream.Position < length) {
+                    uint secondsFromStart = reader.ReadUInt32();
+                    PointLatLng loc = new PointLatLng(reader.ReadDouble(), reader.ReadDouble());
+                    float alt = reader.ReadSingle();
+                    // A point is written only when at least intervall seconds have passed since
+                    // the last written one, counting from 0. Example: with intervall 10 and
+                    // records at 0, 4, 10, 13 and 21 seconds, only 10 and 21 are written. With 0,
+                    // every record is written.
+                    if (secondsFromStart - lastSeconds >= intervall) {
+                        lastSeconds = secondsFromStart;
+                        DateTime time = startTime.AddSeconds(secondsFromStart);
+                        string TimeString = time.ToString("s", CultureInfo.InvariantCulture);
+                        // The header time is UTC, so the sortable "s" format gets a Z suffix.
+                        TimeString += "Z";
+
+                        writer.WriteStartElement("trkpt");
+                        writer.WriteAttributeString("lat", loc.Lat.ToString().Replace(',', '.'));
+                        writer.WriteAttributeString("lon", loc.Lng.ToString().Replace(',', '.'));
+                        writer.WriteElementString("ele", alt.ToString().Replace(',', '.'));
+                        writer.WriteElementString("time", TimeString);
+                        writer.WriteEndElement();
+                    }
+                }
+                // These close trkseg, trk and gpx, in that order.
+                writer.WriteEndElement();
+                writer.WriteEndElement();
+                writer.WriteEndElement();
+                writer.WriteEndDocument();
+            }
         }
     }
 }
