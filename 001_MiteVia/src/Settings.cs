@@ -137,9 +137,11 @@ namespace MiteVia
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(Settings));
-                StreamWriter writer = new StreamWriter(filename, false);
-                serializer.Serialize(writer, setting);
-                writer.Close();
+                using (StreamWriter writer = new StreamWriter(filename, false))
+                {
+                    serializer.Serialize(writer, setting);
+                    writer.Close();
+                }
                 return true;
             }
             catch
