@@ -30,6 +30,9 @@ namespace MiteVia
         private MapView map;
         private Track track;
         private WayPoints wayPoints;
+        // The two link styles, made once and shared by both links.
+        private System.Drawing.Font fontLink = new System.Drawing.Font("Tahoma", 9F, System.Drawing.FontStyle.Underline);
+        private System.Drawing.Font fontActive = new System.Drawing.Font("Tahoma", 9F, System.Drawing.FontStyle.Regular);
 
         protected override void Dispose(bool disposing)
         {
@@ -38,6 +41,11 @@ namespace MiteVia
                 this.components.Dispose();
             }
             base.Dispose(disposing);
+            if (disposing)
+            {
+                fontLink.Dispose();
+                fontActive.Dispose();
+            }
         }
 
         private void InitializeComponent()
@@ -195,8 +203,8 @@ namespace MiteVia
 
             this.settings = settings;
             this.map = map;
-            // Units are copied once here. Activate reads settings on every call, so a later change
-            // in units reaches the labels but not the graph.
+            // Activate copies the units again on every call, so a later change reaches the graph
+            // as well as the labels.
             trackGraphControl.DisplayUnits = settings.DisplayUnits;
         }
 
@@ -233,6 +241,7 @@ namespace MiteVia
                     else
                         labelDistance.Text = Translation.Distance + ": " + (track.Distance * 0.621).ToString("F3") + " mi";
                     labelDuration.Text = Translation.Time + ": " + track.Points[track.Points.Count - 1].Time.ToString();
+                    trackGraphControl.DisplayUnits = settings.DisplayUnits;
                     trackGraphControl.Track = track;
                     
                     linkLabelGraph.Visible = true;
@@ -248,7 +257,7 @@ namespace MiteVia
                     // the active-tab style. The back handler moves it back.
                     linkLabelWaypoints.Left = linkLabelGraph.Left;
                     linkLabelWaypoints.ForeColor = System.Drawing.Color.Black;
-                    linkLabelWaypoints.Font = new System.Drawing.Font("Tahoma", 9F, System.Drawing.FontStyle.Regular);
+                    linkLabelWaypoints.Font = fontActive;
                     trackGraphControl.Visible = false;
                     kTouchListWpt.Visible = true;
                 }
@@ -297,10 +306,10 @@ namespace MiteVia
         private void gradientButtonBack_Click(object sender, EventArgs e)
         {
             linkLabelGraph.ForeColor = System.Drawing.Color.Black;
-            linkLabelGraph.Font = new System.Drawing.Font("Tahoma", 9F, System.Drawing.FontStyle.Regular); 
+            linkLabelGraph.Font = fontActive; 
           
             linkLabelWaypoints.ForeColor = System.Drawing.Color.Blue;
-            linkLabelWaypoints.Font = new System.Drawing.Font("Tahoma", 9F, System.Drawing.FontStyle.Underline); 
+            linkLabelWaypoints.Font = fontLink; 
 
             linkLabelWaypoints.Left = (int)(200 * DeviceProperties.ScaleFactor);
             trackGraphControl.Visible = true;
@@ -329,10 +338,10 @@ namespace MiteVia
             if (!trackGraphControl.Visible)
             {
                 linkLabelGraph.ForeColor = System.Drawing.Color.Black;
-                linkLabelGraph.Font = new System.Drawing.Font("Tahoma", 9F, System.Drawing.FontStyle.Regular); 
+                linkLabelGraph.Font = fontActive; 
           
                 linkLabelWaypoints.ForeColor = System.Drawing.Color.Blue;
-                linkLabelWaypoints.Font = new System.Drawing.Font("Tahoma", 9F, System.Drawing.FontStyle.Underline); 
+                linkLabelWaypoints.Font = fontLink; 
 
                 trackGraphControl.Visible = true;
                 kTouchListWpt.Visible = false;
@@ -344,10 +353,10 @@ namespace MiteVia
             if (!kTouchListWpt.Visible)
             {
                 linkLabelWaypoints.ForeColor = System.Drawing.Color.Black;
-                linkLabelWaypoints.Font = new System.Drawing.Font("Tahoma", 9F, System.Drawing.FontStyle.Regular);
+                linkLabelWaypoints.Font = fontActive;
 
                 linkLabelGraph.ForeColor = System.Drawing.Color.Blue;
-                linkLabelGraph.Font = new System.Drawing.Font("Tahoma", 9F, System.Drawing.FontStyle.Underline);
+                linkLabelGraph.Font = fontLink;
 
                 kTouchListWpt.Visible = true;
                 trackGraphControl.Visible = false;
