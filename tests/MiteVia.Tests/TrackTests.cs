@@ -78,6 +78,12 @@ namespace MiteVia.Tests
         {
             TrackFileWriter writer = Log(1);
             Assert.Null(writer.StartAppend());
+
+            // Cut off before its first point, the log is still empty on disk: a new one starts.
+            File.WriteAllText(writer.File, "");
+            Assert.Null(writer.StartAppend());
+            writer.Start();
+            writer.Stop();
         }
 
         [Fact]
@@ -153,7 +159,21 @@ namespace MiteVia.Tests
         public void GpxItemRejectsOtherFiles()
         {
             Assert.False(new GpxItem(Write("a.gpx", "not xml at all")).ParseGpxContent());
-            Assert.False(new GpxItem(Write("b.gpx", "<gpx version=\"1.1\"><metadata/></gpx>")).ParseGpxContent());
+            GpxItem empty = new GpxItem(Write("b.gpx", "<gpx version=\"1.1\"><metadata/></gpx>"));
+            Assert.False(empty.ParseGpxContent());
+            // Asked again, the answer stays the same.
+            Assert.False(empty.ParseGpxContent());
+        }
+
+        [Fact]
+        public void WayPointsLetGoOfTheFile()
+        {
+            // A waypoint without its latitude fails the read; the file can be written again after.
+            string gpx = Write("broken.gpx", "<gpx><wpt lon=\"2\"/></gpx>");
+            Assert.ThrowsAny<Exception>(() => new WayPoints(gpx));
+            File.WriteAllText(gpx, "<gpx><wpt lat=\"1\" lon=\"2\"/></gpx>");
+            Assert.Single(new WayPoints(gpx).Points);
+            File.WriteAllText(gpx, "<gpx/>");
         }
 
         [Fact]
@@ -240,6 +260,21 @@ namespace MiteVia.Tests
                 Assert.Equal(Color.White.ToArgb(), back.GetPixel(104, 100).ToArgb());
                 Color flank = back.GetPixel(54, 54);
                 Assert.True(flank.B > 200 && flank.R < 80, flank.ToString());
+
+                // A flat track is a line at half height; a track that never moves, one at the left.
+                Track flat = new Track();
+                flat.AddTrackPoint(new Trackpoint(48.0, 11.0, TimeSpan.Zero, 500f), 0f);
+                flat.AddTrackPoint(new Trackpoint(48.0, 11.01, TimeSpan.Zero, 500f), 0f);
+                Track still = new Track();
+                still.AddTrackPoint(new Trackpoint(48.0, 11.0, TimeSpan.Zero, 0f), 0f);
+                still.AddTrackPoint(new Trackpoint(48.0, 11.0, TimeSpan.Zero, 100f), 0f);
+                foreach (Track t in new[] { flat, still })
+                {
+                    graph.Track = t;
+                    graph.Refresh();
+                    Color line = back.GetPixel(t == flat ? 104 : 4, 54);
+                    Assert.True(line.B > 200 && line.R < 80, line.ToString());
+                }
             }
         }
 
