@@ -226,6 +226,32 @@ namespace MiteVia.Tests
         }
 
         [Fact]
+        public void OsmTileFetcherConfigWithoutSourcesEnds()
+        {
+            foreach (string xml in new[] { "<Proxy Address=\"\" />", "<MapSourceList />" })
+            {
+                string config = Path.Combine(f.Folder, "NoSources.xml");
+                File.WriteAllText(config, xml);
+                Exception thrown = null;
+                Thread reading = new Thread(delegate()
+                {
+                    try
+                    {
+                        new OsmTileFetcher(config, 5, 3);
+                    }
+                    catch (Exception e)
+                    {
+                        thrown = e;
+                    }
+                });
+                reading.IsBackground = true;
+                reading.Start();
+                Assert.True(reading.Join(10000), "reading " + xml + " did not end");
+                Assert.IsType<ArgumentOutOfRangeException>(thrown);
+            }
+        }
+
+        [Fact]
         public void WithoutTilesTheDownloadFails()
         {
             int port = MapLayerFixture.FreePort();

@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -90,6 +91,62 @@ namespace MiteVia.Tests
                 Assert.True(form.buttonDownload.Enabled);
                 Assert.False(form.buttonCancel.Enabled);
             }
+        }
+
+        [Fact]
+        public void FetcherCachesATileUnderTheZoomItWasAskedAt()
+        {
+            int port = MapLayerFixture.FreePort();
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            try
+            {
+                using (NaviOsmTileFetcher fetcher = new NaviOsmTileFetcher(MapLayerFixture.WriteSources(folder, port), 5, 3))
+                {
+                    int loaded = 0;
+                    fetcher.NeedInvalidation += delegate { Interlocked.Increment(ref loaded); };
+                    Point tile = MapLayerFixture.InsideTile(10);
+                    Assert.Null(fetcher.GetTile(tile, 10));
+                    // The zoom-10 tile is on its way when the map asks for a tile at zoom 11.
+                    HttpListenerContext first = Request(listener);
+                    Assert.Null(fetcher.GetTile(MapLayerFixture.InsideTile(11), 11));
+                    HttpListenerContext second = Request(listener);
+                    Answer(first);
+                    Answer(second);
+                    Stopwatch watch = Stopwatch.StartNew();
+                    while (loaded < 2 && watch.ElapsedMilliseconds < 10000)
+                    {
+                        Thread.Sleep(20);
+                    }
+                    Bitmap cached = (Bitmap)fetcher.GetTile(tile, 10);
+                    Assert.NotNull(cached);
+                    using (Bitmap expected = new Bitmap(new MemoryStream(TileServer.TileServer.DrawTile("streets", 10, tile.X, tile.Y))))
+                    {
+                        Assert.Equal(expected.GetPixel(200, 200), cached.GetPixel(200, 200));
+                    }
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        static HttpListenerContext Request(HttpListener listener)
+        {
+            System.Threading.Tasks.Task<HttpListenerContext> request = listener.GetContextAsync();
+            Assert.True(request.Wait(10000), "no tile request");
+            return request.Result;
+        }
+
+        /// <summary>Answers /source/z/x/y.png with the stand-in's tile.</summary>
+        static void Answer(HttpListenerContext context)
+        {
+            string[] parts = context.Request.Url.AbsolutePath.Trim('/').Replace(".png", "").Split('/');
+            byte[] png = TileServer.TileServer.DrawTile(parts[0], int.Parse(parts[1]), int.Parse(parts[2]), int.Parse(parts[3]));
+            context.Response.OutputStream.Write(png, 0, png.Length);
+            context.Response.Close();
         }
 
         static string[] Items(NaviMainForm form)

@@ -23,10 +23,9 @@ namespace MiteVia.Map
         private Cache<string, CacheableImage> tileCache;  
         private List<MapSource> mapSources = new List<MapSource>();
         private MapSource type;
-        private int zoom;
         private int maxThreads;
         private List<Point> pendingTasks = new List<Point>(6);
-        private Queue<Point> downloadTasks = new Queue<Point>(6);
+        private Queue<Tuple<Point, int, MapSource>> downloadTasks = new Queue<Tuple<Point, int, MapSource>>(6);
         
         #region config
         public string SecGoogleWord = "Galileo";
@@ -45,75 +44,76 @@ namespace MiteVia.Map
 
             if (File.Exists(configFile))
             {
-                XmlTextReader reader = new XmlTextReader(configFile);
-                reader.WhitespaceHandling = WhitespaceHandling.None;
-                reader.XmlResolver = null;
-                reader.MoveToContent();
-                // Proxy is only read when it is the document element; an absent attribute yields
-                // null, which is not equal to string.Empty, so a Proxy element with no Address
-                // still builds a proxy.
-                if (reader.Name.Equals("Proxy") && (reader.GetAttribute("Address") != string.Empty))
+                using (XmlTextReader reader = new XmlTextReader(configFile))
                 {
-                    Proxy = new WebProxy(reader.GetAttribute("Address"));
-                }
-                // These loops skip forward to the first MapSource element. The reader stops at EOF
-                // without ever matching, so they rely on the file containing both elements.
-                while (!(reader.Name.Equals("MapSourceList")))
-                {
-                    reader.Read();
-                }
-                while (!(reader.Name.Equals("MapSource")))
-                {
-                    reader.Read();
-                }
-
-                while (reader.Name.Equals("MapSource"))
-                {
-                    MapSource ms = new MapSource(reader.GetAttribute("ID"));
-
-                    // Child elements are read until the closing MapSource tag or EOF.
-                    // ReadElementContentAs* already advances the reader, which is why each check
-                    // tests the current node instead of calling Read again.
-                    do 
+                    reader.WhitespaceHandling = WhitespaceHandling.None;
+                    reader.XmlResolver = null;
+                    reader.MoveToContent();
+                    // Proxy is only read when it is the document element; an absent attribute yields
+                    // null, which is not equal to string.Empty, so a Proxy element with no Address
+                    // still builds a proxy.
+                    if (reader.Name.Equals("Proxy") && (reader.GetAttribute("Address") != string.Empty))
+                    {
+                        Proxy = new WebProxy(reader.GetAttribute("Address"));
+                    }
+                    // These loops skip forward to the first MapSource element. A file without both
+                    // elements ends them at EOF with no source, so mapSources[0] below throws.
+                    while (!(reader.Name.Equals("MapSourceList")) && !reader.EOF)
                     {
                         reader.Read();
-                        if (reader.Name.Equals("Copyright"))
-                        {
-                            ms.Copyright = reader.ReadElementContentAsString();
-                        }
-                        if (reader.Name.Equals("MinZoom"))
-                        {
-                            ms.MinZoom = reader.ReadElementContentAsInt();
-                        }
-                        if (reader.Name.Equals("MaxZoom"))
-                        {
-                            ms.MaxZoom = reader.ReadElementContentAsInt();
-                        }
-                        if (reader.Name.Equals("Referer"))
-                        {
-                            ms.Referer = reader.ReadElementContentAsString();
-                        }
-                        // A while loop collects consecutive TileUrl elements, because each read
-                        // lands on the next sibling.
-                        while (reader.Name.Equals("TileUrl"))
-                        {
-                            ms.TileUrl.Add(reader.ReadElementContentAsString());
-                        }
-
-                    } while (!((reader.Name.Equals("MapSource")) && (reader.NodeType == XmlNodeType.EndElement)) && (!reader.EOF));
-
-                    // Skip moves past the end tag, so the outer loop sees the next MapSource, or
-                    // stops when there is none.
-                    reader.Skip();
-                    // A source's MaxZoom is clamped to the map core's limit, so zoom lists built
-                    // from Type.MaxZoom stay in range.
-                    if (ms.MaxZoom > Singleton<MapCore>.Instance.MaxZoom)
-                    {
-                        ms.MaxZoom = Singleton<MapCore>.Instance.MaxZoom;
                     }
-                    mapSources.Add(ms);
+                    while (!(reader.Name.Equals("MapSource")) && !reader.EOF)
+                    {
+                        reader.Read();
+                    }
+
+                    while (reader.Name.Equals("MapSource"))
+                    {
+                        MapSource ms = new MapSource(reader.GetAttribute("ID"));
+
+                        // Child elements are read until the closing MapSource tag or EOF.
+                        // ReadElementContentAs* already advances the reader, which is why each check
+                        // tests the current node instead of calling Read again.
+                        do 
+                        {
+                            reader.Read();
+                            if (reader.Name.Equals("Copyright"))
+                            {
+                                ms.Copyright = reader.ReadElementContentAsString();
+                            }
+                            if (reader.Name.Equals("MinZoom"))
+                            {
+                                ms.MinZoom = reader.ReadElementContentAsInt();
+                            }
+                            if (reader.Name.Equals("MaxZoom"))
+                            {
+                                ms.MaxZoom = reader.ReadElementContentAsInt();
+                            }
+                            if (reader.Name.Equals("Referer"))
+                            {
+                                ms.Referer = reader.ReadElementContentAsString();
+                            }
+                            // A while loop collects consecutive TileUrl elements, because each read
+                            // lands on the next sibling.
+                            while (reader.Name.Equals("TileUrl"))
+                            {
+                                ms.TileUrl.Add(reader.ReadElementContentAsString());
+                            }
+
+                        } while (!((reader.Name.Equals("MapSource")) && (reader.NodeType == XmlNodeType.EndElement)) && (!reader.EOF));
+
+                        // Skip moves past the end tag, so the outer loop sees the next MapSource, or
+                        // stops when there is none.
+                        reader.Skip();
+                        // A source's MaxZoom is clamped to the map core's limit, so zoom lists built
+                        // from Type.MaxZoom stay in range.
+                        if (ms.MaxZoom > Singleton<MapCore>.Instance.MaxZoom)
+                        {
+                            ms.MaxZoom = Singleton<MapCore>.Instance.MaxZoom;
+                        }
+                        mapSources.Add(ms);
+                    }
                 }
-                reader.Close();
 
                 // The first configured source becomes the active type. Without a config file, type
                 // stays null and GetTile returns null.
@@ -246,7 +246,12 @@ namespace MiteVia.Map
             {
                 using (Stream responseStream = response.GetResponseStream())
                 {
-                    Image img = new Bitmap(responseStream);
+                    // The bitmap reads its stream for as long as it lives, so it gets a memory copy
+                    // that stays open instead of the response stream.
+                    MemoryStream memoryStream = new MemoryStream();
+                    responseStream.CopyTo(memoryStream);
+                    memoryStream.Position = 0;
+                    Image img = new Bitmap(memoryStream);
                     return img;
                 }
             }    
@@ -415,10 +420,6 @@ namespace MiteVia.Map
                 return null;
             }
 
-            // The zoom is kept in a shared field, and download threads read it when they start.
-            // Calls at another zoom before a thread runs change which tile it fetches.
-            this.zoom = zoom;
-
             CacheableImage ci;
             lock (tileCache)
             {
@@ -437,8 +438,10 @@ namespace MiteVia.Map
                     {
                         pendingTasks.Add(position);
                         lock (downloadTasks)
-                        {                            
-                            downloadTasks.Enqueue(position);
+                        {
+                            // The zoom and source go with the position, so a later call at another
+                            // zoom or after a source change does not alter this download.
+                            downloadTasks.Enqueue(Tuple.Create(position, zoom, Type));
                         }                        
                         Thread t = new Thread(DownloadTileTask);
                         t.IsBackground = true;
@@ -460,16 +463,18 @@ namespace MiteVia.Map
         private void DownloadTileTask()
         {
             bool found = false;
+            Tuple<Point, int, MapSource> task;
             Point pos;            
             string url;
 
             lock (downloadTasks)
             {
-                // Each thread dequeues one position. Enqueues and thread starts are paired, so the
-                // queue is never empty here.
-                pos = downloadTasks.Dequeue();
+                // Each thread dequeues one position with its zoom and source. Enqueues and thread
+                // starts are paired, so the queue is never empty here.
+                task = downloadTasks.Dequeue();
             }
-            url = MakeImageUrl(type, pos, zoom, "en");
+            pos = task.Item1;
+            url = MakeImageUrl(task.Item3, pos, task.Item2, "en");
 
             try
             {
@@ -479,7 +484,7 @@ namespace MiteVia.Map
                     CacheableImage ci = new CacheableImage(img);  
                     lock (tileCache)
                     {                    
-                        tileCache.Add(Type.Name + pos.ToString() + "\\" + zoom.ToString(), ci);                    
+                        tileCache.Add(task.Item3.Name + pos.ToString() + "\\" + task.Item2.ToString(), ci);                    
                     }
                     found = true;
                 }

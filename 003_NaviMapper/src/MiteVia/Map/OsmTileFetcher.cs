@@ -22,7 +22,6 @@ namespace MiteVia.Map
         public WebProxy Proxy;
         private Cache<string, CacheableImage> tileCache;
         private MapSource type;
-        private int zoom;
         private int maxThreads;
         // Event-Handler für Ereignis NeedInvalidation registrieren
         public event EventHandler NeedInvalidation;
@@ -30,7 +29,7 @@ namespace MiteVia.Map
         private bool internetConnected = true;
         private List<MapSource> mapSources = new List<MapSource>();
         private List<Point> pendingTasks = new List<Point>(6);
-        private Queue<Point> downloadTasks = new Queue<Point>(6);
+        private Queue<Tuple<Point, int, MapSource>> downloadTasks = new Queue<Tuple<Point, int, MapSource>>(6);
         public string SecGoogleWord = "Galileo";
         private int Timeout = 10000;
         private string UserAgent = "Opera/9.62 (Windows NT 5.1; U; en) Presto/2.1.1";
@@ -44,66 +43,67 @@ namespace MiteVia.Map
             this.maxThreads = maxThreads;
             if (File.Exists(configFile))
             {
-                XmlTextReader reader = new XmlTextReader(configFile);
-                reader.WhitespaceHandling = WhitespaceHandling.None;
-                reader.MoveToContent();
-
-                // The proxy is read only if the document element is named Proxy. An empty Address
-                // attribute leaves Proxy null.
-                if (reader.Name.Equals("Proxy"))
+                using (XmlTextReader reader = new XmlTextReader(configFile))
                 {
-                    if (reader.GetAttribute("Address") != String.Empty)
+                    reader.WhitespaceHandling = WhitespaceHandling.None;
+                    reader.MoveToContent();
+
+                    // The proxy is read only if the document element is named Proxy. An empty Address
+                    // attribute leaves Proxy null.
+                    if (reader.Name.Equals("Proxy"))
                     {
-                        Proxy = new WebProxy(reader.GetAttribute("Address"));
-                    }
-                }
-                // This skips forward to the first MapSource node. If the file has no MapSourceList
-                // or MapSource element, this loop never ends.
-                while (!reader.Name.Equals("MapSourceList")) { reader.Read(); }
-                while (!reader.Name.Equals("MapSource")) { reader.Read(); }
-
-                while (reader.Name.Equals("MapSource"))
-                {
-                    MapSource tempR = new MapSource(reader.GetAttribute("ID"));
-
-                    // Reads the children of one MapSource. ReadElementContentAs* already moves the
-                    // reader past the element, which is why each test repeats against the new
-                    // position.
-                    do
-                    {
-                        reader.Read();
-                        if (reader.Name.Equals("Copyright"))
-                            tempR.Copyright = reader.ReadElementContentAsString();
-                        if (reader.Name.Equals("MinZoom"))
-                            tempR.MinZoom = reader.ReadElementContentAsInt();
-                        if (reader.Name.Equals("MaxZoom"))
-                            tempR.MaxZoom = reader.ReadElementContentAsInt();
-
-                        if (reader.Name.Equals("Referer"))
-                            tempR.Referer = reader.ReadElementContentAsString();
-                        // Several TileUrl elements may follow each other, and every one is added
-                        // to the list.
-                        while (reader.Name.Equals("TileUrl"))
+                        if (reader.GetAttribute("Address") != String.Empty)
                         {
-                            tempR.TileUrl.Add(reader.ReadElementContentAsString());
-                        }
-                        // finsh reading MapSource (<MapSource> ... </MapSource>) if it has no child elements
-                        if (reader.Name.Equals("MapSource") && reader.NodeType == XmlNodeType.EndElement)
-                        {
-                            break;
+                            Proxy = new WebProxy(reader.GetAttribute("Address"));
                         }
                     }
-                    while (!reader.EOF);
+                    // This skips forward to the first MapSource node. If the file has no MapSourceList
+                    // or MapSource element, it stops at EOF with no source.
+                    while (!reader.Name.Equals("MapSourceList") && !reader.EOF) { reader.Read(); }
+                    while (!reader.Name.Equals("MapSource") && !reader.EOF) { reader.Read(); }
 
-                    // Moves past the MapSource end element. The outer loop stops at the first node
-                    // that is not another MapSource.
-                    reader.Skip();
-                    // A source may not advertise a higher zoom than MapCore supports.
-                    if (tempR.MaxZoom > Singleton<MapCore>.Instance.MaxZoom) tempR.MaxZoom = Singleton<MapCore>.Instance.MaxZoom;
-                    this.mapSources.Add(tempR);
+                    while (reader.Name.Equals("MapSource"))
+                    {
+                        MapSource tempR = new MapSource(reader.GetAttribute("ID"));
+
+                        // Reads the children of one MapSource. ReadElementContentAs* already moves the
+                        // reader past the element, which is why each test repeats against the new
+                        // position.
+                        do
+                        {
+                            reader.Read();
+                            if (reader.Name.Equals("Copyright"))
+                                tempR.Copyright = reader.ReadElementContentAsString();
+                            if (reader.Name.Equals("MinZoom"))
+                                tempR.MinZoom = reader.ReadElementContentAsInt();
+                            if (reader.Name.Equals("MaxZoom"))
+                                tempR.MaxZoom = reader.ReadElementContentAsInt();
+
+                            if (reader.Name.Equals("Referer"))
+                                tempR.Referer = reader.ReadElementContentAsString();
+                            // Several TileUrl elements may follow each other, and every one is added
+                            // to the list.
+                            while (reader.Name.Equals("TileUrl"))
+                            {
+                                tempR.TileUrl.Add(reader.ReadElementContentAsString());
+                            }
+                            // finsh reading MapSource (<MapSource> ... </MapSource>) if it has no child elements
+                            if (reader.Name.Equals("MapSource") && reader.NodeType == XmlNodeType.EndElement)
+                            {
+                                break;
+                            }
+                        }
+                        while (!reader.EOF);
+
+                        // Moves past the MapSource end element. The outer loop stops at the first node
+                        // that is not another MapSource.
+                        reader.Skip();
+                        // A source may not advertise a higher zoom than MapCore supports.
+                        if (tempR.MaxZoom > Singleton<MapCore>.Instance.MaxZoom) tempR.MaxZoom = Singleton<MapCore>.Instance.MaxZoom;
+                        this.mapSources.Add(tempR);
+                    }
                 }
-                reader.Close();
-                // The first configured source becomes the default. An empty MapSourceList makes
+                // The first configured source becomes the default. A file without sources makes
                 // this index throw.
                 this.type = this.mapSources[0];
             }
@@ -220,7 +220,12 @@ namespace MiteVia.Map
             {
                 using (Stream responseStream = response.GetResponseStream())
                 {
-                    Image retval = new Bitmap(responseStream);
+                    // The bitmap reads its stream for as long as it lives, so it gets a memory copy
+                    // that stays open instead of the response stream.
+                    MemoryStream memStream = new MemoryStream();
+                    responseStream.CopyTo(memStream);
+                    memStream.Position = 0;
+                    Image retval = new Bitmap(memStream);
                     return retval;
                 }
             }
@@ -385,9 +390,6 @@ namespace MiteVia.Map
         {
             if (this.Type == null) return null;
             if (position.X < 0 || position.Y < 0) return null;
-            // The last requested zoom is shared by all download threads, so a tile queued before a
-            // zoom change is fetched at the new zoom.
-            this.zoom = zoom;
 
             CacheableImage ret;
             lock (tileCache)
@@ -406,7 +408,9 @@ namespace MiteVia.Map
                     if (!pendingTasks.Contains(position) && pendingTasks.Count < this.maxThreads)
                     {
                         pendingTasks.Add(position);
-                        lock (downloadTasks) { downloadTasks.Enqueue(position); }
+                        // The zoom and source go with the position, so a later call at another
+                        // zoom or after a source change does not alter this download.
+                        lock (downloadTasks) { downloadTasks.Enqueue(Tuple.Create(position, zoom, Type)); }
                         Thread t = new Thread(new ThreadStart(DownloadTileTask));
                         t.IsBackground = true;
                         t.Start();
@@ -426,10 +430,12 @@ namespace MiteVia.Map
         {
             bool updateControl = false;
             Point pos;
-            // Each started thread dequeues exactly one position, matching the one Enqueue made
-            // before it was started.
-            lock (downloadTasks) { pos = downloadTasks.Dequeue(); }
-            string url = MakeImageUrl(Type, pos, zoom, "en");
+            Tuple<Point, int, MapSource> task;
+            // Each started thread dequeues exactly one position with its zoom and source, matching
+            // the one Enqueue made before it was started.
+            lock (downloadTasks) { task = downloadTasks.Dequeue(); }
+            pos = task.Item1;
+            string url = MakeImageUrl(task.Item3, pos, task.Item2, "en");
 
             try
             {
@@ -441,7 +447,7 @@ namespace MiteVia.Map
                     CacheableImage c = new CacheableImage((Bitmap)img);
                     lock (tileCache)
                     {
-                        tileCache.Add(Type.Name + pos.ToString() + (@"\") + zoom.ToString(), c);
+                        tileCache.Add(task.Item3.Name + pos.ToString() + (@"\") + task.Item2.ToString(), c);
                     }
                     updateControl = true;
                 }
