@@ -160,10 +160,9 @@ namespace MiteVia.Map
                                 long size = sqlReader.GetBytes(0, 0, null, 0, 0);
                                 byte[] imgData = new byte[size];
                                 sqlReader.GetBytes(0, 0, imgData, 0, imgData.Length);
-                                using (MemoryStream ms = new MemoryStream(imgData))
-                                {
-                                    img = new Bitmap(ms);
-                                }
+                                // The bitmap reads its stream for as long as it lives, so the
+                                // stream is left open.
+                                img = new Bitmap(new MemoryStream(imgData));
                                 imgData = null;
                             }
                         }
@@ -287,6 +286,10 @@ namespace MiteVia.Map
         public void Dispose()
         {
             tileCache.Dispose();
+            if (actualMapConnection != null)
+            {
+                actualMapConnection.Close();
+            }
         }
 
         #endregion
