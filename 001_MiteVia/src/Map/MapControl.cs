@@ -30,6 +30,7 @@ namespace MiteVia.Map
 		/// instead of an arrow.
 		/// </summary>
 		private double			actualGpsHeading = -100;
+		private double			drawnGpsHeading = -100;
 
 		private bool		autoscroll = true;
 		private PointLatLng centerPosition;
@@ -115,12 +116,11 @@ namespace MiteVia.Map
 			{
 				if (actualGpsHeading != value)
 				{
-					double temp = actualGpsHeading;
 					actualGpsHeading = value;
 
-					// redraw only when the heading changed by more than 10 degrees
-					if (actualGpsHeading > temp + 10 ||
-						actualGpsHeading < temp - 10)
+					// redraw only when the heading differs by more than 10 degrees from the drawn one
+					if (actualGpsHeading > drawnGpsHeading + 10 ||
+						actualGpsHeading < drawnGpsHeading - 10)
 					{
 						// draw only if point is visible
 						if (viewAreaPixel.Contains(actualGpsPositionPixel))
@@ -524,6 +524,7 @@ namespace MiteVia.Map
 				Point positionPixel = PositionPixelToScreenPixel(actualGpsPositionPixel);
 				if (ClientRectangle.Contains(positionPixel))
 				{
+					drawnGpsHeading = actualGpsHeading;
 					if (actualGpsHeading >= 0)
 					{
 						// Heading 0 points up and increases clockwise. The tip is 20 pixels along
@@ -789,6 +790,25 @@ namespace MiteVia.Map
 			if (disposing && (components != null))
 			{
 				components.Dispose();
+			}
+			if (disposing)
+			{
+				// The control owns its fetcher: setting none unhooks and disposes it.
+				TileFetcher = null;
+				if (backBufferGfx != null)
+				{
+					backBufferGfx.Dispose();
+				}
+				if (backBuffer != null)
+				{
+					backBuffer.Dispose();
+				}
+				backColorBrush.Dispose();
+				foreColorBrush.Dispose();
+				positionBrush.Dispose();
+				positionPen.Dispose();
+				rulerPenBlack.Dispose();
+				rulerPenWhite.Dispose();
 			}
 			base.Dispose(disposing);
 		}
