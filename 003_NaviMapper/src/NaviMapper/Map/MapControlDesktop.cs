@@ -415,12 +415,8 @@ namespace NaviMapper.Map
 
         public System.Drawing.Point PositionPixelToScreenPixel(Point p)
         {
-            // Points outside the view area map to (0,0).
-            if (this.viewAreaPixel.Contains(p))
-            {
-                return new System.Drawing.Point(p.X - this.viewAreaPixel.X, p.Y - this.viewAreaPixel.Y);
-            }
-            return System.Drawing.Point.Empty;
+            // Points outside the view area give screen points outside the control.
+            return new System.Drawing.Point(p.X - this.viewAreaPixel.X, p.Y - this.viewAreaPixel.Y);
         }
 
         System.Drawing.Rectangle IMapControl.ClientRectangle
@@ -443,6 +439,23 @@ namespace NaviMapper.Map
             if (disposing && (this.components != null))
             {
                 this.components.Dispose();
+            }
+            if (disposing)
+            {
+                // The control made its fetcher, so it unhooks and disposes it.
+                this.tileFetcher.NeedInvalidation -= new EventHandler(tileFetcher_NeedInvalidation);
+                this.tileFetcher.Dispose();
+                if (backBufferGfx != null)
+                {
+                    backBufferGfx.Dispose();
+                }
+                if (backBuffer != null)
+                {
+                    backBuffer.Dispose();
+                }
+                backColorBrush.Dispose();
+                foreColorBrush.Dispose();
+                positionPen.Dispose();
             }
             base.Dispose(disposing);
         }
