@@ -39,6 +39,8 @@ namespace UILibrary
 		protected override void Dispose( bool disposing )
 		{
 			if( disposing && components != null ) components.Dispose();
+			if( disposing && backBufferGfx != null ) backBufferGfx.Dispose();
+			if( disposing && backBuffer != null ) backBuffer.Dispose();
 			base.Dispose( disposing );
 		}
 
@@ -50,13 +52,13 @@ namespace UILibrary
 		public Image Image
 		{
 			get { return image; }
-			set { image = value; }
+			set { image = value; Invalidate(); }
 		}
 
 		public ImageAlignment Alignment
 		{
 			get { return alignment; }
-			set { alignment = value; }
+			set { alignment = value; Invalidate(); }
 		}
 
 		public BackgroundImage()
@@ -69,8 +71,9 @@ namespace UILibrary
 			if( backBuffer != null ) backBuffer.Dispose();
 			if( backBufferGfx != null ) backBufferGfx.Dispose();
 
-			// Recreated at each resize so the buffer always matches the client size.
-			backBuffer = new Bitmap( ClientSize.Width, ClientSize.Height );
+			// Recreated at each resize so the buffer always matches the client size; at least
+			// 1x1, since a bitmap cannot be empty and a minimized form sizes this to zero.
+			backBuffer = new Bitmap( Math.Max( ClientSize.Width, 1 ), Math.Max( ClientSize.Height, 1 ) );
 			backBufferGfx = Graphics.FromImage( backBuffer );
 
 			base.OnResize( e );

@@ -55,7 +55,9 @@ namespace UILibrary
 		//Correctly toggle the item
 		protected override void OnItemClick (object item)
 		{
-			(item as CheckItem).CheckState=!(item as CheckItem).CheckState;
+			// Entries that are not CheckItem have no state; they are clicked as they are.
+			if (item is CheckItem)
+				(item as CheckItem).CheckState=!(item as CheckItem).CheckState;
 			// The check state is flipped before the base raises ItemClick, so handlers see the new
 			// state.
 			base.OnItemClick (item);
@@ -77,14 +79,15 @@ namespace UILibrary
 				g.DrawImage(checkedImg, imgRect, 0, 0, checkedImg.Width, checkedImg.Height, GraphicsUnit.Pixel, imgAttr);
 			else 
 				g.DrawImage(uncheckedImg, imgRect, 0,0,uncheckedImg.Width, uncheckedImg.Height, GraphicsUnit.Pixel, imgAttr);
+			imgAttr.Dispose();
 			g.DrawString(item.Headline, this.Font, this.textBrush, itemArea.X+(int)(70*DeviceProperties.ScaleFactor), itemArea.Y+(int)(10*DeviceProperties.ScaleFactor));
 
 		}
 
 		private Color BackgroundImageColor(Image image)
 		{
-			Bitmap bmp=new Bitmap(image);
-			return bmp.GetPixel(0,0);
+			using (Bitmap bmp=new Bitmap(image))
+				return bmp.GetPixel(0,0);
 		}
 		
 		#region Dispose
@@ -96,6 +99,8 @@ namespace UILibrary
 				{
 					components.Dispose();
 				}
+				checkedImg.Dispose();
+				uncheckedImg.Dispose();
 			}
 			base.Dispose( disposing );
 		}

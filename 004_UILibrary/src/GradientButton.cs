@@ -107,9 +107,21 @@ namespace UILibrary
                 // the object the getter returned.
                 if (this.image != value)
                 {
-                    // The value must be non-null. It is scaled by ScaleFactor into a new 32bpp
-                    // premultiplied bitmap, and the passed image is then disposed, so the caller
-                    // must not use it again. At 96 DPI, 64x64 becomes 32x32.
+                    // The previous scaled copy is this button's own, so it is disposed. Null
+                    // clears the image.
+                    if (this.image != null)
+                    {
+                        this.image.Dispose();
+                        this.image = null;
+                    }
+                    if (value == null)
+                    {
+                        this.Invalidate();
+                        return;
+                    }
+                    // Any other value is scaled by ScaleFactor into a new 32bpp premultiplied
+                    // bitmap, and the passed image is then disposed, so the caller must not use it
+                    // again. At 96 DPI, 64x64 becomes 32x32.
                     image = new Bitmap((int)((float)value.Width * DeviceProperties.ScaleFactor), (int)((float)value.Height*DeviceProperties.ScaleFactor),
                         System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
 
@@ -244,7 +256,8 @@ namespace UILibrary
             {
                 backBufferGfx.Dispose();
             }
-            this.bmDoubleBuffer = new Bitmap(ClientSize.Width, ClientSize.Height);
+            // At least 1x1, since a bitmap cannot be empty.
+            this.bmDoubleBuffer = new Bitmap(Math.Max(ClientSize.Width, 1), Math.Max(ClientSize.Height, 1));
 
             backBufferGfx = Graphics.FromImage(this.bmDoubleBuffer);
             
@@ -276,29 +289,31 @@ namespace UILibrary
 
             if (this.startOffsetValue > 0)
             {
+                // Pressed swaps StartColor and EndColor in every band.
+                SolidBrush startBrush = new SolidBrush(pressed ? this.EndColor : this.StartColor);
                 if (this.fillDirectionValue == GradientFill.FillDirection.LeftToRight)
                 {
                     if (this.roundCorners)
                     {
-                        // Pressed swaps StartColor and EndColor in every band.
-                        this.backBufferGfx.FillRectangle(new SolidBrush(pressed ? this.EndColor : this.StartColor), 1, 1, (int)(this.startOffsetValue * this.Width), this.Height - 2);
+                        this.backBufferGfx.FillRectangle(startBrush, 1, 1, (int)(this.startOffsetValue * this.Width), this.Height - 2);
                     }
                     else
                     {
-                        this.backBufferGfx.FillRectangle(new SolidBrush(pressed ? this.EndColor : this.StartColor), 0, 0, (int)(this.startOffsetValue * this.Width), this.Height);
+                        this.backBufferGfx.FillRectangle(startBrush, 0, 0, (int)(this.startOffsetValue * this.Width), this.Height);
                     }
                 }
                 else
                 {
                     if (this.roundCorners)
                     {
-                        this.backBufferGfx.FillRectangle(new SolidBrush(pressed ? this.EndColor : this.StartColor), 1, 1, this.Width - 2, (int)(this.startOffsetValue * this.Height));
+                        this.backBufferGfx.FillRectangle(startBrush, 1, 1, this.Width - 2, (int)(this.startOffsetValue * this.Height));
                     }
                     else
                     {
-                        this.backBufferGfx.FillRectangle(new SolidBrush(pressed ? this.EndColor : this.StartColor), 0, 0, this.Width, (int)(this.startOffsetValue * this.Height));
+                        this.backBufferGfx.FillRectangle(startBrush, 0, 0, this.Width, (int)(this.startOffsetValue * this.Height));
                     }
                 }
+                startBrush.Dispose();
             }
 
             var rect = ClientRectangle;
@@ -336,28 +351,30 @@ namespace UILibrary
 
             if (this.endOffsetValue > 0)
             {
+                SolidBrush endBrush = new SolidBrush(pressed ? this.StartColor : this.EndColor);
                 if (this.fillDirectionValue == GradientFill.FillDirection.LeftToRight)
                 {
                     if (this.roundCorners)
                     {
-                        this.backBufferGfx.FillRectangle(new SolidBrush(pressed ? this.StartColor : this.EndColor), rect.X + rect.Width, 1, (int)(this.endOffsetValue * this.Width), this.Height - 2);
+                        this.backBufferGfx.FillRectangle(endBrush, rect.X + rect.Width, 1, (int)(this.endOffsetValue * this.Width), this.Height - 2);
                     }
                     else
                     {
-                        this.backBufferGfx.FillRectangle(new SolidBrush(pressed ? this.StartColor : this.EndColor), rect.X + rect.Width, 0, (int)(this.endOffsetValue * this.Width), this.Height);
+                        this.backBufferGfx.FillRectangle(endBrush, rect.X + rect.Width, 0, (int)(this.endOffsetValue * this.Width), this.Height);
                     }
                 }
                 else
                 {
                     if (this.roundCorners)
                     {
-                        this.backBufferGfx.FillRectangle(new SolidBrush(pressed ? this.StartColor : this.EndColor), 1, rect.Y + rect.Height, this.Width - 2, (int)(this.endOffsetValue * this.Height) - 1);
+                        this.backBufferGfx.FillRectangle(endBrush, 1, rect.Y + rect.Height, this.Width - 2, (int)(this.endOffsetValue * this.Height) - 1);
                     }
                     else
                     {
-                        this.backBufferGfx.FillRectangle(new SolidBrush(pressed ? this.StartColor : this.EndColor), 0, rect.Y + rect.Height, this.Width, (int)(this.endOffsetValue * this.Height));
+                        this.backBufferGfx.FillRectangle(endBrush, 0, rect.Y + rect.Height, this.Width, (int)(this.endOffsetValue * this.Height));
                     }
                 }
+                endBrush.Dispose();
             }
 
             if (this.image != null)
@@ -393,6 +410,7 @@ namespace UILibrary
                 attribute.SetColorKey(BackgroundImageColor(image), BackgroundImageColor(image));
 
                 backBufferGfx.DrawImage(image, destRect, 0, 0, image.Width, image.Height, GraphicsUnit.Pixel, attribute);
+                attribute.Dispose();
             }
 
             // Text is centered over the whole button. It is drawn after the image so it stays on
@@ -403,7 +421,10 @@ namespace UILibrary
                 format.Alignment = StringAlignment.Center;
                 format.LineAlignment = StringAlignment.Center;
 
-                backBufferGfx.DrawString(this.Text, this.Font, new SolidBrush(this.ForeColor), ClientRectangle, format);
+                SolidBrush textBrush = new SolidBrush(this.ForeColor);
+                backBufferGfx.DrawString(this.Text, this.Font, textBrush, ClientRectangle, format);
+                textBrush.Dispose();
+                format.Dispose();
             }
             rect = ClientRectangle;
             if (this.roundCorners)
@@ -440,6 +461,22 @@ namespace UILibrary
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                if (backBufferGfx != null)
+                {
+                    backBufferGfx.Dispose();
+                }
+                if (bmDoubleBuffer != null)
+                {
+                    bmDoubleBuffer.Dispose();
+                }
+                if (image != null)
+                {
+                    image.Dispose();
+                }
+                boarderPen.Dispose();
             }
             base.Dispose(disposing);
         }

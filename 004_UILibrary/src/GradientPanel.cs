@@ -16,7 +16,7 @@ namespace UILibrary
         private Color endColorValue = Color.Blue;
         private GradientFill.FillDirection fillDirectionValue = GradientFill.FillDirection.TopToBottom;
         /// <summary>
-        /// The buffer is created in OnResize and stays null until the first resize.
+        /// The buffer is created in the constructor and again in OnResize at each resize.
         /// </summary>
         private Bitmap backBuffer;
         private Graphics backBufferGfx;
@@ -148,28 +148,30 @@ namespace UILibrary
             // 20 px wide.
             if (this.startOffsetValue > 0)
                 {
+                SolidBrush startBrush = new SolidBrush(this.StartColor);
                 if (this.fillDirectionValue == GradientFill.FillDirection.LeftToRight)
                 {
                     if (this.roundCorners)
                     {
-                        this.backBufferGfx.FillRectangle(new SolidBrush(this.StartColor), 1, 1, (int)(this.startOffsetValue * this.Width), this.Height - 2);
+                        this.backBufferGfx.FillRectangle(startBrush, 1, 1, (int)(this.startOffsetValue * this.Width), this.Height - 2);
                     }
                     else
                     {
-                        this.backBufferGfx.FillRectangle(new SolidBrush(this.StartColor), 0, 0, (int)(this.startOffsetValue * this.Width), this.Height);
+                        this.backBufferGfx.FillRectangle(startBrush, 0, 0, (int)(this.startOffsetValue * this.Width), this.Height);
                     }
                 }
                 else
                 {
                     if (this.roundCorners)
                     {
-                        this.backBufferGfx.FillRectangle(new SolidBrush(this.StartColor), 1, 1, this.Width - 2, (int)(this.startOffsetValue * this.Height));
+                        this.backBufferGfx.FillRectangle(startBrush, 1, 1, this.Width - 2, (int)(this.startOffsetValue * this.Height));
                     }
                     else
                     {
-                        this.backBufferGfx.FillRectangle(new SolidBrush(this.StartColor), 0, 0, this.Width, (int)(this.startOffsetValue * this.Height));
+                        this.backBufferGfx.FillRectangle(startBrush, 0, 0, this.Width, (int)(this.startOffsetValue * this.Height));
                     }
                 }
+                startBrush.Dispose();
                 }
 
             // The gradient spans what the two bands leave. With Width 200, start 0.1 and end 0.2:
@@ -212,28 +214,30 @@ namespace UILibrary
             // is 1 px shorter to keep the bottom border row.
             if (this.endOffsetValue > 0)
             {
+                SolidBrush endBrush = new SolidBrush(this.EndColor);
                 if (this.fillDirectionValue == GradientFill.FillDirection.LeftToRight)
                 {
                     if (this.roundCorners)
                     {
-                        this.backBufferGfx.FillRectangle(new SolidBrush(this.EndColor), rect.X + rect.Width, 1, (int)(this.endOffsetValue * this.Width), this.Height - 2);
+                        this.backBufferGfx.FillRectangle(endBrush, rect.X + rect.Width, 1, (int)(this.endOffsetValue * this.Width), this.Height - 2);
                     }
                     else
                     {
-                        this.backBufferGfx.FillRectangle(new SolidBrush(this.EndColor), rect.X + rect.Width, 0, (int)(this.endOffsetValue * this.Width), this.Height);
+                        this.backBufferGfx.FillRectangle(endBrush, rect.X + rect.Width, 0, (int)(this.endOffsetValue * this.Width), this.Height);
                     }
                 }
                 else
                 {
                     if (this.roundCorners)
                     {
-                        this.backBufferGfx.FillRectangle(new SolidBrush(this.EndColor), 1, rect.Y + rect.Height, this.Width - 2, (int)(this.endOffsetValue * this.Height) - 1);
+                        this.backBufferGfx.FillRectangle(endBrush, 1, rect.Y + rect.Height, this.Width - 2, (int)(this.endOffsetValue * this.Height) - 1);
                     }
                     else
                     {
-                        this.backBufferGfx.FillRectangle(new SolidBrush(this.EndColor), 0, rect.Y + rect.Height, this.Width, (int)(this.endOffsetValue * this.Height));
+                        this.backBufferGfx.FillRectangle(endBrush, 0, rect.Y + rect.Height, this.Width, (int)(this.endOffsetValue * this.Height));
                     }
                 }
+                endBrush.Dispose();
             }
 
 
@@ -272,6 +276,9 @@ namespace UILibrary
         {
             this.InitializeComponent();
             this.boarderPen = new Pen(boarderColor);
+            // A panel left at its default size is never resized, so it needs a buffer now.
+            this.backBuffer = new Bitmap(ClientSize.Width, ClientSize.Height);
+            this.backBufferGfx = Graphics.FromImage(this.backBuffer);
         }
         #endregion
 
@@ -302,7 +309,7 @@ namespace UILibrary
         protected override void OnResize(EventArgs e)
         {
             // The old buffer and its Graphics are disposed before new ones are made at the current
-            // client size.
+            // client size, at least 1x1 since a bitmap cannot be empty.
             if (backBuffer != null)
             {
                 this.backBuffer.Dispose();
@@ -311,7 +318,7 @@ namespace UILibrary
             {
                 this.backBufferGfx.Dispose();
             }
-            this.backBuffer = new Bitmap(ClientSize.Width, ClientSize.Height);
+            this.backBuffer = new Bitmap(Math.Max(ClientSize.Width, 1), Math.Max(ClientSize.Height, 1));
             this.backBufferGfx = Graphics.FromImage(this.backBuffer);
             base.OnResize(e);
             Invalidate();
@@ -327,6 +334,18 @@ namespace UILibrary
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                if (backBufferGfx != null)
+                {
+                    this.backBufferGfx.Dispose();
+                }
+                if (backBuffer != null)
+                {
+                    this.backBuffer.Dispose();
+                }
+                this.boarderPen.Dispose();
             }
             base.Dispose(disposing);
         }

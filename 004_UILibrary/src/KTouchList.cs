@@ -368,6 +368,7 @@ namespace UILibrary
 							{
 								solidBrush.Dispose();
 							}
+							stringFormat.Dispose();
 						}
 					}
 					drawItemsOnce = false;
@@ -397,8 +398,9 @@ namespace UILibrary
 			{
 				backBufferGfx.Dispose();
 			}
-			// The buffer always matches the client size, and a resize scrolls back to the top.
-			backBuffer = new Bitmap( ClientSize.Width, ClientSize.Height );
+			// The buffer always matches the client size, at least 1x1 since a bitmap cannot be
+			// empty, and a resize scrolls back to the top.
+			backBuffer = new Bitmap( Math.Max( ClientSize.Width, 1 ), Math.Max( ClientSize.Height, 1 ) );
 			backBufferGfx = Graphics.FromImage( backBuffer );
 			base.OnResize( e );
 			Reset();

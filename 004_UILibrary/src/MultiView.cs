@@ -54,6 +54,11 @@ namespace UILibrary
             {
                 if (this.navBar != value)
                 {
+                    // A bar set before is taken off the view, so only the new one is shown.
+                    if (this.navBar != null)
+                    {
+                        this.Controls.Remove(this.navBar.NavBarControl);
+                    }
                     this.navBar = value;
                     // The value must be non-null, because its members are used at once. The bar is
                     // sized by ResetLayout before its control is added to Controls.

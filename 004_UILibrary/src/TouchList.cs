@@ -242,15 +242,15 @@ namespace UILibrary
 
 				vs.LargeChange=viewableItemCount;
 				// The buffer is narrowed by the scroll bar width so drawing stops short of the
-				// bar.
-				this.backBuffer=new Bitmap(this.ClientSize.Width-this.scrollWidth, this.ClientSize.Height);
+				// bar. It is at least 1x1 either way, since a bitmap cannot be empty.
+				this.backBuffer=new Bitmap(Math.Max(this.ClientSize.Width-this.scrollWidth,1), Math.Max(this.ClientSize.Height,1));
 			}
 			else
 			{
 				vs.Visible=false;
 				vs.LargeChange=items.Count;
 				
-				this.backBuffer=new Bitmap(this.ClientSize.Width, this.ClientSize.Height);
+				this.backBuffer=new Bitmap(Math.Max(this.ClientSize.Width,1), Math.Max(this.ClientSize.Height,1));
 			}
 			
 			this.backBufferGfx=Graphics.FromImage(this.backBuffer);
@@ -331,7 +331,8 @@ namespace UILibrary
 				if(fingerScrollStart.Y-e.Y>=this.ItemHeight)
 				{
 					scrolled=true;
-					if(vs.Value < vs.Maximum)
+					// Stops at the last possible top index, (Maximum+1)-viewableItemCount.
+					if(vs.Value < (vs.Maximum+1)-this.viewableItemCount)
 					{
 						fingerScrollDrag=0;
 						this.vs.Value++;
@@ -381,6 +382,7 @@ namespace UILibrary
 					sf.Alignment=StringAlignment.Center;
 					sf.LineAlignment=StringAlignment.Center;
 					backBufferGfx.DrawString(this.noItemText, this.Font, this.textBrush, new RectangleF(0,0,this.Width,this.Height), sf);
+					sf.Dispose();
 				}
 				else
 				{
@@ -436,6 +438,13 @@ namespace UILibrary
 				{
 					components.Dispose();
 				}
+				if (backBuffer!=null)
+					backBuffer.Dispose();
+				if (backBufferGfx!=null)
+					backBufferGfx.Dispose();
+				borderPen.Dispose();
+				textBrush.Dispose();
+				backBrush.Dispose();
 			}
 			base.Dispose( disposing );
 		}

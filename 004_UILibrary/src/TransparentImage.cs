@@ -35,8 +35,7 @@ namespace UILibrary
         public Image Image
         {
             get { return this.image; }
-            // The setter does not invalidate, so a new image shows on the next repaint.
-            set { this.image = value; }
+            set { this.image = value; this.Invalidate(); }
         }
         #endregion
 
@@ -81,14 +80,17 @@ namespace UILibrary
                 attribute.SetColorKey(BackgroundImageColor(image), BackgroundImageColor(image));
 
                 pe.Graphics.DrawImage(image, destRect, 0, 0, image.Width, image.Height, GraphicsUnit.Pixel, attribute);
+                attribute.Dispose();
             }
         }
 
         private Color BackgroundImageColor(Image image)
         {
-            // This copies the whole image on each call, and it is called twice per paint.
-            Bitmap bmp = new Bitmap(image);
-            return bmp.GetPixel(0, 0);
+            // The temporary copy is disposed as soon as the pixel has been read.
+            using (Bitmap bmp = new Bitmap(image))
+            {
+                return bmp.GetPixel(0, 0);
+            }
         }
 
         #endregion

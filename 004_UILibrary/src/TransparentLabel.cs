@@ -31,7 +31,7 @@ namespace UILibrary
 				{
 					case ContentAlignment.TopCenter:
 						format.Alignment = StringAlignment.Center;
-						format.LineAlignment = StringAlignment.Center;
+						format.LineAlignment = StringAlignment.Near;
 						break;
 					case ContentAlignment.TopLeft:
 						format.Alignment = StringAlignment.Near;
@@ -39,7 +39,7 @@ namespace UILibrary
 						break;
 					case ContentAlignment.TopRight:
 						format.Alignment = StringAlignment.Far;
-						format.LineAlignment = StringAlignment.Far;
+						format.LineAlignment = StringAlignment.Near;
 						break;
 				}
 			}
@@ -65,14 +65,10 @@ namespace UILibrary
 				}
 			}
 
-			else
+			// Text is drawn over either background, laid out within the control's bounds.
+			using( SolidBrush brush = new SolidBrush( ForeColor ) )
 			{
-				// Text is drawn only when HasBackground is true, laid out within the control's
-				// bounds.
-				using( SolidBrush brush = new SolidBrush( ForeColor ) )
-				{
-					e.Graphics.DrawString( Text, Font, brush, new Rectangle( 0, 0, Width, Height ), format );
-				}
+				e.Graphics.DrawString( Text, Font, brush, new Rectangle( 0, 0, Width, Height ), format );
 			}
 		}
 	}

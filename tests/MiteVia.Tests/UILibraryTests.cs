@@ -37,6 +37,24 @@ namespace MiteVia.Tests
             Assert.InRange(actual.B, expected.B - 24, expected.B + 24);
         }
 
+        // The box around the dark pixels the control paints of itself.
+        private static Rectangle Ink(Control control)
+        {
+            int left = int.MaxValue, top = int.MaxValue, right = -1, bottom = -1;
+            using (var bitmap = new Bitmap(control.Width, control.Height))
+            {
+                control.DrawToBitmap(bitmap, control.ClientRectangle);
+                for (int y = 0; y < bitmap.Height; y++)
+                    for (int x = 0; x < bitmap.Width; x++)
+                        if (bitmap.GetPixel(x, y).GetBrightness() < 0.3)
+                        {
+                            left = Math.Min(left, x); top = Math.Min(top, y);
+                            right = Math.Max(right, x); bottom = Math.Max(bottom, y);
+                        }
+            }
+            return right < 0 ? Rectangle.Empty : Rectangle.FromLTRB(left, top, right + 1, bottom + 1);
+        }
+
         [Fact]
         public void GradientPanelAndButtonPaintTheirGradient()
         {
@@ -65,6 +83,72 @@ namespace MiteVia.Tests
             AssertColor(Color.Lime, back.GetPixel(30, 180));
             XInput.Button(1, false);
             Pump(() => !button.Capture);
+        }
+
+        [Fact]
+        public void GradientButtonImageCanBeCleared()
+        {
+            var image = new Bitmap(40, 40);
+            using (Graphics g = Graphics.FromImage(image))
+            {
+                g.Clear(Color.Red);
+                g.FillRectangle(Brushes.White, 0, 0, 4, 4);
+            }
+            // Scaled to 20x20 at 96 DPI and centred; the top-left colour is transparent.
+            var button = Show(new GradientButton { Bounds = new Rectangle(0, 0, 100, 100), StartColor = Color.Lime, EndColor = Color.Lime, Image = image });
+            var back = (Bitmap)button.BackImage;
+            AssertColor(Color.Red, back.GetPixel(50, 50));
+
+            button.Image = null;
+            button.Refresh();
+            Assert.Null(button.Image);
+            AssertColor(Color.Lime, back.GetPixel(50, 50));
+        }
+
+        [Fact]
+        public void PanelsListsAndButtonsPaintAtAnySize()
+        {
+            // A minimized form or a collapsing layout sizes docked controls to zero, as
+            // DownloadForm does with its empty list.
+            var panel = new GradientPanel { StartColor = Color.Red, EndColor = Color.Red };
+            foreach (Control control in new Control[] { new BackgroundImage(), new GradientButton(), new KTouchList(), new CheckList { ItemHeight = 80 }, panel })
+            {
+                control.Bounds = new Rectangle(0, 0, 100, 100);
+                Show(control);
+                control.Height = 0;
+                control.Width = 0;
+                control.Size = new Size(100, 100);
+                control.Refresh();
+            }
+            AssertColor(Color.Red, ((Bitmap)panel.BackImage).GetPixel(50, 50));
+
+            // A panel left at its default size (200x100) is never resized, and paints all the same.
+            panel = Show(new GradientPanel { StartColor = Color.Red, EndColor = Color.Red });
+            AssertColor(Color.Red, ((Bitmap)panel.BackImage).GetPixel(150, 50));
+        }
+
+        [Fact]
+        public void TransparentLabelDrawsItsTextAtTheTopAsAligned()
+        {
+            // On a background panel, as the title bar's labels are.
+            var panel = new GradientPanel { Bounds = new Rectangle(0, 0, 200, 60), StartColor = Color.White, EndColor = Color.White, BoarderColor = Color.White };
+            var label = new TransparentLabel { Bounds = new Rectangle(0, 0, 200, 60), ForeColor = Color.Black, Text = "MM" };
+            panel.Controls.Add(label);
+            Show(panel);
+            label.TextAlign = ContentAlignment.TopCenter;
+            Rectangle ink = Ink(label);
+            Assert.InRange(ink.Bottom, 1, 25);
+            Assert.InRange(ink.Left + ink.Right, 190, 210);
+            label.TextAlign = ContentAlignment.TopRight;
+            ink = Ink(label);
+            Assert.InRange(ink.Bottom, 1, 25);
+            Assert.InRange(ink.Right, 190, 200);
+
+            // On a parent without a background image, such as a plain form, the text is drawn too.
+            var plain = Show(new TransparentLabel { Bounds = new Rectangle(0, 0, 200, 60), BackColor = Color.White, ForeColor = Color.Black, Text = "MM" });
+            ink = Ink(plain);
+            Assert.InRange(ink.Bottom, 1, 25);
+            Assert.InRange(ink.Left, 0, 8);
         }
 
         private class Row : KTouchList.ITouchListItem
@@ -191,6 +275,12 @@ namespace MiteVia.Tests
             Assert.False(items[0].CheckState);
             Assert.False(items[2].CheckState);
             Assert.Equal(new object[] { items[1], items[1] }, clicked);
+
+            // An entry that is no CheckItem (DrawItem leaves its row blank) is clicked as it is.
+            list.Items.Add("plain");
+            list.RefreshLayout();
+            Mouse(list, "OnMouseUp", MouseButtons.Left, 100, 140);
+            Assert.Equal(new object[] { items[1], items[1], "plain" }, clicked);
         }
 
         [Fact]
