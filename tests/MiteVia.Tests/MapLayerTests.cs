@@ -4,6 +4,7 @@ using System.Data.SQLite;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -92,6 +93,33 @@ namespace MiteVia.Tests
             mapper.BeginDownloadMap(Area, zooms, file, tiles);
             Assert.True(done.WaitOne(60000), "download did not finish");
             return mapper.Success;
+        }
+
+        /// <summary>
+        /// Three downloads by one mapper through run (area, zoom, file; gives Success): a row of 21
+        /// tiles whose last keeps failing, the area again, and a file name without a folder.
+        /// </summary>
+        public static void DownloadAgainAndAgain(string folder, MapSource streets, Action<MapSource> type, Func<RectLatLng, int, string, bool> run)
+        {
+            // The stand-in asked for zoom 5 at every zoom: at zoom 6 the tile of column 32 is a 404.
+            MapSource zoom5 = new MapSource("Zoom 5");
+            zoom5.TileUrl.Add(streets.TileUrl[0].Replace("%z", "5"));
+            type(zoom5);
+            // After its retries one tile of the level's 21 is missing: at most one in twenty may be.
+            Assert.True(run(new RectLatLng(new PointLatLng(48.3, -110), new PointLatLng(47.9, 2)), 6, Path.Combine(folder, "row.nmap")));
+            type(streets);
+            Assert.True(run(Area, 10, Path.Combine(folder, "again.nmap")));
+            WaitForTiles(Path.Combine(folder, "row.nmap"), 20);
+            WaitForTiles(Path.Combine(folder, "again.nmap"), Tiles(10).Count);
+            using (NmapTileFetcher maps = new NmapTileFetcher(folder, 5))
+            {
+                Assert.Equal(6, maps.Maps.Find(m => m.Path.EndsWith("row.nmap")).TileArea.Keys.Single());
+                Assert.Equal(10, maps.Maps.Find(m => m.Path.EndsWith("again.nmap")).TileArea.Keys.Single());
+            }
+            // No database can be made there, so nothing is downloaded.
+            File.Delete("nofolder.nmap");
+            Assert.False(run(Area, 10, "nofolder.nmap"));
+            Assert.False(File.Exists("nofolder.nmap"));
         }
 
         /// <summary>The writer thread stores the last tiles after the finish is reported.</summary>
@@ -245,6 +273,21 @@ namespace MiteVia.Tests
             Assert.NotNull(running.DownloadTileBytes(new Point(7, 7), 3));
             Assert.Null(running.DownloadTileBytes(new Point(8, 0), 3));
             Assert.Null(running.DownloadTileBytes(new Point(0, 0), 17));
+        }
+
+        [Fact]
+        public void NmapMapperKeepsALevelWithAFewFailedTilesRunsAgainAndNeedsItsDatabase()
+        {
+            OsmTileFetcher fetcher = new OsmTileFetcher(f.Sources, 5, 3);
+            NmapMapper mapper = new NmapMapper(fetcher, 3);
+            AutoResetEvent done = new AutoResetEvent(false);
+            mapper.DownloadProgressChanged += (sender, e) => { if (e.Finished) done.Set(); };
+            MapLayerFixture.DownloadAgainAndAgain(Path.Combine(f.Folder, "again"), fetcher.MapSources[0], s => fetcher.Type = s, (area, zoom, file) =>
+            {
+                mapper.BeginDownloadMap(area, new List<int> { zoom }, file, MapCore.Instance.GetAreaTileList(area, zoom).Count);
+                Assert.True(done.WaitOne(60000), "download did not finish");
+                return mapper.Success;
+            });
         }
 
         static void AssertIsTile(string source, int zoom, Point tile, Image image)

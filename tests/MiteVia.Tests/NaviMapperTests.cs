@@ -1,6 +1,7 @@
 extern alias NaviMapperApp;
 
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -10,6 +11,7 @@ using System.Windows.Forms;
 using MiteVia.Map;
 using Xunit;
 using NaviMainForm = NaviMapperApp::NaviMapper.MainForm;
+using NaviNmapMapper = NaviMapperApp::MiteVia.Map.NmapMapper;
 using NaviOsmTileFetcher = NaviMapperApp::MiteVia.Map.OsmTileFetcher;
 using NaviSettings = NaviMapperApp::NaviMapper.Properties.Settings;
 
@@ -90,6 +92,21 @@ namespace MiteVia.Tests
                 Assert.True(form.buttonDownload.Enabled);
                 Assert.False(form.buttonCancel.Enabled);
             }
+        }
+
+        [Fact]
+        public void MapperKeepsALevelWithAFewFailedTilesRunsAgainAndNeedsItsDatabase()
+        {
+            NaviOsmTileFetcher fetcher = new NaviOsmTileFetcher(Directory.GetFiles(folder, "MapSources-*.xml")[0], 5, 3);
+            NaviNmapMapper mapper = new NaviNmapMapper(fetcher, 3);
+            AutoResetEvent done = new AutoResetEvent(false);
+            mapper.DownloadProgressChanged += (sender, e) => { if (e.Finished) done.Set(); };
+            MapLayerFixture.DownloadAgainAndAgain(Path.Combine(folder, "again"), fetcher.MapSources[0], s => fetcher.Type = s, (area, zoom, file) =>
+            {
+                mapper.BeginDownloadMap(area, new List<int> { zoom }, file, MapCore.Instance.GetAreaTileList(area, zoom).Count);
+                Assert.True(done.WaitOne(60000), "download did not finish");
+                return mapper.Success;
+            });
         }
 
         static string[] Items(NaviMainForm form)

@@ -57,8 +57,9 @@ namespace MiteVia.Map
 		/// </summary>
 		private Thread[] downloadThread;
 		/// <summary>
-		/// Guards the pending tile and zoom queues, the failed list, the retry count and the finish
-		/// flag. Every download thread takes it before picking its next tile.
+		/// Guards the pending tile and zoom queues, the failed list (whose adds take the list's own
+		/// lock), the retry count and the finish flag. Every download thread takes it before
+		/// picking its next tile.
 		/// </summary>
 		private object downloadsSyncLock = new object();
 
@@ -116,9 +117,14 @@ namespace MiteVia.Map
 		private int tileCountTotal;
 
 		/// <summary>
-		/// The total number of tiles to download in the actual zoom level.
+		/// The total number of tiles to download in the actual pass of the zoom level.
 		/// </summary>
 		private int tileCountZoom;
+
+		/// <summary>
+		/// The number of tiles of the actual zoom level, against which its failed tiles are judged.
+		/// </summary>
+		private int tileCountLevel;
 
 		/// <summary>
 		/// The actual zoom level.
@@ -190,21 +196,46 @@ namespace MiteVia.Map
 		/// <param name="totalTiles">The total number of tiles in all zoom levels.</param>
 		public void BeginDownloadMap(RectLatLng mapArea, List<int> zoomLevels, string file, int totalTiles)
 		{
+			// The threads of an earlier download on this instance are waited for, since they
+			// would otherwise take part in this one once the finish flag is cleared below.
+			foreach (Thread thread in downloadThread)
+			{
+				if (thread != null)
+				{
+					thread.Join();
+				}
+			}
+			if (tileToMapThread != null)
+			{
+				tileToMapThread.Join();
+			}
+
 			// Progress is computed as finishedCounterTotal * 100 / tileCountTotal, so a totalTiles
 			// of zero leads to a divide by zero on the first finished tile.
 			tileCountTotal = totalTiles;
 			tileCountZoom = 0;
+			tileCountLevel = 0;
+			// A cancelled or failed earlier download on this instance leaves tiles behind.
+			pendingTiles = null;
+			failedTiles.Clear();
 			finishedCounterTotal = 0;
 			finishedCounterZoom = 0;
 			actualDownloadsCounter = 0;
 			downloadFinished = false;
-			// Starts optimistic. A zoom level with too many failed tiles, or a cancel, clears it.
+			// Starts optimistic. A zoom level with too many failed tiles, a tile batch that cannot
+			// be stored, or a cancel, clears it.
 			success = true;
 			this.file = file;
 			this.mapArea = mapArea;
 
-			// Create data source
-			CreateEmptyDB(this.file);
+			// Create data source. Without it no tile could be stored, so the download ends here.
+			if (!CreateEmptyDB(this.file))
+			{
+				success = false;
+				downloadFinished = true;
+				OnDownloadProgressChanged(new DownloadProgressEventArgs("Download Failed", 0, 0, true));
+				return;
+			}
 
 			// Only zoom levels are queued here. Tile queues are built lazily by the first download
 			// thread that finds pendingTiles empty.
@@ -213,12 +244,9 @@ namespace MiteVia.Map
 			
 				for (int i = 0; i < downloadThread.Length; i++ )
 				{
-					// Existing Thread objects are reused, but a thread that has already run cannot
-					// be started again, so a second call on the same instance fails at Start.
-					if (downloadThread[i] == null)
-					{
-						downloadThread[i] = new Thread(DownloadTask);
-					}
+					// A thread that has already run cannot be started again, so every call
+					// starts new ones.
+					downloadThread[i] = new Thread(DownloadTask);
 					// Background threads do not keep the process alive when the main window
 					// closes.
 					downloadThread[i].IsBackground = true;
@@ -226,10 +254,7 @@ namespace MiteVia.Map
 
 				}
 
-				if (tileToMapThread == null)
-				{
-					tileToMapThread = new Thread(AddTilesToMapTask);
-				}
+				tileToMapThread = new Thread(AddTilesToMapTask);
 				tileToMapThread.IsBackground = true;
 				tileToMapThread.Start();
 		}
@@ -403,8 +428,10 @@ namespace MiteVia.Map
 						catch
 						{
 							// On any error the whole batch of up to five tiles is rolled back and
-							// discarded. Those tiles are neither retried nor added to failedTiles.
+							// discarded. Those tiles are neither retried nor added to failedTiles,
+							// so the map is incomplete.
 							trans.Rollback();
+							success = false;
 						}
 					}
 				}
@@ -527,11 +554,11 @@ namespace MiteVia.Map
 								// A zoom level counts as complete when at most one in twenty tiles
 								// failed. For example, with 100 tiles up to 5 may fail; with 19
 								// tiles, 19/20 is 0, so none may fail.
-								if (failedTiles.Count <= tileCountZoom/20 && tileCountZoom > 0)
+								if (failedTiles.Count <= tileCountLevel/20 && tileCountLevel > 0)
 								{
 									AddZoomLevelInfo(file, fetcher.Type, zoom, upperLeft, bottomDown);
 								}
-								else if(tileCountZoom > 0)
+								else if(tileCountLevel > 0)
 								{
 									success = false;
 								}
@@ -554,20 +581,21 @@ namespace MiteVia.Map
 						if (failedTiles.Count > 0 && retries > 0)
 						{
 							// Retries only the tiles that failed. The percentage and tileCountZoom
-							// below are then based on the retry pass, not the whole zoom level.
+							// below are then based on the retry pass; tileCountLevel stays the
+							// whole zoom level's.
 							pendingTiles = new Queue<Point>(failedTiles);
 							retries--;
 						}
 						else
 						{
 							// Closes the previous zoom level before moving on. On the very first
-							// pass tileCountZoom is 0, so nothing is recorded and success is
+							// pass tileCountLevel is 0, so nothing is recorded and success is
 							// untouched.
-							if (failedTiles.Count <= tileCountZoom / 20 && tileCountZoom > 0)
+							if (failedTiles.Count <= tileCountLevel / 20 && tileCountLevel > 0)
 							{
 								AddZoomLevelInfo(file, fetcher.Type, zoom, upperLeft, bottomDown);
 							}
-							else if (tileCountZoom > 0)
+							else if (tileCountLevel > 0)
 							{
 								success = false;
 							}
@@ -579,6 +607,7 @@ namespace MiteVia.Map
 							upperLeft = tiles[0];
 							bottomDown = tiles[tiles.Count - 1];
 							pendingTiles = new Queue<Point>(tiles);
+							tileCountLevel = tiles.Count;
 							// Each zoom level gets five retry passes over its failed tiles.
 							retries = 5;
 						}
@@ -593,23 +622,22 @@ namespace MiteVia.Map
 
 					aTile = pendingTiles.Dequeue();
 					aZoom = zoom;
-				}
 
-				lock (downloadsCounterLock)
-				{
-					// Counted while downloadsSyncLock is no longer held, so the zoom switch above
-					// can see zero only after this download has returned and decremented.
-					actualDownloadsCounter++;
+					lock (downloadsCounterLock)
+					{
+						// Counted while downloadsSyncLock is still held, so the zoom switch above
+						// can see zero only after this download has returned and decremented.
+						actualDownloadsCounter++;
+					}
 				}
 
 				byte[] data = fetcher.DownloadTileBytes(aTile, aZoom);
-				// Incremented without a lock from several threads, so the percentage is
-				// approximate.
-				finishedCounterZoom++;
+				// Several threads count at once, so the increments are interlocked.
+				Interlocked.Increment(ref finishedCounterZoom);
 
 				if (data != null)
 				{
-					finishedCounterTotal++;
+					Interlocked.Increment(ref finishedCounterTotal);
 
 					// Raised on the download thread, so handlers that touch controls must marshal
 					// to the UI thread themselves.
@@ -644,9 +672,13 @@ namespace MiteVia.Map
 						(finishedCounterTotal * 100 / tileCountTotal),
 						false));
 
-					// Added outside downloadsSyncLock, while the zoom switch reads and clears this
-					// list under that lock.
-					failedTiles.Add(aTile);
+					// Added outside downloadsSyncLock, so several threads add under the list's own
+					// lock. The zoom switch reads and clears the list only once no download is in
+					// flight.
+					lock (failedTiles)
+					{
+						failedTiles.Add(aTile);
+					}
 					// Waits one second after a failure before this thread asks for its next tile.
 					Thread.Sleep(1000);
 				}

@@ -47,6 +47,8 @@ namespace MiteVia.Map
         private AutoResetEvent tileInBufferEvent = new AutoResetEvent(false);
         private int tileCountTotal;
         private int tileCountZoom;
+        // The zoom level's number of tiles; tileCountZoom is that of the actual (retry) pass.
+        private int tileCountLevel;
         private Thread tileToMapThread;
         private Point upperLeft;
         private int zoom;
@@ -55,8 +57,7 @@ namespace MiteVia.Map
         public NmapMapper(OsmTileFetcher fetcher, int maxThreads)
         {
             this.fetcher = fetcher;
-            // The thread array is sized once, and Start is called again on every BeginDownloadMap.
-            // A thread that has already been started cannot be started a second time.
+            // The thread array is sized once; every BeginDownloadMap fills it with new threads.
             downloadThread = new Thread[maxThreads];
         }
 
@@ -70,8 +71,20 @@ namespace MiteVia.Map
 
         public void BeginDownloadMap(RectLatLng mapArea, List<int> zoomLevels, string file, int totalTiles)
         {
+            // The threads of an earlier download on this mapper are waited for, since they would
+            // otherwise take part in this one once downloadFinished is cleared below.
+            foreach (Thread thread in downloadThread)
+            {
+                if (thread != null) thread.Join();
+            }
+            if (tileToMapThread != null) tileToMapThread.Join();
+
             tileCountTotal = totalTiles;
             tileCountZoom = 0;
+            tileCountLevel = 0;
+            // A cancelled or failed earlier download on this mapper leaves tiles behind.
+            pendingTiles = null;
+            failedTiles.Clear();
             finishedCounterTotal = 0;
             finishedCounterZoom = 0;
             actualDownloadsCounter = 0;
@@ -81,23 +94,24 @@ namespace MiteVia.Map
             this.file = file;
             this.mapArea = mapArea;
             // Any existing file at this path is deleted and recreated empty before the download
-            // begins.
-            CreateEmptyDB(this.file);
+            // begins. Without it no tile could be stored, so the download ends here.
+            if (!CreateEmptyDB(this.file))
+            {
+                success = false;
+                downloadFinished = true;
+                OnDownloadProgressChanged(new DownloadProgressEventArgs("Download Failed", 0, 0, true));
+                return;
+            }
             pendingZoomLevels = new Queue<int>(zoomLevels);
 
             for (int i = 0; i < downloadThread.Length; i++)
             {
-                if (downloadThread[i] == null)
-                {
-                    downloadThread[i] = new Thread(new ThreadStart(DownloadTask));
-                }
+                // A thread that has already run cannot be started again.
+                downloadThread[i] = new Thread(new ThreadStart(DownloadTask));
                 downloadThread[i].IsBackground = true;
                 downloadThread[i].Start();
             }
-            if (tileToMapThread == null)
-            {
-                tileToMapThread = new Thread(new ThreadStart(AddTilesToMapTask));
-            }
+            tileToMapThread = new Thread(new ThreadStart(AddTilesToMapTask));
             tileToMapThread.IsBackground = true;
             tileToMapThread.Start();
         }
@@ -224,8 +238,9 @@ namespace MiteVia.Map
                         catch
                         {
                             // A failed insert rolls back the whole batch of up to 5 tiles, and
-                            // those tiles are not retried.
+                            // those tiles are not retried, so the map is incomplete.
                             t.Rollback();
+                            success = false;
                         }
                     }
                 }
@@ -319,11 +334,11 @@ namespace MiteVia.Map
                                 // A level counts as complete if at most 5% of its tiles failed.
                                 // For example, 400 tiles allow 20 failures. Otherwise the whole
                                 // download is marked unsuccessful.
-                                if (failedTiles.Count <= tileCountZoom / 20 && tileCountZoom > 0)
+                                if (failedTiles.Count <= tileCountLevel / 20 && tileCountLevel > 0)
                                 {
                                     AddZoomLevelInfo(file, fetcher.Type, zoom, upperLeft, bottomDown);
                                 }
-                                else if (tileCountZoom > 0)
+                                else if (tileCountLevel > 0)
                                 {
                                     success = false;
                                 }
@@ -342,11 +357,11 @@ namespace MiteVia.Map
                         }
                         else
                         {
-                            if (failedTiles.Count <= tileCountZoom / 20 && tileCountZoom > 0)
+                            if (failedTiles.Count <= tileCountLevel / 20 && tileCountLevel > 0)
                             {
                                 AddZoomLevelInfo(file, fetcher.Type, zoom, upperLeft, bottomDown);
                             }
-                            else if (tileCountZoom > 0)
+                            else if (tileCountLevel > 0)
                             {
                                 success = false;
                             }
@@ -357,6 +372,7 @@ namespace MiteVia.Map
                             upperLeft = tiles[0];
                             bottomDown = tiles[tiles.Count - 1];
                             pendingTiles = new Queue<Point>(tiles);
+                            tileCountLevel = tiles.Count;
                             retries = 5; // reset number of download attemps for every zlevel
                         }
 
@@ -371,20 +387,21 @@ namespace MiteVia.Map
                     // The zoom is captured under the lock, because another worker may switch
                     // this.zoom right after the lock is released.
                     tileZoom = this.zoom;
-                }
-                lock (downloadsCounterLock)
-                {
-                    actualDownloadsCounter++;
+                    // Counted before the lock is released, so a phase change cannot miss it.
+                    lock (downloadsCounterLock)
+                    {
+                        actualDownloadsCounter++;
+                    }
                 }
 
                 byte[] data = fetcher.DownloadTileBytes(pos, tileZoom);
-                // This counter and failedTiles are changed outside any lock by several threads at
-                // once.
-                finishedCounterZoom++;
+                // Several threads count and add to failedTiles at once, so the counters are
+                // interlocked and failedTiles is locked.
+                Interlocked.Increment(ref finishedCounterZoom);
 
                 if (data != null)
                 {
-                    finishedCounterTotal++;
+                    Interlocked.Increment(ref finishedCounterTotal);
                     // The percentages use integer division. With 7 of 30 tiles done, the level
                     // shows 7*100/30 = 23.
                     OnDownloadProgressChanged(new DownloadProgressEventArgs("Loading Zoomlevel " + tileZoom, finishedCounterZoom * 100 / tileCountZoom, finishedCounterTotal * 100 / tileCountTotal, false));
@@ -407,7 +424,10 @@ namespace MiteVia.Map
                 else
                 {
                     OnDownloadProgressChanged(new DownloadProgressEventArgs("Error! Retries: " + retries, finishedCounterZoom * 100 / tileCountZoom, finishedCounterTotal * 100 / tileCountTotal, false));
-                    failedTiles.Add(pos);
+                    lock (failedTiles)
+                    {
+                        failedTiles.Add(pos);
+                    }
                     // The one-second pause after a failure slows the retries against a failing
                     // server.
                     Thread.Sleep(1000);
