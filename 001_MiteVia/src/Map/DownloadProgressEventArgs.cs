@@ -9,8 +9,8 @@ namespace MiteVia.Map
 	public class DownloadProgressEventArgs : EventArgs
 	{
 		/// <summary>
-		/// True only on the final report, whether the download finished or was cancelled. Both of
-		/// those reports give 100/100 or 0/0.
+		/// True only on the final report, whether the download finished, was cancelled or could
+		/// not start. Those reports give 100/100 or 0/0.
 		/// </summary>
 		private bool finished;
 		public bool Finished
