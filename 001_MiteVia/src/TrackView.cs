@@ -220,16 +220,10 @@ namespace MiteVia
 
 		private void Gps_LocationChanged(object sender, LocationChangedEventArgs e)
 		{
-			if(this.lastPosition != null)
+			lock(this.positionLock)
 			{
-				// The first fix is stored without a lock; until then the tick skips the null position.
-				lock(this.positionLock)
-				{
-					this.lastPosition = e.Position;
-				}
-			}
-			else
 				this.lastPosition = e.Position;
+			}
 		}
 
 		private void Gps_StateChanged(object sender, GpsStateChangedEventArgs e)
