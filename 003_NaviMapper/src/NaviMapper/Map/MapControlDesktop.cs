@@ -339,7 +339,7 @@ namespace NaviMapper.Map
             {
              
                 // Draw tiles
-                System.Drawing.Point mapOffset = new System.Drawing.Point();
+                Point mapOffset = new Point();
                 // Tiles are placed relative to the first tile in the list. Example: first tile at
                 // pixel 768 and view origin 800 give offset -32; with 256-pixel tiles the next
                 // column starts at 224.
@@ -377,26 +377,26 @@ namespace NaviMapper.Map
             g.DrawImage(this.backBuffer, -mouseDragOffset.X, -mouseDragOffset.Y);
 
             // fill up the rest
-            System.Drawing.Rectangle rightRect = System.Drawing.Rectangle.Empty;
-            System.Drawing.Rectangle bottomRect = System.Drawing.Rectangle.Empty;
+            Rectangle rightRect = Rectangle.Empty;
+            Rectangle bottomRect = Rectangle.Empty;
 
             // Fills the strip uncovered by the shifted image. Example: offset X = 30 draws the
             // image at -30 and fills a 30-pixel strip on the right edge.
             if (this.mouseDragOffset.X > 0)
             {
-                rightRect = new System.Drawing.Rectangle(Width - this.mouseDragOffset.X, 0, this.mouseDragOffset.X, Height);
+                rightRect = new Rectangle(Width - this.mouseDragOffset.X, 0, this.mouseDragOffset.X, Height);
             }
             else if (this.mouseDragOffset.X < 0)
             {
-                rightRect = new System.Drawing.Rectangle(0, 0, -this.mouseDragOffset.X, Height);
+                rightRect = new Rectangle(0, 0, -this.mouseDragOffset.X, Height);
             }
             if (this.mouseDragOffset.Y > 0)
             {
-                bottomRect = new System.Drawing.Rectangle(0, Height - this.mouseDragOffset.Y, Width, this.mouseDragOffset.Y);
+                bottomRect = new Rectangle(0, Height - this.mouseDragOffset.Y, Width, this.mouseDragOffset.Y);
             }
             else if (this.mouseDragOffset.Y < 0)
             {
-                bottomRect = new System.Drawing.Rectangle(0, 0, Width, -this.mouseDragOffset.Y);
+                bottomRect = new Rectangle(0, 0, Width, -this.mouseDragOffset.Y);
             }
 
             g.FillRectangle(backColorBrush, rightRect);
@@ -406,20 +406,20 @@ namespace NaviMapper.Map
 
         private void DrawSelectionRectangle(Graphics g)
         {
-            System.Drawing.Point pOffset = PositionPixelToScreenPixel(this.selectionRectanglePixel.Location);
-            System.Drawing.Rectangle rectSel = new System.Drawing.Rectangle (pOffset.X, pOffset.Y,
+            Point pOffset = PositionPixelToScreenPixel(this.selectionRectanglePixel.Location);
+            Rectangle rectSel = new Rectangle (pOffset.X, pOffset.Y,
                             this.selectionRectanglePixel.Width,
                             this.selectionRectanglePixel.Height);
             g.DrawRectangle(this.positionPen, rectSel);
         }
 
-        public System.Drawing.Point PositionPixelToScreenPixel(Point p)
+        public Point PositionPixelToScreenPixel(Point p)
         {
             // Points outside the view area give screen points outside the control.
-            return new System.Drawing.Point(p.X - this.viewAreaPixel.X, p.Y - this.viewAreaPixel.Y);
+            return new Point(p.X - this.viewAreaPixel.X, p.Y - this.viewAreaPixel.Y);
         }
 
-        System.Drawing.Rectangle IMapControl.ClientRectangle
+        Rectangle IMapControl.ClientRectangle
         {
             get
             {
