@@ -430,10 +430,9 @@ namespace UILibrary
 			velocity = Math.Max( velocity, -maxVelocity );
 		}
 
-		private Rectangle ItemBounds( int y )
+		private Rectangle ItemBounds( int index )
 		{
-			var y2 = itemHeight * y;
-			return new Rectangle( 0, y2, Width, ItemHeight );
+			return new Rectangle( 0, itemHeight * index, Width, ItemHeight );
 		}
 
 		/// <summary>
