@@ -122,7 +122,7 @@ namespace UILibrary
                     // Any other value is scaled by ScaleFactor into a new 32bpp premultiplied
                     // bitmap, and the passed image is then disposed, so the caller must not use it
                     // again. At 96 DPI, 64x64 becomes 32x32.
-                    image = new Bitmap((int)((float)value.Width * DeviceProperties.ScaleFactor), (int)((float)value.Height*DeviceProperties.ScaleFactor),
+                    image = new Bitmap((int)(value.Width * DeviceProperties.ScaleFactor), (int)(value.Height*DeviceProperties.ScaleFactor),
                         System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
 
                     Graphics g = Graphics.FromImage(image);

@@ -81,9 +81,9 @@ namespace UILibrary
                 // The value is given at the 192 DPI base and stored scaled. At 96 DPI the factor
                 // is 0.5, so setting 40 stores 20. The getter returns the scaled value, so writing
                 // back what was read scales it again.
-                if (this.naviBarHeight != (int)((float)value * DeviceProperties.ScaleFactor))
+                if (this.naviBarHeight != (int)(value * DeviceProperties.ScaleFactor))
                 {
-                    this.naviBarHeight = (int)((float)value * DeviceProperties.ScaleFactor);
+                    this.naviBarHeight = (int)(value * DeviceProperties.ScaleFactor);
                     this.ResetLayout();
                 }
             }
