@@ -211,11 +211,10 @@ namespace UILibrary
             if (this.Capture)
             {
                 Point newPoint = new Point(e.X, e.Y);
-                Rectangle rect = ClientRectangle;
 
                 // The button repaints only when the pointer crosses its edge. Moving outside
                 // releases capture, so it draws unpressed and stops tracking.
-                if (rect.Contains(newPoint) != ClientRectangle.Contains(lastCursorCoordinates))
+                if (ClientRectangle.Contains(newPoint) != ClientRectangle.Contains(lastCursorCoordinates))
                 {
                     this.Capture = this.ClientRectangle.Contains(newPoint);
                     this.Invalidate();
