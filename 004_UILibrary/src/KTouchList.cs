@@ -344,10 +344,7 @@ namespace UILibrary
 								}
 								finally
 								{
-									if( pen != null )
-									{
-										pen.Dispose();
-									}
+									pen.Dispose();
 								}
 							}
 						}
@@ -364,10 +361,7 @@ namespace UILibrary
 						}
 						finally
 						{
-							if( solidBrush != null )
-							{
-								solidBrush.Dispose();
-							}
+							solidBrush.Dispose();
 							stringFormat.Dispose();
 						}
 					}
