@@ -8,16 +8,13 @@ using Microsoft.Win32;
 namespace UILibrary
 {
     /// <summary>
-    /// GradientButton
+    /// A button drawn like GradientPanel. It also serves as a background source for transparent
+    /// children, and while pressed it swaps its colors and shifts its image.
     /// </summary>
     public class GradientButton : TransparentControlBase , IControlBackground
     {
         #region Properties
 
-        /// <summary>
-        /// A button drawn like GradientPanel. It also serves as a background source for transparent
-        /// children, and while pressed it swaps its colors and shifts its image.
-        /// </summary>
         private Color endColorValue = Color.Blue;
         private GradientFill.FillDirection fillDirectionValue = GradientFill.FillDirection.TopToBottom;
         private Image image;
