@@ -8,16 +8,13 @@ using Microsoft.Win32;
 namespace UILibrary
 {
     /// <summary>
-    /// GradientButton
+    /// A button drawn like GradientPanel. It also serves as a background source for transparent
+    /// children, and while pressed it swaps its colors and shifts its image.
     /// </summary>
     public class GradientButton : TransparentControlBase , IControlBackground
     {
         #region Properties
 
-        /// <summary>
-        /// A button drawn like GradientPanel. It also serves as a background source for transparent
-        /// children, and while pressed it swaps its colors and shifts its image.
-        /// </summary>
         private Color endColorValue = Color.Blue;
         private GradientFill.FillDirection fillDirectionValue = GradientFill.FillDirection.TopToBottom;
         private Image image;
@@ -122,7 +119,7 @@ namespace UILibrary
                     // Any other value is scaled by ScaleFactor into a new 32bpp premultiplied
                     // bitmap, and the passed image is then disposed, so the caller must not use it
                     // again. At 96 DPI, 64x64 becomes 32x32.
-                    image = new Bitmap((int)((float)value.Width * DeviceProperties.ScaleFactor), (int)((float)value.Height*DeviceProperties.ScaleFactor),
+                    image = new Bitmap((int)(value.Width * DeviceProperties.ScaleFactor), (int)(value.Height*DeviceProperties.ScaleFactor),
                         System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
 
                     Graphics g = Graphics.FromImage(image);
@@ -211,11 +208,10 @@ namespace UILibrary
             if (this.Capture)
             {
                 Point newPoint = new Point(e.X, e.Y);
-                Rectangle rect = ClientRectangle;
 
                 // The button repaints only when the pointer crosses its edge. Moving outside
                 // releases capture, so it draws unpressed and stops tracking.
-                if (rect.Contains(newPoint) != ClientRectangle.Contains(lastCursorCoordinates))
+                if (ClientRectangle.Contains(newPoint) != ClientRectangle.Contains(lastCursorCoordinates))
                 {
                     this.Capture = this.ClientRectangle.Contains(newPoint);
                     this.Invalidate();

@@ -344,10 +344,7 @@ namespace UILibrary
 								}
 								finally
 								{
-									if( pen != null )
-									{
-										pen.Dispose();
-									}
+									pen.Dispose();
 								}
 							}
 						}
@@ -364,10 +361,7 @@ namespace UILibrary
 						}
 						finally
 						{
-							if( solidBrush != null )
-							{
-								solidBrush.Dispose();
-							}
+							solidBrush.Dispose();
 							stringFormat.Dispose();
 						}
 					}
@@ -430,10 +424,9 @@ namespace UILibrary
 			velocity = Math.Max( velocity, -maxVelocity );
 		}
 
-		private Rectangle ItemBounds( int y )
+		private Rectangle ItemBounds( int index )
 		{
-			var y2 = itemHeight * y;
-			return new Rectangle( 0, y2, Width, ItemHeight );
+			return new Rectangle( 0, itemHeight * index, Width, ItemHeight );
 		}
 
 		/// <summary>
