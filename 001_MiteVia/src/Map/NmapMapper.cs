@@ -395,23 +395,23 @@ namespace MiteVia.Map
 								// This text is replaced inside the loop before any execution. Only
 								// the @x/@y/@z statement is actually run.
 								comm.CommandText = "INSERT INTO Tiles(X, Y, Zoom) VALUES(@p1, @p2, @p3)";
-								SQLiteParameter param1 = new SQLiteParameter("@x");
-								SQLiteParameter param2 = new SQLiteParameter("@y");
-								SQLiteParameter param3 = new SQLiteParameter("@z");
+								SQLiteParameter px = new SQLiteParameter("@x");
+								SQLiteParameter py = new SQLiteParameter("@y");
+								SQLiteParameter pz = new SQLiteParameter("@z");
 								// Parameters are added to the command before they have values.
 								// Each loop pass only reassigns Value, so one command object is
 								// reused for every tile.
-								SQLiteParameter param4 = new SQLiteParameter("@d");
-								comm.Parameters.Add(param1);
-								comm.Parameters.Add(param2);
-								comm.Parameters.Add(param3);
-								comm.Parameters.Add(param4);
+								SQLiteParameter pData = new SQLiteParameter("@d");
+								comm.Parameters.Add(px);
+								comm.Parameters.Add(py);
+								comm.Parameters.Add(pz);
+								comm.Parameters.Add(pData);
 								foreach (TileData tile in actualTiles)
 								{
-									param1.Value = tile.Pos.X;
-									param2.Value = tile.Pos.Y;
-									param3.Value = tile.Zoom;
-									param4.Value = tile.Data;
+									px.Value = tile.Pos.X;
+									py.Value = tile.Pos.Y;
+									pz.Value = tile.Zoom;
+									pData.Value = tile.Data;
 
 									// The two inserts must stay in this order. TilesData takes its
 									// id from last_insert_rowid(), which is the Tiles row inserted
