@@ -480,7 +480,7 @@ namespace MiteVia.Map
 									// MinX/MinY come from the upper left tile and MaxX/MaxY from
 									// the bottom down tile. This assumes GetAreaTileList returns
 									// tiles ordered from the upper left to the bottom down corner.
-									cmd.CommandText = cmd.CommandText = "INSERT INTO MapInfo(MapType, Zoom, MinX, MaxX, MinY, MaxY) VALUES(@p1, @p2, @p3, @p4, @p5, @p6)";
+									cmd.CommandText = "INSERT INTO MapInfo(MapType, Zoom, MinX, MaxX, MinY, MaxY) VALUES(@p1, @p2, @p3, @p4, @p5, @p6)";
 									cmd.Parameters.AddWithValue("@p1", type.Name);
 									cmd.Parameters.AddWithValue("@p2", zoom);
 									cmd.Parameters.AddWithValue("@p3", upperLeft.X);

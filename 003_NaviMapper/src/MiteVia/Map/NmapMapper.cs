@@ -275,7 +275,7 @@ namespace MiteVia.Map
                             {
                                 using (SQLiteCommand command = new SQLiteCommand(db))
                                 {
-                                    command.CommandText = command.CommandText = "INSERT INTO MapInfo(MapType, Zoom, MinX, MaxX, MinY, MaxY) VALUES(@p1, @p2, @p3, @p4, @p5, @p6)";
+                                    command.CommandText = "INSERT INTO MapInfo(MapType, Zoom, MinX, MaxX, MinY, MaxY) VALUES(@p1, @p2, @p3, @p4, @p5, @p6)";
 
                                     command.Parameters.AddWithValue("@p1", type.Name);
                                     command.Parameters.AddWithValue("@p2", zoom);
