@@ -68,7 +68,7 @@ namespace MiteVia.Map
 		/// MinX/MaxX/MinY/MaxY bounds into MapInfo.
 		/// </summary>
 		private Point upperLeft;
-		private Point bottomDown;
+		private Point lowerRight;
 		private OsmTileFetcher fetcher;
 
 		/// <summary>
@@ -452,9 +452,9 @@ namespace MiteVia.Map
 		/// <param name="type">Type of the map.</param>
 		/// <param name="zoom">The zoom level.</param>
 		/// <param name="upperLeft">The upper left corner of the area.</param>
-		/// <param name="bottomDown">The bottom down corner of the area.</param>
+		/// <param name="lowerRight">The lower right corner of the area.</param>
 		/// <returns>Indicates success.</returns>
-		private bool AddZoomLevelInfo(string path, MapSource type, int zoom, Point upperLeft, Point bottomDown)
+		private bool AddZoomLevelInfo(string path, MapSource type, int zoom, Point upperLeft, Point lowerRight)
 		{
 			if (!File.Exists(path))
 			{
@@ -478,15 +478,15 @@ namespace MiteVia.Map
 								using (SQLiteCommand cmd = new SQLiteCommand(conn))
 								{
 									// MinX/MinY come from the upper left tile and MaxX/MaxY from
-									// the bottom down tile. This assumes GetAreaTileList returns
-									// tiles ordered from the upper left to the bottom down corner.
+									// the lower right tile. This assumes GetAreaTileList returns
+									// tiles ordered from the upper left to the lower right corner.
 									cmd.CommandText = "INSERT INTO MapInfo(MapType, Zoom, MinX, MaxX, MinY, MaxY) VALUES(@p1, @p2, @p3, @p4, @p5, @p6)";
 									cmd.Parameters.AddWithValue("@p1", type.Name);
 									cmd.Parameters.AddWithValue("@p2", zoom);
 									cmd.Parameters.AddWithValue("@p3", upperLeft.X);
-									cmd.Parameters.AddWithValue("@p4", bottomDown.X);
+									cmd.Parameters.AddWithValue("@p4", lowerRight.X);
 									cmd.Parameters.AddWithValue("@p5", upperLeft.Y);
-									cmd.Parameters.AddWithValue("@p6", bottomDown.Y);
+									cmd.Parameters.AddWithValue("@p6", lowerRight.Y);
 									cmd.ExecuteNonQuery();
 								}
 
@@ -556,7 +556,7 @@ namespace MiteVia.Map
 								// tiles, 19/20 is 0, so none may fail.
 								if (failedTiles.Count <= tileCountLevel/20 && tileCountLevel > 0)
 								{
-									AddZoomLevelInfo(file, fetcher.Type, zoom, upperLeft, bottomDown);
+									AddZoomLevelInfo(file, fetcher.Type, zoom, upperLeft, lowerRight);
 								}
 								else if(tileCountLevel > 0)
 								{
@@ -593,7 +593,7 @@ namespace MiteVia.Map
 							// untouched.
 							if (failedTiles.Count <= tileCountLevel / 20 && tileCountLevel > 0)
 							{
-								AddZoomLevelInfo(file, fetcher.Type, zoom, upperLeft, bottomDown);
+								AddZoomLevelInfo(file, fetcher.Type, zoom, upperLeft, lowerRight);
 							}
 							else if (tileCountLevel > 0)
 							{
@@ -605,7 +605,7 @@ namespace MiteVia.Map
 							// Throws if the area yields no tiles at this zoom, because tiles[0]
 							// does not exist.
 							upperLeft = tiles[0];
-							bottomDown = tiles[tiles.Count - 1];
+							lowerRight = tiles[tiles.Count - 1];
 							pendingTiles = new Queue<Point>(tiles);
 							tileCountLevel = tiles.Count;
 							// Each zoom level gets five retry passes over its failed tiles.

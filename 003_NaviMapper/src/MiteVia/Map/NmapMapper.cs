@@ -21,7 +21,7 @@ namespace MiteVia.Map
         public const float EstimatedTileSize = 0.01F;
         private int actualDownloadsCounter;
         private bool downloadFinished = true;
-        private Point bottomDown;
+        private Point lowerRight;
         private object downloadsCounterLock = new object();
         private object downloadsSyncLock = new object();
         private Thread[] downloadThread;
@@ -255,7 +255,7 @@ namespace MiteVia.Map
             db.Close();
         }
 
-        private bool AddZoomLevelInfo(string path, MapSource type, int zoom, Point upperLeft, Point bottomDown)
+        private bool AddZoomLevelInfo(string path, MapSource type, int zoom, Point upperLeft, Point lowerRight)
         {
             if (!File.Exists(path)) return false;
             bool success = true;
@@ -280,9 +280,9 @@ namespace MiteVia.Map
                                     command.Parameters.AddWithValue("@p1", type.Name);
                                     command.Parameters.AddWithValue("@p2", zoom);
                                     command.Parameters.AddWithValue("@p3", upperLeft.X);
-                                    command.Parameters.AddWithValue("@p4", bottomDown.X);
+                                    command.Parameters.AddWithValue("@p4", lowerRight.X);
                                     command.Parameters.AddWithValue("@p5", upperLeft.Y);
-                                    command.Parameters.AddWithValue("@p6", bottomDown.Y);
+                                    command.Parameters.AddWithValue("@p6", lowerRight.Y);
 
                                     command.ExecuteNonQuery();
                                 }
@@ -336,7 +336,7 @@ namespace MiteVia.Map
                                 // download is marked unsuccessful.
                                 if (failedTiles.Count <= tileCountLevel / 20 && tileCountLevel > 0)
                                 {
-                                    AddZoomLevelInfo(file, fetcher.Type, zoom, upperLeft, bottomDown);
+                                    AddZoomLevelInfo(file, fetcher.Type, zoom, upperLeft, lowerRight);
                                 }
                                 else if (tileCountLevel > 0)
                                 {
@@ -359,7 +359,7 @@ namespace MiteVia.Map
                         {
                             if (failedTiles.Count <= tileCountLevel / 20 && tileCountLevel > 0)
                             {
-                                AddZoomLevelInfo(file, fetcher.Type, zoom, upperLeft, bottomDown);
+                                AddZoomLevelInfo(file, fetcher.Type, zoom, upperLeft, lowerRight);
                             }
                             else if (tileCountLevel > 0)
                             {
@@ -370,7 +370,7 @@ namespace MiteVia.Map
                             // The first and last entries of the area list are stored as the
                             // level's bounding box in MapInfo.
                             upperLeft = tiles[0];
-                            bottomDown = tiles[tiles.Count - 1];
+                            lowerRight = tiles[tiles.Count - 1];
                             pendingTiles = new Queue<Point>(tiles);
                             tileCountLevel = tiles.Count;
                             retries = 5; // reset number of download attemps for every zlevel
