@@ -64,7 +64,7 @@ namespace MiteVia.Map
 
                     while (reader.Name.Equals("MapSource"))
                     {
-                        MapSource tempR = new MapSource(reader.GetAttribute("ID"));
+                        MapSource ms = new MapSource(reader.GetAttribute("ID"));
 
                         // Reads the children of one MapSource. ReadElementContentAs* already moves the
                         // reader past the element, which is why each test repeats against the new
@@ -73,19 +73,19 @@ namespace MiteVia.Map
                         {
                             reader.Read();
                             if (reader.Name.Equals("Copyright"))
-                                tempR.Copyright = reader.ReadElementContentAsString();
+                                ms.Copyright = reader.ReadElementContentAsString();
                             if (reader.Name.Equals("MinZoom"))
-                                tempR.MinZoom = reader.ReadElementContentAsInt();
+                                ms.MinZoom = reader.ReadElementContentAsInt();
                             if (reader.Name.Equals("MaxZoom"))
-                                tempR.MaxZoom = reader.ReadElementContentAsInt();
+                                ms.MaxZoom = reader.ReadElementContentAsInt();
 
                             if (reader.Name.Equals("Referer"))
-                                tempR.Referer = reader.ReadElementContentAsString();
+                                ms.Referer = reader.ReadElementContentAsString();
                             // Several TileUrl elements may follow each other, and every one is added
                             // to the list.
                             while (reader.Name.Equals("TileUrl"))
                             {
-                                tempR.TileUrl.Add(reader.ReadElementContentAsString());
+                                ms.TileUrl.Add(reader.ReadElementContentAsString());
                             }
                             // finsh reading MapSource (<MapSource> ... </MapSource>) if it has no child elements
                             if (reader.Name.Equals("MapSource") && reader.NodeType == XmlNodeType.EndElement)
@@ -99,8 +99,8 @@ namespace MiteVia.Map
                         // that is not another MapSource.
                         reader.Skip();
                         // A source may not advertise a higher zoom than MapCore supports.
-                        if (tempR.MaxZoom > Singleton<MapCore>.Instance.MaxZoom) tempR.MaxZoom = Singleton<MapCore>.Instance.MaxZoom;
-                        this.mapSources.Add(tempR);
+                        if (ms.MaxZoom > Singleton<MapCore>.Instance.MaxZoom) ms.MaxZoom = Singleton<MapCore>.Instance.MaxZoom;
+                        this.mapSources.Add(ms);
                     }
                 }
                 // The first configured source becomes the default. A file without sources makes
