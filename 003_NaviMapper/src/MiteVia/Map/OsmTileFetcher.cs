@@ -321,53 +321,53 @@ namespace MiteVia.Map
 
             // Keeps a rolling character sum over a window the width of the delimiter. A full
             // Substring comparison only runs when the sums match.
-            int sum_a = 0;
-            int sum_b = 0;
-            int diff = delimeter.Length;
-            int s_len = s.Length;
+            int sumDeli = 0;
+            int sumChars = 0;
+            int delimeterLen = delimeter.Length;
+            int stringLen = s.Length;
 
-            if (diff == 0 || s_len == 0 || s_len < diff)
+            if (delimeterLen == 0 || stringLen == 0 || stringLen < delimeterLen)
                 return new string[] { s };
 
             char[] deli = delimeter.ToCharArray();
-            char[] arr = s.ToCharArray();
+            char[] chars = s.ToCharArray();
 
 
             List<string> arrayOfStrings = new List<string>();
 
-            for (int i = 0; i < diff; ++i)
+            for (int i = 0; i < delimeterLen; ++i)
             {
-                sum_a += deli[i];
-                sum_b += arr[i];
+                sumDeli += deli[i];
+                sumChars += chars[i];
             }
 
             int istart = 0;
-            for (int i = istart; i < s_len - diff; ++i)
+            for (int i = istart; i < stringLen - delimeterLen; ++i)
             {
                 // The i >= istart test skips windows that overlap a delimiter just consumed. For
                 // example, in "aaa" with "aa", only the first match splits.
-                if (i >= istart && sum_a == sum_b)
+                if (i >= istart && sumDeli == sumChars)
                 {
-                    if (s.Substring(i, diff) == delimeter)
+                    if (s.Substring(i, delimeterLen) == delimeter)
                     {
                         arrayOfStrings.Add(s.Substring(istart, i - istart));
 
-                        istart = i + diff;
+                        istart = i + delimeterLen;
                     }
                 }
-                sum_b += arr[i + diff] - arr[i];
+                sumChars += chars[i + delimeterLen] - chars[i];
             }
 
             // A delimiter at the very end produces a trailing empty entry. For example, "a,b,"
             // split on "," gives "a", "b", "".
-            if (sum_a == sum_b && s.Substring(s_len - diff, diff) == delimeter)
+            if (sumDeli == sumChars && s.Substring(stringLen - delimeterLen, delimeterLen) == delimeter)
             {
-                arrayOfStrings.Add(s.Substring(istart, s_len - diff - istart));
+                arrayOfStrings.Add(s.Substring(istart, stringLen - delimeterLen - istart));
                 arrayOfStrings.Add("");
             }
             else
             {
-                arrayOfStrings.Add(s.Substring(istart, s_len - istart));
+                arrayOfStrings.Add(s.Substring(istart, stringLen - istart));
             }
 
             if (removeEmpty == true)
