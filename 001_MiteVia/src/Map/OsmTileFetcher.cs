@@ -233,7 +233,7 @@ namespace MiteVia.Map
             {
                 request.ServicePoint.ConnectionLimit = 50;
             }
-            request.Proxy = Proxy != null ? Proxy : null;
+            request.Proxy = Proxy;
             request.UserAgent = UserAgent;
             request.Timeout = this.Timeout;
             request.ReadWriteTimeout = this.Timeout * 2;
@@ -251,8 +251,7 @@ namespace MiteVia.Map
                     MemoryStream memoryStream = new MemoryStream();
                     responseStream.CopyTo(memoryStream);
                     memoryStream.Position = 0;
-                    Image img = new Bitmap(memoryStream);
-                    return img;
+                    return new Bitmap(memoryStream);
                 }
             }    
         }

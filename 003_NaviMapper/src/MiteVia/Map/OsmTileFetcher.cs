@@ -208,7 +208,7 @@ namespace MiteVia.Map
         {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
             if (req.ServicePoint != null) req.ServicePoint.ConnectionLimit = 50;
-            req.Proxy = Proxy != null ? Proxy : null;
+            req.Proxy = Proxy;
             req.UserAgent = UserAgent;
             req.Timeout = this.Timeout;
             req.ReadWriteTimeout = this.Timeout * 2;
@@ -225,8 +225,7 @@ namespace MiteVia.Map
                     MemoryStream memStream = new MemoryStream();
                     responseStream.CopyTo(memStream);
                     memStream.Position = 0;
-                    Image retval = new Bitmap(memStream);
-                    return retval;
+                    return new Bitmap(memStream);
                 }
             }
         }
@@ -444,7 +443,7 @@ namespace MiteVia.Map
                 if (img != null)
                 {
                     // Store in cache.
-                    CacheableImage c = new CacheableImage((Bitmap)img);
+                    CacheableImage c = new CacheableImage(img);
                     lock (tileCache)
                     {
                         tileCache.Add(task.Item3.Name + pos.ToString() + (@"\") + task.Item2.ToString(), c);
@@ -469,9 +468,9 @@ namespace MiteVia.Map
         {
             try
             {
-                string myHost = System.Net.Dns.GetHostName(); ;
+                string myHost = System.Net.Dns.GetHostName();
                 IPHostEntry myIPs = Dns.GetHostEntry(myHost);
-                return myIPs.AddressList[0].ToString() == System.Net.IPAddress.Loopback.ToString() ? false : true;
+                return myIPs.AddressList[0].ToString() != System.Net.IPAddress.Loopback.ToString();
             }
             catch { return false; }
         }
