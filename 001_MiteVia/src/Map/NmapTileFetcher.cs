@@ -122,13 +122,13 @@ namespace MiteVia.Map
                             {
                                 if (reader[0].GetType() == typeof(String))
                                 {
-                                    mapInfo.Type.Add((int)reader.GetInt32(1), (String)reader.GetString(0));
+                                    mapInfo.Type.Add(reader.GetInt32(1), reader.GetString(0));
                                 }
                                 else
                                 {
-                                    mapInfo.Type.Add((int)reader.GetInt32(1), ((MapType)reader.GetInt32(0)).ToString());
+                                    mapInfo.Type.Add(reader.GetInt32(1), ((MapType)reader.GetInt32(0)).ToString());
                                 }
-                                mapInfo.TileArea.Add((int)reader.GetInt32(1),
+                                mapInfo.TileArea.Add(reader.GetInt32(1),
                                     Rectangle.FromLTRB(reader.GetInt32(2), reader.GetInt32(4), reader.GetInt32(3) + 1, reader.GetInt32(5) + 1));
                             }
                         }

@@ -96,12 +96,12 @@ namespace MiteVia.Map {
             BinaryReader reader = new BinaryReader(this.stream);
 
             stream.Seek(0, SeekOrigin.Begin);
-            int year = (int)reader.ReadUInt16();
-            int month = (int)reader.ReadUInt16();
-            int day = (int)reader.ReadUInt16();
-            int hour = (int)reader.ReadUInt16();
-            int minute = (int)reader.ReadUInt16();
-            int second = (int)reader.ReadUInt16();
+            int year = reader.ReadUInt16();
+            int month = reader.ReadUInt16();
+            int day = reader.ReadUInt16();
+            int hour = reader.ReadUInt16();
+            int minute = reader.ReadUInt16();
+            int second = reader.ReadUInt16();
             track.StartTime = new DateTime(year, month, day, hour, minute, second);
             long length = this.stream.Length;
 
@@ -141,9 +141,9 @@ namespace MiteVia.Map {
             // Must match the 24-byte record layout read back by MakeTrack and MakeGpx. The cast
             // drops fractions of a second.
             writer.Write((UInt32)p.Time.TotalSeconds);
-            writer.Write((double)p.Location.Lat);
-            writer.Write((double)p.Location.Lng);
-            writer.Write((float)p.Altitude);
+            writer.Write(p.Location.Lat);
+            writer.Write(p.Location.Lng);
+            writer.Write(p.Altitude);
             // On the file at once, so a track cut off by a crash or reset can be resumed.
             writer.Flush();
         }
@@ -169,12 +169,12 @@ namespace MiteVia.Map {
             using (XmlTextWriter writer = new XmlTextWriter(gpxFile, Encoding.UTF8)) {
                 writer.Formatting = System.Xml.Formatting.Indented;
 
-                int year = (int)reader.ReadUInt16();
-                int month = (int)reader.ReadUInt16();
-                int day = (int)reader.ReadUInt16();
-                int hour = (int)reader.ReadUInt16();
-                int minute = (int)reader.ReadUInt16();
-                int second = (int)reader.ReadUInt16();
+                int year = reader.ReadUInt16();
+                int month = reader.ReadUInt16();
+                int day = reader.ReadUInt16();
+                int hour = reader.ReadUInt16();
+                int minute = reader.ReadUInt16();
+                int second = reader.ReadUInt16();
                 DateTime startTime = new DateTime(year, month, day, hour, minute, second);
 
                 writer.WriteStartDocument();

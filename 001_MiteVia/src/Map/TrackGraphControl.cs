@@ -188,16 +188,16 @@ namespace MiteVia.Map
                 {
 
                     if (roundCorners)
-                        gr.FillRectangle(bandBrush, 1, 1, (int)(startOffsetValue * (float)Width), Height - 2);
+                        gr.FillRectangle(bandBrush, 1, 1, (int)(startOffsetValue * Width), Height - 2);
                     else
-                        gr.FillRectangle(bandBrush, 0, 0, (int)(startOffsetValue * (float)Width), Height);
+                        gr.FillRectangle(bandBrush, 0, 0, (int)(startOffsetValue * Width), Height);
                 }
                 else
                 {
                     if (roundCorners)
-                        gr.FillRectangle(bandBrush, 1, 1, Width - 2, (int)(startOffsetValue * (float)Height));
+                        gr.FillRectangle(bandBrush, 1, 1, Width - 2, (int)(startOffsetValue * Height));
                     else
-                        gr.FillRectangle(bandBrush, 0, 0, Width, (int)(startOffsetValue * (float)Height));
+                        gr.FillRectangle(bandBrush, 0, 0, Width, (int)(startOffsetValue * Height));
                 }
             }
 
@@ -205,15 +205,15 @@ namespace MiteVia.Map
 
             if (fillDirectionValue == GradientFill.FillDirection.LeftToRight)
             {
-                brushRect.X = (int)(startOffsetValue * (float)Width);
-                brushRect.Width = brushRect.Width - (int)(startOffsetValue * (float)Width) -
-                    (int)(endOffsetValue * (float)Width);
+                brushRect.X = (int)(startOffsetValue * Width);
+                brushRect.Width = brushRect.Width - (int)(startOffsetValue * Width) -
+                    (int)(endOffsetValue * Width);
             }
             else
             {
-                brushRect.Y = (int)(startOffsetValue * (float)Height);
-                brushRect.Height = brushRect.Height - (int)(startOffsetValue * (float)Height) -
-                    (int)(endOffsetValue * (float)Height);
+                brushRect.Y = (int)(startOffsetValue * Height);
+                brushRect.Height = brushRect.Height - (int)(startOffsetValue * Height) -
+                    (int)(endOffsetValue * Height);
             }
 
             if (roundCorners)
@@ -246,16 +246,16 @@ namespace MiteVia.Map
                 if (fillDirectionValue == GradientFill.FillDirection.LeftToRight)
                 {
                     if (roundCorners)
-                        gr.FillRectangle(bandBrush, brushRect.X + brushRect.Width, 1, (int)(endOffsetValue * (float)Width), Height - 2);
+                        gr.FillRectangle(bandBrush, brushRect.X + brushRect.Width, 1, (int)(endOffsetValue * Width), Height - 2);
                     else
-                        gr.FillRectangle(bandBrush, brushRect.X + brushRect.Width, 0, (int)(endOffsetValue * (float)Width), Height);
+                        gr.FillRectangle(bandBrush, brushRect.X + brushRect.Width, 0, (int)(endOffsetValue * Width), Height);
                 }
                 else
                 {
                     if (roundCorners)
-                        gr.FillRectangle(bandBrush, 1, brushRect.Y + brushRect.Height, Width - 2, (int)(endOffsetValue * (float)Height) - 1);
+                        gr.FillRectangle(bandBrush, 1, brushRect.Y + brushRect.Height, Width - 2, (int)(endOffsetValue * Height) - 1);
                     else
-                        gr.FillRectangle(bandBrush, 0, brushRect.Y + brushRect.Height, Width, (int)(endOffsetValue * (float)Height));
+                        gr.FillRectangle(bandBrush, 0, brushRect.Y + brushRect.Height, Width, (int)(endOffsetValue * Height));
                 }
             }
 
