@@ -47,7 +47,7 @@ namespace MiteVia.Map
 		/// before that would use a null Graphics. Render requests made meanwhile are remembered in
 		/// mapRenderingPending.
 		/// </summary>
-		private bool		mapRenderingSuspendend = true;
+		private bool		mapRenderingSuspended = true;
 		private bool		mapRenderingPending = false;
 
 		private Point		mouseDragOffset;
@@ -344,7 +344,7 @@ namespace MiteVia.Map
 		// forces a complete redraw - should not be called unless nescessary
 		public void RenderMap()
 		{
-			if (mapRenderingSuspendend)
+			if (mapRenderingSuspended)
 			{
 				mapRenderingPending = true;
 				return;
@@ -361,7 +361,7 @@ namespace MiteVia.Map
 		
 		public void ResumeMapRendering()
 		{
-			mapRenderingSuspendend = false;
+			mapRenderingSuspended = false;
 			if (mapRenderingPending)
 			{
 				RenderMap();
@@ -380,7 +380,7 @@ namespace MiteVia.Map
 
 		public void SuspendMapRendering()
 		{
-			mapRenderingSuspendend = true;
+			mapRenderingSuspended = true;
 		}
 
 		protected virtual void OnMouseClick(MouseEventArgs e)
