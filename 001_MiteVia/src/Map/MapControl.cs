@@ -530,17 +530,17 @@ namespace MiteVia.Map
 						// Heading 0 points up and increases clockwise. The tip is 20 pixels along
 						// the heading. The two base corners are 8 pixels on each side,
 						// perpendicular to it.
-						double dblx = Math.Sin(actualGpsHeading * Math.PI / 180);
-						double dblY = Math.Cos(actualGpsHeading * Math.PI / 180);
+						double sin = Math.Sin(actualGpsHeading * Math.PI / 180);
+						double cos = Math.Cos(actualGpsHeading * Math.PI / 180);
 						positionArrow[1] = new Point(
-							(int)(positionPixel.X + 20 * dblx),
-							(int)(positionPixel.Y - 20 * dblY));
+							(int)(positionPixel.X + 20 * sin),
+							(int)(positionPixel.Y - 20 * cos));
 						positionArrow[0] = new Point(
-							(int)(positionPixel.X + 8 * dblY),
-							(int)(positionPixel.Y + 8 * dblx));
+							(int)(positionPixel.X + 8 * cos),
+							(int)(positionPixel.Y + 8 * sin));
 						positionArrow[2] = new Point(
-							(int)(positionPixel.X - 8 * dblY),
-							(int)(positionPixel.Y - 8 * dblx));
+							(int)(positionPixel.X - 8 * cos),
+							(int)(positionPixel.Y - 8 * sin));
 
 						g.FillPolygon(positionBrush, positionArrow);
 					}
