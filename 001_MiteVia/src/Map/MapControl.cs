@@ -613,42 +613,42 @@ namespace MiteVia.Map
 			Rectangle source = new Rectangle(0, 0, backBuffer.Width, backBuffer.Height);
 			g.DrawImage(backBuffer, target, source, GraphicsUnit.Pixel);
 
-			Rectangle rect1 = Rectangle.Empty;
-			Rectangle rect2 = Rectangle.Empty;
+			Rectangle columnStrip = Rectangle.Empty;
+			Rectangle rowStrip = Rectangle.Empty;
 
 			// These strips are uncovered by the shifted image and are filled with the back color.
 			// For example, with an offset X of 30, the strip from Width - 30 to Width is filled.
 			if (mouseDragOffset.X > 0)
 			{
-				rect1.X = Width - mouseDragOffset.X;
-				rect1.Width = mouseDragOffset.X;
-				rect1.Y = 0;
-				rect1.Height = Height;
+				columnStrip.X = Width - mouseDragOffset.X;
+				columnStrip.Width = mouseDragOffset.X;
+				columnStrip.Y = 0;
+				columnStrip.Height = Height;
 			}
 			else if (mouseDragOffset.X < 0)
 			{
-				rect1.X = 0;
-				rect1.Width = - mouseDragOffset.X;
-				rect1.Y = 0;
-				rect1.Height = Height;
+				columnStrip.X = 0;
+				columnStrip.Width = - mouseDragOffset.X;
+				columnStrip.Y = 0;
+				columnStrip.Height = Height;
 			}
 			if (mouseDragOffset.Y > 0)
 			{
-				rect2.X = 0;
-				rect2.Width = Width;
-				rect2.Y = Height - mouseDragOffset.Y;
-				rect2.Height = mouseDragOffset.Y;
+				rowStrip.X = 0;
+				rowStrip.Width = Width;
+				rowStrip.Y = Height - mouseDragOffset.Y;
+				rowStrip.Height = mouseDragOffset.Y;
 			}
 			else if (mouseDragOffset.Y < 0)
 			{
-				rect2.X = 0;
-				rect2.Width = Width;
-				rect2.Y = 0;
-				rect2.Height = -mouseDragOffset.Y;
+				rowStrip.X = 0;
+				rowStrip.Width = Width;
+				rowStrip.Y = 0;
+				rowStrip.Height = -mouseDragOffset.Y;
 			}
 
-			g.FillRectangle(backColorBrush, rect1);
-			g.FillRectangle(backColorBrush, rect2);
+			g.FillRectangle(backColorBrush, columnStrip);
+			g.FillRectangle(backColorBrush, rowStrip);
 		}
 
 		private void DrawOverlays(Graphics g)
