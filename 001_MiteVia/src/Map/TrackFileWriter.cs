@@ -105,7 +105,7 @@ namespace MiteVia.Map {
             track.StartTime = new DateTime(year, month, day, hour, minute, second);
             long length = this.stream.Length;
 
-            //Merke den letzten vollen Eintrag, falls ein ?berbleibsel dahinter steht
+            //Merke den letzten vollen Eintrag, falls ein Überbleibsel dahinter steht
             if ((this.stream.Length - 12) % 24 != 0) {
                 // Each record is 24 bytes: a UInt32 of seconds, two doubles and a float. Example:
                 // a 94-byte file has (94 - 12) % 24 = 10 bytes left over, so reading stops at 12 +
@@ -206,7 +206,7 @@ namespace MiteVia.Map {
 
                 uint lastSeconds = 0;
 
-                //Merke den letzten vollen Eintrag, falls ein Ãœberbleibsel dahinter steht
+                //Merke den letzten vollen Eintrag, falls ein Überbleibsel dahinter steht
                 long length = stream.Length;
                 if ((stream.Length - 12) % 24 != 0) {
                     length = 12 + 24 * ((stream.Length - 12) / 24);

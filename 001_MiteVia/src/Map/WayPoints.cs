@@ -143,7 +143,7 @@ namespace MiteVia.Map {
             }
         }
 
-        #region ITouchable Members
+        #region IOverlay
 
         /// <summary>
         /// Waypoints never react to taps.
