@@ -123,13 +123,13 @@ namespace MiteVia
                 if (imageAttr == null)
                 {
                     imageAttr = new ImageAttributes();
-                    BackGroundImageColor(imageAttr);
+                    SetBackgroundColorKey(imageAttr);
                 }
                 return imageAttr;
             }
         }
 
-        private void BackGroundImageColor(ImageAttributes attr)
+        private void SetBackgroundColorKey(ImageAttributes attr)
         {
             // The key is read from the converted bitmap, so it matches the converted pixels exactly.
             // Every pixel of this colour is drawn transparent.
