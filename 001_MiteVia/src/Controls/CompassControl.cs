@@ -183,9 +183,9 @@ namespace MiteVia.Controls
             {
                 // The bearing is relative to north, so adding the north rotation places the marker
                 // relative to the needle.
-                double spoiHeading = Math.Sin((poiHeading + northHeading) * Math.PI / 180.0);
-                double cpoiHeading = Math.Cos((poiHeading + northHeading) * Math.PI / 180.0);
-                Point poiPos = new Point((int)(centerPoint.X + poiRadius * spoiHeading), (int)(centerPoint.Y - poiRadius * cpoiHeading));
+                double sinPoi = Math.Sin((poiHeading + northHeading) * Math.PI / 180.0);
+                double cosPoi = Math.Cos((poiHeading + northHeading) * Math.PI / 180.0);
+                Point poiPos = new Point((int)(centerPoint.X + poiRadius * sinPoi), (int)(centerPoint.Y - poiRadius * cosPoi));
 
                 // The marker is centered horizontally and offset up by a quarter of its height.
                 // The text is then placed centered above it.
