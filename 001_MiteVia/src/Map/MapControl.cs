@@ -47,7 +47,7 @@ namespace MiteVia.Map
 		/// before that would use a null Graphics. Render requests made meanwhile are remembered in
 		/// mapRenderingPending.
 		/// </summary>
-		private bool		mapRenderingSuspendend = true;
+		private bool		mapRenderingSuspended = true;
 		private bool		mapRenderingPending = false;
 
 		private Point		mouseDragOffset;
@@ -344,7 +344,7 @@ namespace MiteVia.Map
 		// forces a complete redraw - should not be called unless nescessary
 		public void RenderMap()
 		{
-			if (mapRenderingSuspendend)
+			if (mapRenderingSuspended)
 			{
 				mapRenderingPending = true;
 				return;
@@ -361,7 +361,7 @@ namespace MiteVia.Map
 		
 		public void ResumeMapRendering()
 		{
-			mapRenderingSuspendend = false;
+			mapRenderingSuspended = false;
 			if (mapRenderingPending)
 			{
 				RenderMap();
@@ -380,7 +380,7 @@ namespace MiteVia.Map
 
 		public void SuspendMapRendering()
 		{
-			mapRenderingSuspendend = true;
+			mapRenderingSuspended = true;
 		}
 
 		protected virtual void OnMouseClick(MouseEventArgs e)
@@ -530,17 +530,17 @@ namespace MiteVia.Map
 						// Heading 0 points up and increases clockwise. The tip is 20 pixels along
 						// the heading. The two base corners are 8 pixels on each side,
 						// perpendicular to it.
-						double dblx = Math.Sin(actualGpsHeading * Math.PI / 180);
-						double dblY = Math.Cos(actualGpsHeading * Math.PI / 180);
+						double sin = Math.Sin(actualGpsHeading * Math.PI / 180);
+						double cos = Math.Cos(actualGpsHeading * Math.PI / 180);
 						positionArrow[1] = new Point(
-							(int)(positionPixel.X + 20 * dblx),
-							(int)(positionPixel.Y - 20 * dblY));
+							(int)(positionPixel.X + 20 * sin),
+							(int)(positionPixel.Y - 20 * cos));
 						positionArrow[0] = new Point(
-							(int)(positionPixel.X + 8 * dblY),
-							(int)(positionPixel.Y + 8 * dblx));
+							(int)(positionPixel.X + 8 * cos),
+							(int)(positionPixel.Y + 8 * sin));
 						positionArrow[2] = new Point(
-							(int)(positionPixel.X - 8 * dblY),
-							(int)(positionPixel.Y - 8 * dblx));
+							(int)(positionPixel.X - 8 * cos),
+							(int)(positionPixel.Y - 8 * sin));
 
 						g.FillPolygon(positionBrush, positionArrow);
 					}
@@ -613,42 +613,42 @@ namespace MiteVia.Map
 			Rectangle source = new Rectangle(0, 0, backBuffer.Width, backBuffer.Height);
 			g.DrawImage(backBuffer, target, source, GraphicsUnit.Pixel);
 
-			Rectangle rect1 = Rectangle.Empty;
-			Rectangle rect2 = Rectangle.Empty;
+			Rectangle columnStrip = Rectangle.Empty;
+			Rectangle rowStrip = Rectangle.Empty;
 
 			// These strips are uncovered by the shifted image and are filled with the back color.
 			// For example, with an offset X of 30, the strip from Width - 30 to Width is filled.
 			if (mouseDragOffset.X > 0)
 			{
-				rect1.X = Width - mouseDragOffset.X;
-				rect1.Width = mouseDragOffset.X;
-				rect1.Y = 0;
-				rect1.Height = Height;
+				columnStrip.X = Width - mouseDragOffset.X;
+				columnStrip.Width = mouseDragOffset.X;
+				columnStrip.Y = 0;
+				columnStrip.Height = Height;
 			}
 			else if (mouseDragOffset.X < 0)
 			{
-				rect1.X = 0;
-				rect1.Width = - mouseDragOffset.X;
-				rect1.Y = 0;
-				rect1.Height = Height;
+				columnStrip.X = 0;
+				columnStrip.Width = - mouseDragOffset.X;
+				columnStrip.Y = 0;
+				columnStrip.Height = Height;
 			}
 			if (mouseDragOffset.Y > 0)
 			{
-				rect2.X = 0;
-				rect2.Width = Width;
-				rect2.Y = Height - mouseDragOffset.Y;
-				rect2.Height = mouseDragOffset.Y;
+				rowStrip.X = 0;
+				rowStrip.Width = Width;
+				rowStrip.Y = Height - mouseDragOffset.Y;
+				rowStrip.Height = mouseDragOffset.Y;
 			}
 			else if (mouseDragOffset.Y < 0)
 			{
-				rect2.X = 0;
-				rect2.Width = Width;
-				rect2.Y = 0;
-				rect2.Height = -mouseDragOffset.Y;
+				rowStrip.X = 0;
+				rowStrip.Width = Width;
+				rowStrip.Y = 0;
+				rowStrip.Height = -mouseDragOffset.Y;
 			}
 
-			g.FillRectangle(backColorBrush, rect1);
-			g.FillRectangle(backColorBrush, rect2);
+			g.FillRectangle(backColorBrush, columnStrip);
+			g.FillRectangle(backColorBrush, rowStrip);
 		}
 
 		private void DrawOverlays(Graphics g)

@@ -96,16 +96,16 @@ namespace MiteVia.Map {
             BinaryReader reader = new BinaryReader(this.stream);
 
             stream.Seek(0, SeekOrigin.Begin);
-            int year = (int)reader.ReadUInt16();
-            int month = (int)reader.ReadUInt16();
-            int day = (int)reader.ReadUInt16();
-            int hour = (int)reader.ReadUInt16();
-            int minute = (int)reader.ReadUInt16();
-            int second = (int)reader.ReadUInt16();
+            int year = reader.ReadUInt16();
+            int month = reader.ReadUInt16();
+            int day = reader.ReadUInt16();
+            int hour = reader.ReadUInt16();
+            int minute = reader.ReadUInt16();
+            int second = reader.ReadUInt16();
             track.StartTime = new DateTime(year, month, day, hour, minute, second);
             long length = this.stream.Length;
 
-            //Merke den letzten vollen Eintrag, falls ein ?berbleibsel dahinter steht
+            //Merke den letzten vollen Eintrag, falls ein Überbleibsel dahinter steht
             if ((this.stream.Length - 12) % 24 != 0) {
                 // Each record is 24 bytes: a UInt32 of seconds, two doubles and a float. Example:
                 // a 94-byte file has (94 - 12) % 24 = 10 bytes left over, so reading stops at 12 +
@@ -141,9 +141,9 @@ namespace MiteVia.Map {
             // Must match the 24-byte record layout read back by MakeTrack and MakeGpx. The cast
             // drops fractions of a second.
             writer.Write((UInt32)p.Time.TotalSeconds);
-            writer.Write((double)p.Location.Lat);
-            writer.Write((double)p.Location.Lng);
-            writer.Write((float)p.Altitude);
+            writer.Write(p.Location.Lat);
+            writer.Write(p.Location.Lng);
+            writer.Write(p.Altitude);
             // On the file at once, so a track cut off by a crash or reset can be resumed.
             writer.Flush();
         }
@@ -169,12 +169,12 @@ namespace MiteVia.Map {
             using (XmlTextWriter writer = new XmlTextWriter(gpxFile, Encoding.UTF8)) {
                 writer.Formatting = System.Xml.Formatting.Indented;
 
-                int year = (int)reader.ReadUInt16();
-                int month = (int)reader.ReadUInt16();
-                int day = (int)reader.ReadUInt16();
-                int hour = (int)reader.ReadUInt16();
-                int minute = (int)reader.ReadUInt16();
-                int second = (int)reader.ReadUInt16();
+                int year = reader.ReadUInt16();
+                int month = reader.ReadUInt16();
+                int day = reader.ReadUInt16();
+                int hour = reader.ReadUInt16();
+                int minute = reader.ReadUInt16();
+                int second = reader.ReadUInt16();
                 DateTime startTime = new DateTime(year, month, day, hour, minute, second);
 
                 writer.WriteStartDocument();
@@ -206,7 +206,7 @@ namespace MiteVia.Map {
 
                 uint lastSeconds = 0;
 
-                //Merke den letzten vollen Eintrag, falls ein Ãœberbleibsel dahinter steht
+                //Merke den letzten vollen Eintrag, falls ein Überbleibsel dahinter steht
                 long length = stream.Length;
                 if ((stream.Length - 12) % 24 != 0) {
                     length = 12 + 24 * ((stream.Length - 12) / 24);

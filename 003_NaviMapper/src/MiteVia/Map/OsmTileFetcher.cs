@@ -64,7 +64,7 @@ namespace MiteVia.Map
 
                     while (reader.Name.Equals("MapSource"))
                     {
-                        MapSource tempR = new MapSource(reader.GetAttribute("ID"));
+                        MapSource ms = new MapSource(reader.GetAttribute("ID"));
 
                         // Reads the children of one MapSource. ReadElementContentAs* already moves the
                         // reader past the element, which is why each test repeats against the new
@@ -73,19 +73,19 @@ namespace MiteVia.Map
                         {
                             reader.Read();
                             if (reader.Name.Equals("Copyright"))
-                                tempR.Copyright = reader.ReadElementContentAsString();
+                                ms.Copyright = reader.ReadElementContentAsString();
                             if (reader.Name.Equals("MinZoom"))
-                                tempR.MinZoom = reader.ReadElementContentAsInt();
+                                ms.MinZoom = reader.ReadElementContentAsInt();
                             if (reader.Name.Equals("MaxZoom"))
-                                tempR.MaxZoom = reader.ReadElementContentAsInt();
+                                ms.MaxZoom = reader.ReadElementContentAsInt();
 
                             if (reader.Name.Equals("Referer"))
-                                tempR.Referer = reader.ReadElementContentAsString();
+                                ms.Referer = reader.ReadElementContentAsString();
                             // Several TileUrl elements may follow each other, and every one is added
                             // to the list.
                             while (reader.Name.Equals("TileUrl"))
                             {
-                                tempR.TileUrl.Add(reader.ReadElementContentAsString());
+                                ms.TileUrl.Add(reader.ReadElementContentAsString());
                             }
                             // finsh reading MapSource (<MapSource> ... </MapSource>) if it has no child elements
                             if (reader.Name.Equals("MapSource") && reader.NodeType == XmlNodeType.EndElement)
@@ -99,8 +99,8 @@ namespace MiteVia.Map
                         // that is not another MapSource.
                         reader.Skip();
                         // A source may not advertise a higher zoom than MapCore supports.
-                        if (tempR.MaxZoom > Singleton<MapCore>.Instance.MaxZoom) tempR.MaxZoom = Singleton<MapCore>.Instance.MaxZoom;
-                        this.mapSources.Add(tempR);
+                        if (ms.MaxZoom > Singleton<MapCore>.Instance.MaxZoom) ms.MaxZoom = Singleton<MapCore>.Instance.MaxZoom;
+                        this.mapSources.Add(ms);
                     }
                 }
                 // The first configured source becomes the default. A file without sources makes
@@ -208,7 +208,7 @@ namespace MiteVia.Map
         {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
             if (req.ServicePoint != null) req.ServicePoint.ConnectionLimit = 50;
-            req.Proxy = Proxy != null ? Proxy : null;
+            req.Proxy = Proxy;
             req.UserAgent = UserAgent;
             req.Timeout = this.Timeout;
             req.ReadWriteTimeout = this.Timeout * 2;
@@ -225,8 +225,7 @@ namespace MiteVia.Map
                     MemoryStream memStream = new MemoryStream();
                     responseStream.CopyTo(memStream);
                     memStream.Position = 0;
-                    Image retval = new Bitmap(memStream);
-                    return retval;
+                    return new Bitmap(memStream);
                 }
             }
         }
@@ -321,53 +320,53 @@ namespace MiteVia.Map
 
             // Keeps a rolling character sum over a window the width of the delimiter. A full
             // Substring comparison only runs when the sums match.
-            int sum_a = 0;
-            int sum_b = 0;
-            int diff = delimeter.Length;
-            int s_len = s.Length;
+            int sumDeli = 0;
+            int sumChars = 0;
+            int delimeterLen = delimeter.Length;
+            int stringLen = s.Length;
 
-            if (diff == 0 || s_len == 0 || s_len < diff)
+            if (delimeterLen == 0 || stringLen == 0 || stringLen < delimeterLen)
                 return new string[] { s };
 
             char[] deli = delimeter.ToCharArray();
-            char[] arr = s.ToCharArray();
+            char[] chars = s.ToCharArray();
 
 
             List<string> arrayOfStrings = new List<string>();
 
-            for (int i = 0; i < diff; ++i)
+            for (int i = 0; i < delimeterLen; ++i)
             {
-                sum_a += deli[i];
-                sum_b += arr[i];
+                sumDeli += deli[i];
+                sumChars += chars[i];
             }
 
             int istart = 0;
-            for (int i = istart; i < s_len - diff; ++i)
+            for (int i = istart; i < stringLen - delimeterLen; ++i)
             {
                 // The i >= istart test skips windows that overlap a delimiter just consumed. For
                 // example, in "aaa" with "aa", only the first match splits.
-                if (i >= istart && sum_a == sum_b)
+                if (i >= istart && sumDeli == sumChars)
                 {
-                    if (s.Substring(i, diff) == delimeter)
+                    if (s.Substring(i, delimeterLen) == delimeter)
                     {
                         arrayOfStrings.Add(s.Substring(istart, i - istart));
 
-                        istart = i + diff;
+                        istart = i + delimeterLen;
                     }
                 }
-                sum_b += arr[i + diff] - arr[i];
+                sumChars += chars[i + delimeterLen] - chars[i];
             }
 
             // A delimiter at the very end produces a trailing empty entry. For example, "a,b,"
             // split on "," gives "a", "b", "".
-            if (sum_a == sum_b && s.Substring(s_len - diff, diff) == delimeter)
+            if (sumDeli == sumChars && s.Substring(stringLen - delimeterLen, delimeterLen) == delimeter)
             {
-                arrayOfStrings.Add(s.Substring(istart, s_len - diff - istart));
+                arrayOfStrings.Add(s.Substring(istart, stringLen - delimeterLen - istart));
                 arrayOfStrings.Add("");
             }
             else
             {
-                arrayOfStrings.Add(s.Substring(istart, s_len - istart));
+                arrayOfStrings.Add(s.Substring(istart, stringLen - istart));
             }
 
             if (removeEmpty == true)
@@ -444,7 +443,7 @@ namespace MiteVia.Map
                 if (img != null)
                 {
                     // Store in cache.
-                    CacheableImage c = new CacheableImage((Bitmap)img);
+                    CacheableImage c = new CacheableImage(img);
                     lock (tileCache)
                     {
                         tileCache.Add(task.Item3.Name + pos.ToString() + (@"\") + task.Item2.ToString(), c);
@@ -469,9 +468,9 @@ namespace MiteVia.Map
         {
             try
             {
-                string myHost = System.Net.Dns.GetHostName(); ;
+                string myHost = System.Net.Dns.GetHostName();
                 IPHostEntry myIPs = Dns.GetHostEntry(myHost);
-                return myIPs.AddressList[0].ToString() == System.Net.IPAddress.Loopback.ToString() ? false : true;
+                return myIPs.AddressList[0].ToString() != System.Net.IPAddress.Loopback.ToString();
             }
             catch { return false; }
         }
