@@ -7,7 +7,6 @@ using MiteVia.Controls;
 using MiteVia.Map;
 using MiteVia.Properties;
 using UILibrary;
-using Convert = System.Convert;
 using System.Data.SQLite;
 using System.Data;
 using System.Data.Common;
@@ -95,7 +94,7 @@ namespace MiteVia
             if (poiItem != null)
             {
                 // Show edit form
-                EditPoiForm edit = new EditPoiForm((POI)poiItem, false);
+                EditPoiForm edit = new EditPoiForm(poiItem, false);
 
                 // On Cancel, nothing is written and the map is left as it was.
                 if (edit.ShowDialog() == DialogResult.OK)
@@ -316,7 +315,7 @@ namespace MiteVia
                                 {
                                     // All values go in as parameters, so names and comments may
                                     // hold quotes.
-                                    cmd.CommandText = cmd.CommandText =
+                                    cmd.CommandText =
                                         @"UPDATE Bookmarks
                                             SET Name = @p1,
                                             Comment = @p2,
@@ -380,7 +379,7 @@ namespace MiteVia
                             {
                                 using (SQLiteCommand cmd = new SQLiteCommand(fConn))
                                 {
-                                    cmd.CommandText = cmd.CommandText = "DELETE FROM Bookmarks WHERE id = @p1";
+                                    cmd.CommandText = "DELETE FROM Bookmarks WHERE id = @p1";
                                     cmd.Parameters.AddWithValue("@p1", poiItem.Id);
                                     cmd.ExecuteNonQuery();
                                 }
@@ -444,7 +443,7 @@ namespace MiteVia
                                     // Both statements run in one command, so ExecuteScalar returns
                                     // the rowid from the same connection. That rowid becomes
                                     // poiItem.Id for later edits and deletes.
-                                    cmd.CommandText = cmd.CommandText = @"INSERT INTO Bookmarks(Name, Comment, Lat, Lng, Alt) 
+                                    cmd.CommandText = @"INSERT INTO Bookmarks(Name, Comment, Lat, Lng, Alt) 
                                                                             VALUES(@p1, @p2, @p3, @p4, @p5);
                                                                             SELECT last_insert_rowid()";
                                     cmd.Parameters.AddWithValue("@p1", poiItem.Name);
