@@ -335,7 +335,7 @@ namespace MiteVia
 	            }
             }
             // The file size is estimated at 0.01 MB per tile, e.g. 2500 tiles gives "25.0 MB".
-            labelStatus.Text = Translation.EstimatedFileSize + ": " + ((float)totalTiles * 0.01f).ToString("F1") + " MB";
+            labelStatus.Text = Translation.EstimatedFileSize + ": " + (totalTiles * NmapMapper.EstimatedTileSize).ToString("F1") + " MB";
             labelStatusTotal.Text = "0 / " + totalTiles;
         }
     }

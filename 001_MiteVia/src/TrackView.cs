@@ -124,7 +124,7 @@ namespace MiteVia
 				// zero in the new units.
 				if(actualTrack == null)
 				{
-					if(settings.DisplayUnits == 0)
+					if(settings.DisplayUnits == Units.Metric)
 					{
 						labelDistance.Text = "0 km";
 						labelVAverage.Text = "0 kmh";
@@ -252,7 +252,7 @@ namespace MiteVia
 					this.trackGraph.DisplayUnits = this.settings.DisplayUnits;
 					if(actualTrack == null)
 					{
-						if(settings.DisplayUnits == 0)
+						if(settings.DisplayUnits == Units.Metric)
 						{
 							labelDistance.Text = "0 km";
 							labelVAverage.Text = "0 kmh";
@@ -309,7 +309,7 @@ namespace MiteVia
 						// in 2 h shows 5.00 kmh, or 6.210 mi and 3.11 mph with the 0.621 factor.
 						trackTime = actualTrack.Points[actualTrack.Points.Count-1].Time;
 						labelTrackTime.Text = trackTime.ToString();
-						if(settings.DisplayUnits == 0)
+						if(settings.DisplayUnits == Units.Metric)
 						{
 							labelDistance.Text = actualTrack.Distance.ToString("F3") + " km";
 							labelVAverage.Text = (actualTrack.Distance/trackTime.TotalHours).ToString("F2") + " kmh";
@@ -363,7 +363,7 @@ namespace MiteVia
 						// still goes to the file either way.
 						if(this.actualTrack.AddTrackPoint(trPoint, 0.003F))
 						{
-							if(settings.DisplayUnits == 0)
+							if(settings.DisplayUnits == Units.Metric)
 							{
 								labelVAverage.Text = (actualTrack.Distance / trackTime.TotalHours).ToString("F2") + " kmh";
 								labelDistance.Text = actualTrack.Distance.ToString("F3") + " km";
