@@ -161,8 +161,7 @@ namespace MiteVia
         {
             InitializeComponent();
 
-            // The mapper receives the fetcher and the constant 3; its meaning is defined by
-            // NmapMapper, not here.
+            // The mapper downloads with three threads.
             mapper = new NmapMapper(fetcher, 3);
             mapper.DownloadProgressChanged += new EventHandler<DownloadProgressEventArgs>(mapper_DownloadProgressChanged);
             DownloadProgressHandler = new Invoker<DownloadProgressEventArgs>(setDownloadProgress);

@@ -108,8 +108,8 @@ namespace MiteVia
             trackView.GpsDevice = gpsDevice;
             
             mapView.Settings = settings;
-            // The map view starts with an nmap tile fetcher on the configured map directory. The
-            // second argument is passed through as given.
+            // The map view starts with an nmap tile fetcher on the configured map directory and a
+            // 5 MB tile cache.
             mapView.TileFetcher = new NmapTileFetcher(settings.MapDirectory, 5);
             mapView.CenterPosition = settings.LastMapCenterPosition;
             // Restores the last zoom level and center that were saved when the form closed.
