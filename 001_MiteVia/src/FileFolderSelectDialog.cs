@@ -76,28 +76,28 @@ namespace MiteVia
 
             // Each level is indented three more spaces than its parent, and subfolders get one
             // level beyond the last path entry.
-            string currentPath = "   ";
+            string indent = "   ";
 
             for (int i = 0; i < pathArray.Count; i++)
             {
                 if (pathArray[i] != "")
                 {
-                    listBo.Items.Add(currentPath + pathArray[i]);
-                    currentPath = currentPath + "   ";
+                    listBo.Items.Add(indent + pathArray[i]);
+                    indent = indent + "   ";
                 }
             }
 
             // Entries before this index are the root and its path entries; entries from here on
             // are subfolders of the selected folder.
             firstSubItemIndex = listBo.Items.Count;
-            string[] folderPath;
+            string[] folderNames;
 
             try
             {
                 foreach (string dirPath in Directory.GetDirectories(selectedFullPath))
                 {
-                    folderPath = dirPath.Split(Path.DirectorySeparatorChar);
-                    listBo.Items.Add(currentPath + folderPath[folderPath.Length - 1]);
+                    folderNames = dirPath.Split(Path.DirectorySeparatorChar);
+                    listBo.Items.Add(indent + folderNames[folderNames.Length - 1]);
                 }
             }
             catch (UnauthorizedAccessException)

@@ -151,21 +151,21 @@ namespace MiteVia
                 multiViewMain.NaviBarPos = NaviBarPositon.None;
 
                 //add a menu item for each site
-                MenuItem item1 = new MenuItem();
-                item1.Text = Translation.Map;
-                item1.Click += new System.EventHandler(this.menuItemSquareScreenView_Click);
-                MenuItem item2 = new MenuItem();
-                item2.Text = Translation.Track;
-                item2.Click += new System.EventHandler(this.menuItemSquareScreenView_Click);
-                MenuItem item3 = new MenuItem();
-                item3.Text = Translation.Overlays;
-                item3.Click += new System.EventHandler(this.menuItemSquareScreenView_Click);
+                MenuItem menuItemMapPage = new MenuItem();
+                menuItemMapPage.Text = Translation.Map;
+                menuItemMapPage.Click += new System.EventHandler(this.menuItemSquareScreenView_Click);
+                MenuItem menuItemTrackPage = new MenuItem();
+                menuItemTrackPage.Text = Translation.Track;
+                menuItemTrackPage.Click += new System.EventHandler(this.menuItemSquareScreenView_Click);
+                MenuItem menuItemOverlaysPage = new MenuItem();
+                menuItemOverlaysPage.Text = Translation.Overlays;
+                menuItemOverlaysPage.Click += new System.EventHandler(this.menuItemSquareScreenView_Click);
 
                 // Items are added in page order. The click and selection handlers map item index
                 // to page index, so this order must match AddPage above.
-                menuItemView.MenuItems.Add(item1);
-                menuItemView.MenuItems.Add(item2);
-                menuItemView.MenuItems.Add(item3);
+                menuItemView.MenuItems.Add(menuItemMapPage);
+                menuItemView.MenuItems.Add(menuItemTrackPage);
+                menuItemView.MenuItems.Add(menuItemOverlaysPage);
 
                 menuItemView.Text = Translation.View;
                 multiViewMain.SelectedIndexChanged += new EventHandler(multiViewMain_SelectedIndexChanged);
@@ -273,13 +273,13 @@ namespace MiteVia
 
         private void menuItemOptions_Click(object sender, System.EventArgs e)
         {
-            OptionsForm oForm = new OptionsForm(settings);
-            if (oForm.ShowDialog() == DialogResult.OK)
+            OptionsForm optionsForm = new OptionsForm(settings);
+            if (optionsForm.ShowDialog() == DialogResult.OK)
             {
                 Settings.SaveSettings(configFile, settings);
                 this.Invalidate();
             }
-            oForm.Dispose();
+            optionsForm.Dispose();
         }
 
         void settings_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)

@@ -33,10 +33,10 @@ namespace MiteVia
 		public MultiViewPageGpx()
 		{
             contextMenuGpx = new ContextMenu();
-            MenuItem newItem = new MenuItem();
-            newItem.Text = Translation.Delete;
-            contextMenuGpx.MenuItems.Add(newItem);
-            newItem.Click += new EventHandler(menuItemDelete_Click);
+            MenuItem menuItemDelete = new MenuItem();
+            menuItemDelete.Text = Translation.Delete;
+            contextMenuGpx.MenuItems.Add(menuItemDelete);
+            menuItemDelete.Click += new EventHandler(menuItemDelete_Click);
         }
 
 		public MapView Map
@@ -178,9 +178,9 @@ namespace MiteVia
 				{
 					string []files = Directory.GetFiles(settings.LogDirectory, "*.gpx");
 
-					foreach (string str in files)
+					foreach (string file in files)
 					{
-						kTouchListGpx.AddItem(new GpxItem(str));
+						kTouchListGpx.AddItem(new GpxItem(file));
 					}
 				}
 

@@ -66,8 +66,8 @@ namespace MiteVia
 				// map's extent.
 				int z = nmItem.NmapInfo.TileArea.Keys.Min();
 				Rectangle tileArea = nmItem.NmapInfo.TileArea[z];
-				Point area1 = Singleton<MapCore>.Instance.FromTileXYToPixel(tileArea.Location);
-				int left = area1.X;
+				Point topLeft = Singleton<MapCore>.Instance.FromTileXYToPixel(tileArea.Location);
+				int left = topLeft.X;
 				int top = Singleton<MapCore>.Instance.FromTileXYToPixel(tileArea.Location).Y;
 				// Right and Bottom are the first tiles past the map, so their top-left corners are
 				// the far edge.

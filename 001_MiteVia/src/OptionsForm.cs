@@ -73,11 +73,11 @@ namespace MiteVia
         {
             Control button = sender as Control;
             if (button != null) {
-                FileFolderSelectDialog d = new FileFolderSelectDialog(button.Text);
-                if (d.ShowDialog() == DialogResult.OK) {
-                    button.Text = d.SelectedFullPath;
+                FileFolderSelectDialog dialog = new FileFolderSelectDialog(button.Text);
+                if (dialog.ShowDialog() == DialogResult.OK) {
+                    button.Text = dialog.SelectedFullPath;
                 }
-                d.Dispose();
+                dialog.Dispose();
             }
         }
 

@@ -51,9 +51,9 @@ namespace MiteVia
             if (Directory.Exists(settings.LogDirectory))
             {
                 string[] files = Directory.GetFiles(settings.LogDirectory, "*.gpx");
-                foreach (var item in files)
+                foreach (var file in files)
                 {
-                    overlayListView.Items.Add(new GpxItem(item));
+                    overlayListView.Items.Add(new GpxItem(file));
                 }
             }
             overlayListView.RefreshLayout();

@@ -178,11 +178,11 @@ namespace MiteVia
 			TrackView.PowerPolicyNotify(TrackView.PPN_UNATTENDEDMODE, 0);
 			trackFile.Stop();
 
-			SaveGpxForm s = new SaveGpxForm(this.settings.LogDirectory);
-			if(s.ShowDialog() == DialogResult.OK)
+			SaveGpxForm saveForm = new SaveGpxForm(this.settings.LogDirectory);
+			if(saveForm.ShowDialog() == DialogResult.OK)
 			{
 				Cursor.Current = Cursors.WaitCursor;
-				trackFile.MakeGpx(s.GpxFileFullPath,s.Intervall,waypoints);
+				trackFile.MakeGpx(saveForm.GpxFileFullPath,saveForm.Intervall,waypoints);
 			}
 			// The working file is deleted whether or not the GPX was saved, so the next start does
 			// not offer to resume this track.
