@@ -31,7 +31,7 @@ namespace MiteVia
         /// <summary>
         /// Represents the view showing overlays like gpx routes, bookmark list and map settings.
         /// </summary>
-        private MultiViewPageOverlays overlayView = new MultiViewPageOverlays();
+        private MultiViewPageOverlays overlaysPage = new MultiViewPageOverlays();
         /// <summary>
         /// The main settings class.
         /// </summary>
@@ -118,13 +118,13 @@ namespace MiteVia
             trackView.Map = mapView;
             trackView.Settings = settings;
 
-            overlayView.GpxPage.Map = mapView;
-            overlayView.GpxPage.Settings = settings;
+            overlaysPage.GpxPage.Map = mapView;
+            overlaysPage.GpxPage.Settings = settings;
 
-            overlayView.MapPage.Map = mapView;
-            overlayView.MapPage.Settings = settings;
+            overlaysPage.MapPage.Map = mapView;
+            overlaysPage.MapPage.Settings = settings;
 
-            overlayView.BookmarksPage.Map = mapView;
+            overlaysPage.BookmarksPage.Map = mapView;
 
             titleBar.Settings = settings;
         }
@@ -137,7 +137,7 @@ namespace MiteVia
         {
             multiViewMain.AddPage(mapView);
             multiViewMain.AddPage(trackView);
-            multiViewMain.AddPage(overlayView);
+            multiViewMain.AddPage(overlaysPage);
 
             // Suspended only after the pages are added, so the nav bar and menu changes below are
             // applied in one layout pass.
@@ -296,11 +296,11 @@ namespace MiteVia
                     // Reapplies the current zoom so tiles are reloaded from the new directory.
                     mapView.SetZoom(mapView.Zoom, true, true);  
                 }
-                overlayView.MapPage.Init();
+                overlaysPage.MapPage.Init();
             }
             if (e.PropertyName == "LogDirectory")
             {
-                overlayView.GpxPage.Init();
+                overlaysPage.GpxPage.Init();
             }
             if (e.PropertyName == "PreventStandby")
             {

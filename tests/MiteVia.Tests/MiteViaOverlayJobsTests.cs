@@ -60,7 +60,7 @@ namespace MiteVia.Tests
         {
             MultiView main = F<MultiView>(form, "multiViewMain");
             main.SelectedIndex = 2;
-            MultiView nested = F<MultiView>(F<object>(form, "overlayView"), "multiView");
+            MultiView nested = F<MultiView>(F<object>(form, "overlaysPage"), "multiView");
             Tap(F<GradientButton[]>(nested.NavBar, "buttons")[button]);
             Assert.Equal(button, nested.SelectedIndex);
             return nested.Pages[button];
