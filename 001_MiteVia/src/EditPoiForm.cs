@@ -84,7 +84,7 @@ namespace MiteVia
             this.textBoxName.BackColor = System.Drawing.Color.DimGray;
             this.textBoxName.ForeColor = System.Drawing.Color.White;
             this.textBoxName.Name = "textBoxName";
-            this.textBoxName.GotFocus += new System.EventHandler(this.textBoxName_GotFocus);
+            this.textBoxName.GotFocus += new System.EventHandler(this.textBox_GotFocus);
             // 
             // labelName
             // 
@@ -104,7 +104,7 @@ namespace MiteVia
             this.textBoxComment.BackColor = System.Drawing.Color.DimGray;
             this.textBoxComment.ForeColor = System.Drawing.Color.White;
             this.textBoxComment.Name = "textBoxComment";
-            this.textBoxComment.GotFocus += new System.EventHandler(this.textBoxName_GotFocus);
+            this.textBoxComment.GotFocus += new System.EventHandler(this.textBox_GotFocus);
             // 
             // labelLocation
             // 
@@ -118,7 +118,7 @@ namespace MiteVia
             this.textBoxLat.ForeColor = System.Drawing.Color.White;
             resources.ApplyResources(this.textBoxLat, "textBoxLat");
             this.textBoxLat.Name = "textBoxLat";
-            this.textBoxLat.GotFocus += new System.EventHandler(this.textBoxName_GotFocus);
+            this.textBoxLat.GotFocus += new System.EventHandler(this.textBox_GotFocus);
             // 
             // textBoxLng
             // 
@@ -126,7 +126,7 @@ namespace MiteVia
             this.textBoxLng.BackColor = System.Drawing.Color.DimGray;
             this.textBoxLng.ForeColor = System.Drawing.Color.White;
             this.textBoxLng.Name = "textBoxLng";
-            this.textBoxLng.GotFocus += new System.EventHandler(this.textBoxName_GotFocus);
+            this.textBoxLng.GotFocus += new System.EventHandler(this.textBox_GotFocus);
             // 
             // labelLat
             // 
@@ -146,7 +146,7 @@ namespace MiteVia
             this.textBoxAlt.BackColor = System.Drawing.Color.DimGray;
             this.textBoxAlt.ForeColor = System.Drawing.Color.White;
             this.textBoxAlt.Name = "textBoxAlt";
-            this.textBoxAlt.GotFocus += new System.EventHandler(this.textBoxName_GotFocus);
+            this.textBoxAlt.GotFocus += new System.EventHandler(this.textBox_GotFocus);
             // 
             // labelAlt
             // 
@@ -254,7 +254,7 @@ namespace MiteVia
         /// Shared by every text box, so focus opens the soft keyboard. It is turned off again when
         /// the form closes.
         /// </summary>
-        private void textBoxName_GotFocus(object sender, EventArgs e)
+        private void textBox_GotFocus(object sender, EventArgs e)
         {
             inputPanel.Enabled = true;
         }
