@@ -59,8 +59,8 @@ namespace MiteVia
             UpdateGpsPosHandler = new Invoker<GpsPosition>(SetGpsPosition);
             UpdateGpsStateHandler = new Invoker<GpsState>(SetGpsState);
 
-            label1.Text = Properties.Translation.Altitude + ":";
-            label2.Text = Properties.Translation.Speed + ":";
+            labelAltitudeCaption.Text = Properties.Translation.Altitude + ":";
+            labelSpeedCaption.Text = Properties.Translation.Speed + ":";
         }
 
         #region GpsEvents
@@ -99,22 +99,22 @@ namespace MiteVia
                 {
                     float altitude = pos.SeaLevelAltitudeValid ? pos.SeaLevelAltitude : pos.EllipsoidAltitude;
 
-                    labelHeigth.ForeColor = Color.White;
+                    labelAltitude.ForeColor = Color.White;
 
 
                     if (settings.DisplayUnits == Units.Metric)
                     {
-                        labelHeigth.Text = altitude.ToString("F0") + "m";
+                        labelAltitude.Text = altitude.ToString("F0") + "m";
                     }
                     else
                     {
                         // Converts metres to feet: 100 m shows as "328ft".
-                        labelHeigth.Text = (altitude * 3.281).ToString("F0") + "ft";
+                        labelAltitude.Text = (altitude * 3.281).ToString("F0") + "ft";
                     }
                 }
                 else
                 {
-                    labelHeigth.ForeColor = Color.Gray;
+                    labelAltitude.ForeColor = Color.Gray;
                 }
 
                 if (pos.SpeedValid)
@@ -162,7 +162,7 @@ namespace MiteVia
                         labelGpsState.Text = "Off";
                         labelGpsState.BackColor = Color.Red;
 
-                        labelHeigth.ForeColor = Color.Gray;
+                        labelAltitude.ForeColor = Color.Gray;
                         labelSpeed.ForeColor = Color.Gray;
                         labelSatCount.Text = "0 Sat";
                     }
@@ -172,7 +172,7 @@ namespace MiteVia
                         labelGpsState.Text = Properties.Translation.Search;
                         labelGpsState.BackColor = Color.Yellow;
 
-                        labelHeigth.ForeColor = Color.Gray;
+                        labelAltitude.ForeColor = Color.Gray;
                         labelSpeed.ForeColor = Color.Gray;
                     }
                     break;
@@ -180,7 +180,7 @@ namespace MiteVia
                     {
                         labelGpsState.Text = "Fixed";
                         labelGpsState.BackColor = Color.Green;
-                        labelHeigth.ForeColor = Color.White;
+                        labelAltitude.ForeColor = Color.White;
                         labelSpeed.ForeColor = Color.White;
                     }
                     break;
@@ -189,7 +189,7 @@ namespace MiteVia
                         labelGpsState.Text = "Error";
                         labelGpsState.BackColor = Color.Red;
 
-                        labelHeigth.ForeColor = Color.Gray;
+                        labelAltitude.ForeColor = Color.Gray;
                         labelSpeed.ForeColor = Color.Gray;
                         labelSatCount.Text = "0 Sat";
                     }
@@ -232,10 +232,10 @@ namespace MiteVia
         }
 
         private System.ComponentModel.IContainer components;
-        private UILibrary.TransparentLabel labelHeigth;
-        private UILibrary.TransparentLabel label1;
+        private UILibrary.TransparentLabel labelAltitude;
+        private UILibrary.TransparentLabel labelAltitudeCaption;
         private UILibrary.TransparentLabel labelSpeed;
-        private UILibrary.TransparentLabel label2;
+        private UILibrary.TransparentLabel labelSpeedCaption;
         private UILibrary.TransparentLabel labelSatCount;
         private UILibrary.GradientPanel gradientPanelBackGround;
         private UILibrary.TransparentImage transparentImageSat;
@@ -246,11 +246,11 @@ namespace MiteVia
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(TitleBar));
             this.gradientPanelBackGround = new UILibrary.GradientPanel();
             this.transparentImageSat = new UILibrary.TransparentImage();
-            this.label1 = new UILibrary.TransparentLabel();
+            this.labelAltitudeCaption = new UILibrary.TransparentLabel();
             this.labelSatCount = new UILibrary.TransparentLabel();
             this.labelGpsState = new System.Windows.Forms.LinkLabel();
-            this.labelHeigth = new UILibrary.TransparentLabel();
-            this.label2 = new UILibrary.TransparentLabel();
+            this.labelAltitude = new UILibrary.TransparentLabel();
+            this.labelSpeedCaption = new UILibrary.TransparentLabel();
             this.labelSpeed = new UILibrary.TransparentLabel();
             this.gradientPanelBackGround.SuspendLayout();
             this.SuspendLayout();
@@ -260,11 +260,11 @@ namespace MiteVia
             this.gradientPanelBackGround.BackColor = System.Drawing.Color.DimGray;
             this.gradientPanelBackGround.BoarderColor = System.Drawing.Color.DarkGray;
             this.gradientPanelBackGround.Controls.Add(this.transparentImageSat);
-            this.gradientPanelBackGround.Controls.Add(this.label1);
+            this.gradientPanelBackGround.Controls.Add(this.labelAltitudeCaption);
             this.gradientPanelBackGround.Controls.Add(this.labelSatCount);
             this.gradientPanelBackGround.Controls.Add(this.labelGpsState);
-            this.gradientPanelBackGround.Controls.Add(this.labelHeigth);
-            this.gradientPanelBackGround.Controls.Add(this.label2);
+            this.gradientPanelBackGround.Controls.Add(this.labelAltitude);
+            this.gradientPanelBackGround.Controls.Add(this.labelSpeedCaption);
             this.gradientPanelBackGround.Controls.Add(this.labelSpeed);
             this.gradientPanelBackGround.Dock = System.Windows.Forms.DockStyle.Fill;
             this.gradientPanelBackGround.EndColor = System.Drawing.Color.FromArgb(64, 64, 64);
@@ -284,14 +284,14 @@ namespace MiteVia
             this.transparentImageSat.TabIndex = 6;
             this.transparentImageSat.Text = "transparentImage1";
             // 
-            // label1
+            // labelAltitudeCaption
             // 
-            this.label1.ForeColor = System.Drawing.Color.White;
-            this.label1.Location = new System.Drawing.Point(3, 0);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(110, 29);
-            this.label1.TabIndex = 0;
-            this.label1.Text = "Altitude:";
+            this.labelAltitudeCaption.ForeColor = System.Drawing.Color.White;
+            this.labelAltitudeCaption.Location = new System.Drawing.Point(3, 0);
+            this.labelAltitudeCaption.Name = "labelAltitudeCaption";
+            this.labelAltitudeCaption.Size = new System.Drawing.Size(110, 29);
+            this.labelAltitudeCaption.TabIndex = 0;
+            this.labelAltitudeCaption.Text = "Altitude:";
             // 
             // labelSatCount
             // 
@@ -319,27 +319,27 @@ namespace MiteVia
             this.labelGpsState.TextAlign = System.Drawing.ContentAlignment.TopCenter;
             this.labelGpsState.Click += new System.EventHandler(this.labelGpsState_Click);
             // 
-            // labelHeigth
+            // labelAltitude
             // 
-            this.labelHeigth.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
-            this.labelHeigth.Font = new System.Drawing.Font("Tahoma", 10F, System.Drawing.FontStyle.Bold);
-            this.labelHeigth.ForeColor = System.Drawing.Color.Gray;
-            this.labelHeigth.Location = new System.Drawing.Point(2, 25);
-            this.labelHeigth.Name = "labelHeigth";
-            this.labelHeigth.Size = new System.Drawing.Size(110, 34);
-            this.labelHeigth.TabIndex = 3;
-            this.labelHeigth.Text = "  --";
+            this.labelAltitude.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+            this.labelAltitude.Font = new System.Drawing.Font("Tahoma", 10F, System.Drawing.FontStyle.Bold);
+            this.labelAltitude.ForeColor = System.Drawing.Color.Gray;
+            this.labelAltitude.Location = new System.Drawing.Point(2, 25);
+            this.labelAltitude.Name = "labelAltitude";
+            this.labelAltitude.Size = new System.Drawing.Size(110, 34);
+            this.labelAltitude.TabIndex = 3;
+            this.labelAltitude.Text = "  --";
             // 
-            // label2
+            // labelSpeedCaption
             // 
-            this.label2.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right)));
-            this.label2.ForeColor = System.Drawing.Color.White;
-            this.label2.Location = new System.Drawing.Point(180, 0);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(118, 28);
-            this.label2.TabIndex = 4;
-            this.label2.Text = "Speed:";
-            this.label2.TextAlign = System.Drawing.ContentAlignment.TopCenter;
+            this.labelSpeedCaption.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right)));
+            this.labelSpeedCaption.ForeColor = System.Drawing.Color.White;
+            this.labelSpeedCaption.Location = new System.Drawing.Point(180, 0);
+            this.labelSpeedCaption.Name = "labelSpeedCaption";
+            this.labelSpeedCaption.Size = new System.Drawing.Size(118, 28);
+            this.labelSpeedCaption.TabIndex = 4;
+            this.labelSpeedCaption.Text = "Speed:";
+            this.labelSpeedCaption.TextAlign = System.Drawing.ContentAlignment.TopCenter;
             // 
             // labelSpeed
             // 

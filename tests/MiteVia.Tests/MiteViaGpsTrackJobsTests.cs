@@ -207,7 +207,7 @@ namespace MiteVia.Tests
             Assert.True(gps.Opened);
             Call(form, "menuItemMenu_Popup", form, EventArgs.Empty);
             Assert.True(F<MenuItem>(form, "menuItemGPS").Checked);
-            Assert.Equal("512m", F<TransparentLabel>(titleBar, "labelHeigth").Text);
+            Assert.Equal("512m", F<TransparentLabel>(titleBar, "labelAltitude").Text);
             Assert.Equal((2.5 * 1.852).ToString("F1") + "kmh", F<TransparentLabel>(titleBar, "labelSpeed").Text);
             Assert.Equal("7(7)", F<TransparentLabel>(titleBar, "labelSatCount").Text);
 
