@@ -196,7 +196,7 @@ namespace MiteVia
         private System.ComponentModel.IContainer components;
         private MiteVia.Controls.CompassControl compassControl;
         private System.Windows.Forms.Timer timerCompass;
-        private UILibrary.GradientPanel gradientPanel1;
+        private UILibrary.GradientPanel gradientPanelHeading;
         private UILibrary.TransparentLabel labelHeading;
         private UILibrary.TransparentImage transparentImage1;
 
@@ -205,10 +205,10 @@ namespace MiteVia
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(CompassView));
             this.timerCompass = new System.Windows.Forms.Timer();
             this.compassControl = new MiteVia.Controls.CompassControl();
-            this.gradientPanel1 = new UILibrary.GradientPanel();
+            this.gradientPanelHeading = new UILibrary.GradientPanel();
             this.transparentImage1 = new UILibrary.TransparentImage();
             this.labelHeading = new UILibrary.TransparentLabel();
-            this.gradientPanel1.SuspendLayout();
+            this.gradientPanelHeading.SuspendLayout();
             this.SuspendLayout();
             // 
             // timerCompass
@@ -229,16 +229,16 @@ namespace MiteVia
             this.compassControl.TabIndex = 1;
             this.compassControl.Text = "compassControl1";
             // 
-            // gradientPanel1
+            // gradientPanelHeading
             // 
-            this.gradientPanel1.Controls.Add(this.transparentImage1);
-            this.gradientPanel1.Controls.Add(this.labelHeading);
-            this.gradientPanel1.EndColor = System.Drawing.Color.Silver;
-            this.gradientPanel1.Location = new System.Drawing.Point(87, 7);
-            this.gradientPanel1.Name = "gradientPanel1";
-            this.gradientPanel1.RoundCorners = true;
-            this.gradientPanel1.Size = new System.Drawing.Size(306, 81);
-            this.gradientPanel1.StartColor = System.Drawing.Color.White;
+            this.gradientPanelHeading.Controls.Add(this.transparentImage1);
+            this.gradientPanelHeading.Controls.Add(this.labelHeading);
+            this.gradientPanelHeading.EndColor = System.Drawing.Color.Silver;
+            this.gradientPanelHeading.Location = new System.Drawing.Point(87, 7);
+            this.gradientPanelHeading.Name = "gradientPanelHeading";
+            this.gradientPanelHeading.RoundCorners = true;
+            this.gradientPanelHeading.Size = new System.Drawing.Size(306, 81);
+            this.gradientPanelHeading.StartColor = System.Drawing.Color.White;
             // 
             // transparentImage1
             // 
@@ -265,12 +265,12 @@ namespace MiteVia
             this.AutoScaleDimensions = new System.Drawing.SizeF(192F, 192F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
             this.BackColor = System.Drawing.Color.LightSteelBlue;
-            this.Controls.Add(this.gradientPanel1);
+            this.Controls.Add(this.gradientPanelHeading);
             this.Controls.Add(this.compassControl);
             this.ForeColor = System.Drawing.Color.Black;
             this.Name = "CompassView";
             this.Size = new System.Drawing.Size(480, 480);
-            this.gradientPanel1.ResumeLayout(false);
+            this.gradientPanelHeading.ResumeLayout(false);
             this.ResumeLayout(false);
         }
 
