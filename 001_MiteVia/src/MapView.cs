@@ -618,25 +618,25 @@ namespace MiteVia
         {
             // The new point takes the coordinate under the popup point, with an empty name and
             // description for the edit form to fill in.
-            PoiItem newBookmark = new PoiItem(mapControl.ScreenPixelToLatLng(contextmenuOrigin), "", "");
+            PoiItem newPoi = new PoiItem(mapControl.ScreenPixelToLatLng(contextmenuOrigin), "", "");
 
             // Pages[1] is expected to be a TrackView and Pages[2] a MultiViewPageOverlays. The
             // casts rely on this page order.
-            EditPoiForm form = new EditPoiForm(newBookmark, (parentMultiView.Pages[1] as TrackView).TrackLoggingActive);
+            EditPoiForm form = new EditPoiForm(newPoi, (parentMultiView.Pages[1] as TrackView).TrackLoggingActive);
             if (form.ShowDialog() == DialogResult.OK)
             {
                 // Selection 0 saves the point as a bookmark and shows it on the map. Selection 1
                 // adds it as a waypoint to the track, and the map overlay is not added.
                 if (form.AddToSelection == 0)
                 {
-                    (parentMultiView.Pages[2] as MultiViewPageOverlays).BookmarksPage.AddBookmark(newBookmark);
-                    AddMapOverlay(newBookmark);
+                    (parentMultiView.Pages[2] as MultiViewPageOverlays).BookmarksPage.AddBookmark(newPoi);
+                    AddMapOverlay(newPoi);
                     form.Dispose();
                     return;
                 }
                 else if (form.AddToSelection == 1)
                 {
-                    (parentMultiView.Pages[1] as TrackView).AddWaypoint(newBookmark);
+                    (parentMultiView.Pages[1] as TrackView).AddWaypoint(newPoi);
                 }
             }
             form.Dispose();
