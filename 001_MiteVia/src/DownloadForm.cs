@@ -161,8 +161,7 @@ namespace MiteVia
         {
             InitializeComponent();
 
-            // The mapper receives the fetcher and the constant 3; its meaning is defined by
-            // NmapMapper, not here.
+            // The mapper downloads with three threads.
             mapper = new NmapMapper(fetcher, 3);
             mapper.DownloadProgressChanged += new EventHandler<DownloadProgressEventArgs>(mapper_DownloadProgressChanged);
             DownloadProgressHandler = new Invoker<DownloadProgressEventArgs>(setDownloadProgress);
@@ -335,7 +334,7 @@ namespace MiteVia
 	            }
             }
             // The file size is estimated at 0.01 MB per tile, e.g. 2500 tiles gives "25.0 MB".
-            labelStatus.Text = Translation.EstimatedFileSize + ": " + ((float)totalTiles * 0.01f).ToString("F1") + " MB";
+            labelStatus.Text = Translation.EstimatedFileSize + ": " + (totalTiles * NmapMapper.EstimatedTileSize).ToString("F1") + " MB";
             labelStatusTotal.Text = "0 / " + totalTiles;
         }
     }

@@ -31,7 +31,7 @@ namespace MiteVia
         /// <summary>
         /// Represents the view showing overlays like gpx routes, bookmark list and map settings.
         /// </summary>
-        private MultiViewPageOverlays overlayView = new MultiViewPageOverlays();
+        private MultiViewPageOverlays overlaysPage = new MultiViewPageOverlays();
         /// <summary>
         /// The main settings class.
         /// </summary>
@@ -108,8 +108,8 @@ namespace MiteVia
             trackView.GpsDevice = gpsDevice;
             
             mapView.Settings = settings;
-            // The map view starts with an nmap tile fetcher on the configured map directory. The
-            // second argument is passed through as given.
+            // The map view starts with an nmap tile fetcher on the configured map directory and a
+            // 5 MB tile cache.
             mapView.TileFetcher = new NmapTileFetcher(settings.MapDirectory, 5);
             mapView.CenterPosition = settings.LastMapCenterPosition;
             // Restores the last zoom level and center that were saved when the form closed.
@@ -118,13 +118,13 @@ namespace MiteVia
             trackView.Map = mapView;
             trackView.Settings = settings;
 
-            overlayView.GpxPage.Map = mapView;
-            overlayView.GpxPage.Settings = settings;
+            overlaysPage.GpxPage.Map = mapView;
+            overlaysPage.GpxPage.Settings = settings;
 
-            overlayView.MapPage.Map = mapView;
-            overlayView.MapPage.Settings = settings;
+            overlaysPage.MapPage.Map = mapView;
+            overlaysPage.MapPage.Settings = settings;
 
-            overlayView.BookmarksPage.Map = mapView;
+            overlaysPage.BookmarksPage.Map = mapView;
 
             titleBar.Settings = settings;
         }
@@ -137,7 +137,7 @@ namespace MiteVia
         {
             multiViewMain.AddPage(mapView);
             multiViewMain.AddPage(trackView);
-            multiViewMain.AddPage(overlayView);
+            multiViewMain.AddPage(overlaysPage);
 
             // Suspended only after the pages are added, so the nav bar and menu changes below are
             // applied in one layout pass.
@@ -151,21 +151,21 @@ namespace MiteVia
                 multiViewMain.NaviBarPos = NaviBarPositon.None;
 
                 //add a menu item for each site
-                MenuItem item1 = new MenuItem();
-                item1.Text = Translation.Map;
-                item1.Click += new System.EventHandler(this.menuItemSquareScreenView_Click);
-                MenuItem item2 = new MenuItem();
-                item2.Text = Translation.Track;
-                item2.Click += new System.EventHandler(this.menuItemSquareScreenView_Click);
-                MenuItem item3 = new MenuItem();
-                item3.Text = Translation.Overlays;
-                item3.Click += new System.EventHandler(this.menuItemSquareScreenView_Click);
+                MenuItem menuItemMapPage = new MenuItem();
+                menuItemMapPage.Text = Translation.Map;
+                menuItemMapPage.Click += new System.EventHandler(this.menuItemSquareScreenView_Click);
+                MenuItem menuItemTrackPage = new MenuItem();
+                menuItemTrackPage.Text = Translation.Track;
+                menuItemTrackPage.Click += new System.EventHandler(this.menuItemSquareScreenView_Click);
+                MenuItem menuItemOverlaysPage = new MenuItem();
+                menuItemOverlaysPage.Text = Translation.Overlays;
+                menuItemOverlaysPage.Click += new System.EventHandler(this.menuItemSquareScreenView_Click);
 
                 // Items are added in page order. The click and selection handlers map item index
                 // to page index, so this order must match AddPage above.
-                menuItemView.MenuItems.Add(item1);
-                menuItemView.MenuItems.Add(item2);
-                menuItemView.MenuItems.Add(item3);
+                menuItemView.MenuItems.Add(menuItemMapPage);
+                menuItemView.MenuItems.Add(menuItemTrackPage);
+                menuItemView.MenuItems.Add(menuItemOverlaysPage);
 
                 menuItemView.Text = Translation.View;
                 multiViewMain.SelectedIndexChanged += new EventHandler(multiViewMain_SelectedIndexChanged);
@@ -273,13 +273,13 @@ namespace MiteVia
 
         private void menuItemOptions_Click(object sender, System.EventArgs e)
         {
-            OptionsForm oForm = new OptionsForm(settings);
-            if (oForm.ShowDialog() == DialogResult.OK)
+            OptionsForm optionsForm = new OptionsForm(settings);
+            if (optionsForm.ShowDialog() == DialogResult.OK)
             {
                 Settings.SaveSettings(configFile, settings);
                 this.Invalidate();
             }
-            oForm.Dispose();
+            optionsForm.Dispose();
         }
 
         void settings_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -296,11 +296,11 @@ namespace MiteVia
                     // Reapplies the current zoom so tiles are reloaded from the new directory.
                     mapView.SetZoom(mapView.Zoom, true, true);  
                 }
-                overlayView.MapPage.Init();
+                overlaysPage.MapPage.Init();
             }
             if (e.PropertyName == "LogDirectory")
             {
-                overlayView.GpxPage.Init();
+                overlaysPage.GpxPage.Init();
             }
             if (e.PropertyName == "PreventStandby")
             {
